@@ -29,7 +29,7 @@ namespace AlbeRo.Viper.WpfPresenter
         /// <summary>
         /// Logger
         /// </summary>
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
         #region Notified Properties
 
         private ChangeNotifier<List<LfmRegionPresenter>> lfmRegions;

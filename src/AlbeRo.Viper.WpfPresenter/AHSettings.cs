@@ -12,6 +12,11 @@ namespace AlbeRo.Viper.WpfPresenter
 		[Serializable]
 		public enum ActionEnum
 		{
+			// The AH700 job file's actions: "Programmierung" and "NUR VERIFY" (AH700Launcher.CreateJobIni).
+			[EnumMember]
+			PROG = 4,
+			[EnumMember]
+			VERIFY = 5,
 			[EnumMember]
 			DeviceHandling = 0,
 			[EnumMember]
@@ -38,6 +43,8 @@ namespace AlbeRo.Viper.WpfPresenter
 		public string MarkingJob { get; set; }
 		[DataMember]
 		public bool UseSerialNumberOnMarker { get; set; }
+		[DataMember]
+		public bool NetSerialUsed { get; set; } = true;
 
 		public object Clone()
 		{
@@ -49,6 +56,7 @@ namespace AlbeRo.Viper.WpfPresenter
 				UVimPartFile = UVimPartFile,
 				Package = Package,
 				UseMarker = UseMarker,
+				NetSerialUsed = NetSerialUsed,
 				MarkingJob = MarkingJob,
 				UseSerialNumberOnMarker = UseSerialNumberOnMarker
 

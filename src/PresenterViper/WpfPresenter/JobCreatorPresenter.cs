@@ -675,8 +675,8 @@ namespace AlbeRo.Viper.WpfPresenter
                 
                 job.Name = string.Format("{0} Copy ({1})", job.Name, copyNumber);
                 job.ArchiveMode = JobArchiveMode.Disabled;
-                job.FirmwareMismatchMode = VersionMismatchMode.MatchLatest;
-                job.HardwareMismatchMode = VersionMismatchMode.MatchLatest;
+                job.FirmwareMismatchMode = (int)VersionMismatchMode.MatchLatest;
+                job.HardwareMismatchMode = (int)VersionMismatchMode.MatchLatest;
                 job.VersionControls = new Collection<VersionControl>();
 
                 this.NewJobPresenter.SetNewProgrammingJob(job);

@@ -243,7 +243,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                 _activeProgrammers = new List<ProgrammerInfoV1>(programmers);
                 List<ViperFault> programmerExceptions = new List<ViperFault>();
 
-                if (RunningJob.ArchiveMode != ArchiveMode.None)
+                if (RunningJob.ArchiveMode != (int)ArchiveMode.None)
                 {
                     if (VersionControlPresenter.ValidateVersionControlJob(appPresenter, _activeProgrammers))
                         _activeProgrammers = VersionControlPresenter.ActiveProgrammers;

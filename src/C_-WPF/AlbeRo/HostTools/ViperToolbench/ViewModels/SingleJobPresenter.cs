@@ -468,7 +468,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     return false;
                 }
 
-                return (SelectedJob.ArchiveMode == (AlbeRo.Viper.DriverInterface.Driver.ArchiveMode)ArchiveMode.ArchivedWithDevice);
+                return (SelectedJob.ArchiveMode == (int)(AlbeRo.Viper.DriverInterface.Driver.ArchiveMode)ArchiveMode.ArchivedWithDevice);
             }
         }
 
@@ -728,6 +728,49 @@ namespace AlbeRo.Viper.WpfPresenter
         }
 
         /// <summary>
+        /// Whether the view shows the job's description read-only.
+        /// </summary>
+        public bool IsDescriptionReadOnly
+        {
+            get { return isDescriptionReadOnly; }
+            private set { isDescriptionReadOnly = value; OnPropertyChanged("IsDescriptionReadOnly"); }
+        }
+
+        private bool isDescriptionReadOnly;
+
+        /// <summary>
+        /// Shows the job read-only: no edits to the job, its regions, ranges and operations.
+        /// </summary>
+        public void SetIsReadOnlyFlag()
+        {
+            IsReadOnly = true;
+            IsEnabled = false;
+
+            foreach (var region in Regions)
+            {
+                region.IsEnabled = false;
+
+                foreach (var range in region.Ranges)
+                {
+                    range.IsEnabled = false;
+
+                    foreach (var operation in range.Operations)
+                    {
+                        operation.IsEnabled = false;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shows the job's description read-only.
+        /// </summary>
+        public void SetIsDescriptionReadOnlyFlag()
+        {
+            IsDescriptionReadOnly = true;
+        }
+
+        /// <summary>
         /// Filter non-encrypted device settings not allowed by
         /// current access level.
         /// </summary>
@@ -747,6 +790,8 @@ namespace AlbeRo.Viper.WpfPresenter
         /// </summary>
         private void SetPropertiesFromProgrammingJob()
         {
+            IsReadOnly = false;
+            IsDescriptionReadOnly = false;
             JobId = SelectedJob.JobId;
             SelectedAdapterId = null;
 
@@ -774,7 +819,7 @@ namespace AlbeRo.Viper.WpfPresenter
             {
                 JobState = string.Empty;
             }
-            else if (SelectedJob.ArchiveMode == AlbeRo.Viper.DriverInterface.Driver.ArchiveMode.DriverArchived)
+            else if (SelectedJob.ArchiveMode == (int)AlbeRo.Viper.DriverInterface.Driver.ArchiveMode.DriverArchived)
             {
                 JobState = EnumExtensions.GetDescription(ArchiveMode.DriverArchived);
             }

@@ -1,0 +1,218 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Text;
+using ViperExceptions;
+
+namespace AlbeRo.Viper.WpfPresenter
+{
+    /// <summary>
+    /// One notification of the notification list.
+    /// </summary>
+    public class SingleNotificationPresenter : PresenterBase
+    {
+        /// <summary>
+        /// Creates the notification, stamped with the current time.
+        /// </summary>
+        public SingleNotificationPresenter(string title, string message, int errorCode, string source)
+        {
+            this.Title = title ?? string.Empty;
+            this.Message = message ?? string.Empty;
+            this.ErrorCode = errorCode;
+            this.Source = source ?? string.Empty;
+            this.Time = DateTime.Now;
+        }
+
+        /// <summary>
+        /// Title of the notification.
+        /// </summary>
+        public string Title { get; private set; }
+
+        /// <summary>
+        /// Text of the notification.
+        /// </summary>
+        public string Message { get; private set; }
+
+        /// <summary>
+        /// Error code.
+        /// </summary>
+        public int ErrorCode { get; private set; }
+
+        /// <summary>
+        /// Who raised it (a programmer's name, or the host).
+        /// </summary>
+        public string Source { get; private set; }
+
+        /// <summary>
+        /// When it was raised.
+        /// </summary>
+        public DateTime Time { get; private set; }
+
+        /// <summary>
+        /// One line: [ title - message - code - source ].
+        /// </summary>
+        public override string ToString()
+        {
+            return string.Format("[ {0} - {1} - {2} - {3} ]", this.Title, this.Message, this.ErrorCode, this.Source);
+        }
+    }
+
+    /// <summary>
+    /// The notification (alerts) list of the application: errors from the presenters, the job runner and the programmers.
+    /// </summary>
+    public class NotificationPresenter : PresenterBase
+    {
+        #region Members
+
+        private readonly object notificationsLock = new object();
+        private readonly JobRunnerPresenter appPresenter;
+
+        #endregion Members
+
+        /// <summary>
+        /// Creates the list of the application; it also shows what the application's NotificationHelper reports.
+        /// </summary>
+        public NotificationPresenter(JobRunnerPresenter appPresenter)
+        {
+            this.appPresenter = appPresenter;
+            this.Notifications = new ObservableCollection<SingleNotificationPresenter>();
+
+            if (appPresenter != null && appPresenter.NotificationHelper != null)
+            {
+                appPresenter.NotificationHelper.NotificationRaised += this.NotificationHelperNotificationRaised;
+            }
+        }
+
+        #region Properties
+
+        /// <summary>
+        /// The notifications, newest first.
+        /// </summary>
+        public ObservableCollection<SingleNotificationPresenter> Notifications { get; private set; }
+
+        /// <summary>
+        /// Number of notifications.
+        /// </summary>
+        public int NotificationCount
+        {
+            get { return this.Notifications.Count; }
+        }
+
+        /// <summary>
+        /// Whether there is any notification.
+        /// </summary>
+        public bool HasNotifications
+        {
+            get { return this.Notifications.Count > 0; }
+        }
+
+        #endregion Properties
+
+        #region Methods
+
+        /// <summary>
+        /// Adds a notification for an exception of the presenters or programmers.
+        /// </summary>
+        public void AddNewNotification(ViperException exception)
+        {
+            if (exception == null)
+            {
+                return;
+            }
+
+            var message = string.IsNullOrEmpty(exception.ErrorMessage) ? exception.Message : exception.ErrorMessage;
+            this.AddNewNotification(exception.ErrorName, message, exception.ErrorCode, exception.ErrorFrom);
+        }
+
+        /// <summary>
+        /// Adds a notification.
+        /// </summary>
+        public void AddNewNotification(string title, string message, int errorCode, string source)
+        {
+            lock (this.notificationsLock)
+            {
+                this.Notifications.Insert(0, new SingleNotificationPresenter(title, message, errorCode, source));
+            }
+
+            this.NotifyCountChanged();
+        }
+
+        /// <summary>
+        /// Removes one notification (the user dismissed it).
+        /// </summary>
+        public void DismissNotification(object notification)
+        {
+            var item = notification as SingleNotificationPresenter;
+            if (item == null)
+            {
+                return;
+            }
+
+            lock (this.notificationsLock)
+            {
+                this.Notifications.Remove(item);
+            }
+
+            this.NotifyCountChanged();
+        }
+
+        /// <summary>
+        /// Removes every notification with the given error code.
+        /// </summary>
+        public void DismissSpecificNotifications(int errorCode)
+        {
+            lock (this.notificationsLock)
+            {
+                foreach (var item in this.Notifications.Where(n => n.ErrorCode == errorCode).ToList())
+                {
+                    this.Notifications.Remove(item);
+                }
+            }
+
+            this.NotifyCountChanged();
+        }
+
+        /// <summary>
+        /// Removes every notification.
+        /// </summary>
+        public void ClearAllNotifications()
+        {
+            lock (this.notificationsLock)
+            {
+                this.Notifications.Clear();
+            }
+
+            this.NotifyCountChanged();
+        }
+
+        /// <summary>
+        /// All notifications as text, one line each, oldest first.
+        /// </summary>
+        public string GetAllNotificationsText()
+        {
+            var text = new StringBuilder();
+            lock (this.notificationsLock)
+            {
+                foreach (var item in this.Notifications.Reverse())
+                {
+                    text.AppendLine(item.ToString());
+                }
+            }
+
+            return text.ToString();
+        }
+
+        private void NotificationHelperNotificationRaised(object sender, NotificationEventArgs e)
+        {
+            this.AddNewNotification(e.Title, e.Message, e.ErrorCode, e.Source);
+        }
+
+        private void NotifyCountChanged()
+        {
+            this.OnPropertyChanged("NotificationCount");
+            this.OnPropertyChanged("HasNotifications");
+        }
+
+        #endregion Methods
+    }
+}
