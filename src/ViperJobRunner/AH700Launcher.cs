@@ -73,7 +73,7 @@ namespace AlbeRo.Viper.WpfPresenter
             _arguments = new[] {
             "viper",                                    // "Viper" required for pre-existing code to know if started normally
             "/supervisor",                              // Used to tell AH700 that it should start running the job
-            string.Format("/{0}", _ahJob),              // Required, job that AH700 will run
+            string.Format("\"/{0}\"", _ahJob),           // Required, job that AH700 will run
             string.Format("/{0}", socketCount),         // Can be 0, on command line will not disconnect all the programmers as long as AH700 doesn't unload. Needs to be a parameter if we have 2 gantries
         };
         }

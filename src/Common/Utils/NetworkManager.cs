@@ -1,5 +1,7 @@
 using System;
+using System.Net;
 using System.Net.NetworkInformation;
+using AlbeRo.Viper.ProgrammerInterface.Data;
 using AlbeRo.Logger;
 
 namespace Utils
@@ -19,11 +21,17 @@ namespace Utils
         /// <summary>
         /// Pings a host (ICMP echo).
         /// </summary>
-        /// <param name="ip">The address or host name.</param>
+        /// <param name="ip">The programmer's address; a simulator's name is always present (it runs in-process).</param>
         /// <returns>true when it answers, false when it does not, null when the ping cannot be sent (network unusable).</returns>
         public static bool? CanPing(string ip)
         {
-            if (string.IsNullOrEmpty(ip))
+            if (new ProgrammerInfoV1 { IpAddress = ip }.IsSimulator)
+            {
+                return true;
+            }
+
+            IPAddress address;
+            if (string.IsNullOrEmpty(ip) || !IPAddress.TryParse(ip, out address))
             {
                 return false;
             }
@@ -32,7 +40,7 @@ namespace Utils
             {
                 using (var ping = new Ping())
                 {
-                    var reply = ping.Send(ip, PingTimeoutMs);
+                    var reply = ping.Send(address, PingTimeoutMs);
                     return reply != null && reply.Status == IPStatus.Success;
                 }
             }

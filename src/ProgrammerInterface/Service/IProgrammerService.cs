@@ -139,5 +139,25 @@ namespace AlbeRo.Viper.ProgrammerInterface.Service
         void RetrieveLogFiles(string hostIp, bool fullSize);
 
         #endregion Logs
+
+        #region Jobs
+
+        /// <summary>
+        /// Prepares the programmer to receive a job's data over the data channel (IViperDataSender): into its
+        /// cache (RunType Cache or Start), or to program the sockets as soon as the data has come (RunType Run).
+        /// </summary>
+        /// <param name="request">The job: its id, ranges, operations and disabled sockets.</param>
+        [OperationContract]
+        void LoadJob(JobRequestV1 request);
+
+        /// <summary>
+        /// Runs a job on the enabled sockets: from the cache, which must hold the job (RunType Start), or
+        /// reading the devices (RunType Read). Returns at once; the status reports the progress.
+        /// </summary>
+        /// <param name="request">The job: its id, ranges, operations and disabled sockets.</param>
+        [OperationContract]
+        void RunJob(JobRequestV1 request);
+
+        #endregion Jobs
     }
 }

@@ -1,12 +1,14 @@
 using System;
-using AlbeRo.Viper.ProgrammerInterface.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
 
 namespace AlbeRo.Viper.AlgoUpdater
 {
     /// <summary>
-    /// An algorithm source served over ftp.
+    /// An algorithm source served over ftp: the address of the served algorithm folder.
     /// </summary>
-    public class FtpAlgos : IRemoteAlgo
+    public class FtpAlgos : RemoteAlgoSource
     {
         /// <summary>
         /// Initializes a new instance of the <see cref="FtpAlgos"/> class.
@@ -37,45 +39,18 @@ namespace AlbeRo.Viper.AlgoUpdater
         public string Password { get; private set; }
 
         /// <inheritdoc />
-        public double NetworkSpeed { get; private set; }
-
-        /// <inheritdoc />
-        public string CurrentFile { get; private set; }
-
-        /// <inheritdoc />
-        public double DownloadProgress { get; private set; }
-
-        /// <inheritdoc />
-        public double OverallProgress { get; private set; }
-
-        /// <inheritdoc />
-        public string[] GetAdapterInfos()
+        protected override void Fetch(string relativePath, Action<Stream, long> read)
         {
-            throw new NotImplementedException("Issue #11: FtpAlgos.GetAdapterInfos");
-        }
+            var request = (FtpWebRequest)WebRequest.Create(this.Url.TrimEnd('/') + "/" + string.Join("/", relativePath.Split('/').Select(Uri.EscapeDataString)));
+            request.Method = WebRequestMethods.Ftp.DownloadFile;
+            request.UseBinary = true;
+            request.Credentials = new NetworkCredential(this.User, this.Password);
 
-        /// <inheritdoc />
-        public void DownloadAdapterInfos(string[] fileNames, string algoDirectory)
-        {
-            throw new NotImplementedException("Issue #11: FtpAlgos.DownloadAdapterInfos");
-        }
-
-        /// <inheritdoc />
-        public DriverInfo[] GetRemoteAlgos()
-        {
-            throw new NotImplementedException("Issue #11: FtpAlgos.GetRemoteAlgos");
-        }
-
-        /// <inheritdoc />
-        public void DownloadDrivers(ulong[] driverIds, string algoDirectory)
-        {
-            throw new NotImplementedException("Issue #11: FtpAlgos.DownloadDrivers");
-        }
-
-        /// <inheritdoc />
-        public void Cancel()
-        {
-            throw new NotImplementedException("Issue #11: FtpAlgos.Cancel");
+            using (var response = (FtpWebResponse)request.GetResponse())
+            using (var stream = response.GetResponseStream())
+            {
+                read(stream, response.ContentLength);
+            }
         }
     }
 }

@@ -1,18 +1,20 @@
 using System;
-using AlbeRo.Viper.ProgrammerInterface.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
 
 namespace AlbeRo.Viper.AlgoUpdater
 {
     /// <summary>
-    /// An algorithm source served over http.
+    /// An algorithm source served over http: the address of the served algorithm folder.
     /// </summary>
-    public class HttpAlgos : IRemoteAlgo
+    public class HttpAlgos : RemoteAlgoSource
     {
         /// <summary>
         /// Initializes a new instance of the <see cref="HttpAlgos"/> class.
         /// </summary>
         /// <param name="url">The source's address.</param>
-        /// <param name="user">The user name.</param>
+        /// <param name="user">The user name (none if empty).</param>
         /// <param name="password">The password.</param>
         public HttpAlgos(string url, string user, string password)
         {
@@ -37,45 +39,19 @@ namespace AlbeRo.Viper.AlgoUpdater
         public string Password { get; private set; }
 
         /// <inheritdoc />
-        public double NetworkSpeed { get; private set; }
-
-        /// <inheritdoc />
-        public string CurrentFile { get; private set; }
-
-        /// <inheritdoc />
-        public double DownloadProgress { get; private set; }
-
-        /// <inheritdoc />
-        public double OverallProgress { get; private set; }
-
-        /// <inheritdoc />
-        public string[] GetAdapterInfos()
+        protected override void Fetch(string relativePath, Action<Stream, long> read)
         {
-            throw new NotImplementedException("Issue #11: HttpAlgos.GetAdapterInfos");
-        }
+            var request = (HttpWebRequest)WebRequest.Create(this.Url.TrimEnd('/') + "/" + string.Join("/", relativePath.Split('/').Select(Uri.EscapeDataString)));
+            if (!string.IsNullOrEmpty(this.User))
+            {
+                request.Credentials = new NetworkCredential(this.User, this.Password);
+            }
 
-        /// <inheritdoc />
-        public void DownloadAdapterInfos(string[] fileNames, string algoDirectory)
-        {
-            throw new NotImplementedException("Issue #11: HttpAlgos.DownloadAdapterInfos");
-        }
-
-        /// <inheritdoc />
-        public DriverInfo[] GetRemoteAlgos()
-        {
-            throw new NotImplementedException("Issue #11: HttpAlgos.GetRemoteAlgos");
-        }
-
-        /// <inheritdoc />
-        public void DownloadDrivers(ulong[] driverIds, string algoDirectory)
-        {
-            throw new NotImplementedException("Issue #11: HttpAlgos.DownloadDrivers");
-        }
-
-        /// <inheritdoc />
-        public void Cancel()
-        {
-            throw new NotImplementedException("Issue #11: HttpAlgos.Cancel");
+            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var stream = response.GetResponseStream())
+            {
+                read(stream, response.ContentLength);
+            }
         }
     }
 }

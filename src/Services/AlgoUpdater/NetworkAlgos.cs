@@ -1,13 +1,13 @@
 using System;
+using System.IO;
 using AlbeRo.Viper.AlgoUpdater;
-using AlbeRo.Viper.ProgrammerInterface.Data;
 
 namespace AlbeRo.Viper.UI.Service.NetworkAlgos
 {
     /// <summary>
     /// An algorithm source in a shared folder.
     /// </summary>
-    public class NetworkAlgos : IRemoteAlgo
+    public class NetworkAlgos : RemoteAlgoSource
     {
         /// <summary>
         /// The name of the algorithm list file a source serves (written by DriverUpdaterPresenter.CreateAlgorithmListXml).
@@ -29,45 +29,13 @@ namespace AlbeRo.Viper.UI.Service.NetworkAlgos
         public string SharePath { get; private set; }
 
         /// <inheritdoc />
-        public double NetworkSpeed { get; private set; }
-
-        /// <inheritdoc />
-        public string CurrentFile { get; private set; }
-
-        /// <inheritdoc />
-        public double DownloadProgress { get; private set; }
-
-        /// <inheritdoc />
-        public double OverallProgress { get; private set; }
-
-        /// <inheritdoc />
-        public string[] GetAdapterInfos()
+        protected override void Fetch(string relativePath, Action<Stream, long> read)
         {
-            throw new NotImplementedException("Issue #11: NetworkAlgos.GetAdapterInfos");
-        }
-
-        /// <inheritdoc />
-        public void DownloadAdapterInfos(string[] fileNames, string algoDirectory)
-        {
-            throw new NotImplementedException("Issue #11: NetworkAlgos.DownloadAdapterInfos");
-        }
-
-        /// <inheritdoc />
-        public DriverInfo[] GetRemoteAlgos()
-        {
-            throw new NotImplementedException("Issue #11: NetworkAlgos.GetRemoteAlgos");
-        }
-
-        /// <inheritdoc />
-        public void DownloadDrivers(ulong[] driverIds, string algoDirectory)
-        {
-            throw new NotImplementedException("Issue #11: NetworkAlgos.DownloadDrivers");
-        }
-
-        /// <inheritdoc />
-        public void Cancel()
-        {
-            throw new NotImplementedException("Issue #11: NetworkAlgos.Cancel");
+            string path = Path.Combine(this.SharePath, relativePath.Replace('/', Path.DirectorySeparatorChar));
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                read(stream, stream.Length);
+            }
         }
     }
 }

@@ -25,7 +25,7 @@ namespace AlbeRo.Viper.ProgrammerInterface.Service
         /// Writes an entry's contents into the stream.
         /// </summary>
         /// <param name="entryName">The entry's path inside the archive.</param>
-        /// <param name="destination">Receives the contents.</param>
+        /// <param name="destination">Receives the contents; a seekable stream is put back where the contents begin.</param>
         public abstract void ExtractFile(string entryName, Stream destination);
 
         /// <summary>
@@ -35,6 +35,13 @@ namespace AlbeRo.Viper.ProgrammerInterface.Service
         /// <param name="folderInArchive">The folder inside the archive (e.g. "locked").</param>
         /// <param name="destination">Receives the contents.</param>
         public abstract void ExtractFile(string entryName, string folderInArchive, Stream destination);
+
+        /// <summary>
+        /// Opens an entry for reading; dispose the stream before the archive.
+        /// </summary>
+        /// <param name="entryName">The entry's path inside the archive.</param>
+        /// <returns>A stream of the entry's contents.</returns>
+        public abstract Stream OpenEntry(string entryName);
 
         /// <summary>
         /// Adds (or replaces) an entry in an archive file on disk.
@@ -49,7 +56,7 @@ namespace AlbeRo.Viper.ProgrammerInterface.Service
         /// </summary>
         /// <param name="entryName">The entry's path inside the archive.</param>
         /// <param name="sourceFile">The file whose contents the entry gets.</param>
-        /// <param name="flag">Option passed by the callers (false in the first commit).</param>
+        /// <param name="flag">Option passed by the callers (false in the first commit); not used.</param>
         public abstract void AddEntry(string entryName, string sourceFile, bool flag);
 
         /// <summary>

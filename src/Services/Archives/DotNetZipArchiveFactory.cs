@@ -1,4 +1,3 @@
-using System;
 using AlbeRo.Viper.ProgrammerInterface.Data;
 using AlbeRo.Viper.ProgrammerInterface.Service;
 
@@ -14,6 +13,7 @@ namespace AlbeRo.Viper.DriverManagement
         /// </summary>
         public DotNetZipArchiveFactory()
         {
+            this.CompressionLevel = JobCompressionLevel.Normal;
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace AlbeRo.Viper.DriverManagement
         /// <returns>The archive; dispose it when done.</returns>
         public ArchiveFile ExtractArchive(string path)
         {
-            throw new NotImplementedException("Issue #4: DotNetZipArchiveFactory.ExtractArchive");
+            return new DotNetZipArchive(path, this.CompressionLevel);
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace AlbeRo.Viper.DriverManagement
         /// <returns>The archive; dispose it when done.</returns>
         public ArchiveFile CreateArchive()
         {
-            throw new NotImplementedException("Issue #4: DotNetZipArchiveFactory.CreateArchive");
+            return new DotNetZipArchive(null, this.CompressionLevel);
         }
     }
 }

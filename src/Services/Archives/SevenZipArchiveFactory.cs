@@ -1,4 +1,4 @@
-using System;
+using System.IO;
 using AlbeRo.Viper.ProgrammerInterface.Data;
 using AlbeRo.Viper.ProgrammerInterface.Service;
 
@@ -14,6 +14,7 @@ namespace AlbeRo.Viper.DriverManagement
         /// </summary>
         public SevenZipArchiveFactory()
         {
+            this.CompressionLevel = JobCompressionLevel.Normal;
         }
 
         /// <summary>
@@ -28,7 +29,12 @@ namespace AlbeRo.Viper.DriverManagement
         /// <returns>The archive; dispose it when done.</returns>
         public ArchiveFile ExtractArchive(string path)
         {
-            throw new NotImplementedException("Issue #4: SevenZipArchiveFactory.ExtractArchive");
+            if (!File.Exists(path))
+            {
+                throw new FileNotFoundException("Archive not found: " + path, path);
+            }
+
+            return new SevenZipArchive(path, this.CompressionLevel);
         }
 
         /// <summary>
@@ -37,7 +43,7 @@ namespace AlbeRo.Viper.DriverManagement
         /// <returns>The archive; dispose it when done.</returns>
         public ArchiveFile CreateArchive()
         {
-            throw new NotImplementedException("Issue #4: SevenZipArchiveFactory.CreateArchive");
+            return new SevenZipArchive(null, this.CompressionLevel);
         }
     }
 }

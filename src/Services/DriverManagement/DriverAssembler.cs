@@ -1,5 +1,5 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
 using AlbeRo.Viper.DriverInterface.Driver;
 
 namespace AlbeRo.Viper.DriverManagement
@@ -17,13 +17,20 @@ namespace AlbeRo.Viper.DriverManagement
         }
 
         /// <summary>
-        /// Gets the inputs of a driver.
+        /// Gets the inputs of a driver, after completing it once (settings linked to their operations,
+        /// defaults filled in). The inputs are the driver's own objects, so values set on them are the job's.
         /// </summary>
         /// <param name="driver">The driver.</param>
-        /// <returns>Its inputs.</returns>
+        /// <returns>Its inputs; an empty list for no driver.</returns>
         public List<DriverInput> GetInputsFromDriver(IDriver driver)
         {
-            throw new NotImplementedException("Issue #4: DriverAssembler.GetInputsFromDriver");
+            if (driver == null || driver.Inputs == null)
+            {
+                return new List<DriverInput>();
+            }
+
+            driver.InitOnce();
+            return driver.Inputs.ToList();
         }
     }
 }

@@ -6,10 +6,21 @@ using AlbeRo.Viper.ProgrammerInterface.Service;
 namespace AlbeRo.Viper.DriverManagement
 {
     /// <summary>
-    /// Reads the bytes of a memory sub-range out of a job package.
+    /// Reads the bytes of a memory sub-range out of a job package (or, for a range not yet packaged,
+    /// from the sub-range's data file or the user's image file).
     /// </summary>
     public class MemoryRangeStream : Stream
     {
+        #region Members
+
+        private ArchiveFile archive;
+
+        private Stream source;
+
+        private long remaining;
+
+        #endregion
+
         /// <summary>
         /// Initializes a new instance of the <see cref="MemoryRangeStream"/> class.
         /// </summary>
@@ -23,6 +34,7 @@ namespace AlbeRo.Viper.DriverManagement
             this.SubRange = subRange;
             this.ArchiveFactory = archiveFactory;
             this.MaxRead = maxRead;
+            this.remaining = subRange.ByteLength;
         }
 
         /// <summary>
@@ -84,7 +96,26 @@ namespace AlbeRo.Viper.DriverManagement
         /// <inheritdoc />
         public override int Read(byte[] buffer, int offset, int count)
         {
-            throw new NotImplementedException("Issue #4: MemoryRangeStream.Read");
+            if (this.source == null)
+            {
+                this.Open();
+            }
+
+            int wanted = (int)Math.Min(Math.Min(count, this.MaxRead > 0 ? this.MaxRead : count), this.remaining);
+            int total = 0;
+            while (total < wanted)
+            {
+                int read = this.source.Read(buffer, offset + total, wanted - total);
+                if (read <= 0)
+                {
+                    break;
+                }
+
+                total += read;
+            }
+
+            this.remaining -= total;
+            return total;
         }
 
         /// <inheritdoc />
@@ -97,6 +128,45 @@ namespace AlbeRo.Viper.DriverManagement
         public override void SetLength(long value)
         {
             throw new NotSupportedException();
+        }
+
+        /// <inheritdoc />
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (this.source != null)
+                {
+                    this.source.Dispose();
+                    this.source = null;
+                }
+
+                if (this.archive != null)
+                {
+                    this.archive.Dispose();
+                    this.archive = null;
+                }
+            }
+
+            base.Dispose(disposing);
+        }
+
+        private void Open()
+        {
+            if (this.Range.IsJobPackage && File.Exists(this.Range.JobDataLocation))
+            {
+                this.archive = this.ArchiveFactory.ExtractArchive(this.Range.JobDataLocation);
+                this.source = this.archive.OpenEntry(this.SubRange.DataFile);
+            }
+            else if (File.Exists(this.SubRange.DataFile))
+            {
+                this.source = File.OpenRead(this.SubRange.DataFile);
+            }
+            else
+            {
+                this.source = File.OpenRead(this.Range.UserDataPath);
+                this.source.Seek(this.Range.FileStart + this.SubRange.FileOffset, SeekOrigin.Begin);
+            }
         }
 
         /// <inheritdoc />

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using AlbeRo.Viper.ProgrammerInterface.Data;
 
@@ -13,6 +14,12 @@ namespace AlbeRo.Viper.ProgrammerInterface.Service.DataProvider
         /// </summary>
         /// <param name="driver">The algorithm's index entry.</param>
         void IndexDriver(DriverInfo driver);
+
+        /// <summary>
+        /// Removes the index entries of an algorithm package.
+        /// </summary>
+        /// <param name="driverLocation">The path of the algorithm package.</param>
+        void RemoveDriver(string driverLocation);
 
         /// <summary>
         /// Empties the index.
@@ -31,5 +38,11 @@ namespace AlbeRo.Viper.ProgrammerInterface.Service.DataProvider
         /// <param name="query">The search text.</param>
         /// <returns>The matching algorithms.</returns>
         IEnumerable<DriverInfo> SearchDriverIndex(string query);
+
+        /// <summary>
+        /// Gets the indexed algorithm packages and their file times (UTC) when they were indexed.
+        /// </summary>
+        /// <returns>File time by package path.</returns>
+        IDictionary<string, DateTime> GetIndexedDriverFiles();
     }
 }

@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
+using AlbeRo.Viper.Programmer.Simulator;
+using AlbeRo.Viper.ProgrammerCommunications.Client;
 using AlbeRo.Viper.ProgrammerCommunications.CUdp;
+using AlbeRo.Viper.ProgrammerCommunications.Udp;
 using AlbeRo.Viper.ProgrammerInterface.Service;
 using AlbeRo.Viper.WpfPresenter;
 
@@ -21,7 +27,13 @@ namespace AlbeRo.Viper.ProgrammerCommunications
         /// <returns>The job runner.</returns>
         public static IJobRunner CreateRealJobRunner(NotificationHelper notificationHelper, IArchiveFactory archiveFactory, CUdpDataServer dataServer, CancellationTokenSource cancellationTokenSource)
         {
-            throw new NotImplementedException("Issue #8: JobRunner.CreateRealJobRunner");
+            return new ProgrammerJobRunner(
+                notificationHelper,
+                archiveFactory,
+                new WcfProgrammerClient(),
+                dataServer.Send,
+                dataServer.GetStatus,
+                cancellationTokenSource);
         }
 
         /// <summary>
@@ -30,13 +42,47 @@ namespace AlbeRo.Viper.ProgrammerCommunications
         /// <param name="notificationHelper">Reports problems to the user.</param>
         /// <param name="archiveFactory">Reads the job package.</param>
         /// <param name="sender">The sending end of the in-process data channel.</param>
-        /// <param name="receiver">The receiving end of the in-process data channel.</param>
+        /// <param name="receiver">The receiving end of the in-process data channel (the same object as the sender: it hands the data to the simulator).</param>
         /// <param name="cancellationTokenSource">Cancels the run.</param>
-        /// <param name="flag">Option passed by the callers (false in the first commit).</param>
+        /// <param name="flag">Option passed by the callers (false in the first commit), handed to the simulator client.</param>
         /// <returns>The job runner.</returns>
         public static IJobRunner CreateSimJobRunner(NotificationHelper notificationHelper, IArchiveFactory archiveFactory, ViperLocalData sender, ViperLocalData receiver, CancellationTokenSource cancellationTokenSource, bool flag)
         {
-            throw new NotImplementedException("Issue #8: JobRunner.CreateSimJobRunner");
+            return new ProgrammerJobRunner(
+                notificationHelper,
+                archiveFactory,
+                new SimProgrammerClient(new UdpDataClient(), flag),
+                (addresses, jobId, length, openData) => SendLocal(sender, addresses, jobId, length, openData),
+                null,
+                cancellationTokenSource);
+        }
+
+        /// <summary>
+        /// Hands the data to each simulated programmer at once.
+        /// </summary>
+        /// <returns>The failure of each programmer that did not get the data, by address.</returns>
+        private static IDictionary<string, Exception> SendLocal(IViperDataSender sender, string[] addresses, string jobId, long length, Func<Stream> openData)
+        {
+            var failures = new Dictionary<string, Exception>();
+            Parallel.ForEach(addresses, address =>
+                {
+                    try
+                    {
+                        using (var data = openData())
+                        {
+                            sender.SendJobData(address, jobId, length, data);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        lock (failures)
+                        {
+                            failures[address] = e;
+                        }
+                    }
+                });
+
+            return failures;
         }
     }
 }

@@ -39,7 +39,12 @@ namespace AlbeRo.Viper.Programmer.Simulator
         /// <returns>The simulated programmer's service.</returns>
         public IProgrammerService Connect(EndpointAddress address)
         {
-            throw new NotImplementedException("Issue #7: simulated programmer service (SimProgrammerClient.Connect)");
+            if (address == null)
+            {
+                throw new ArgumentNullException("address");
+            }
+
+            return SimulatedProgrammer.Get(address.Uri.Host);
         }
     }
 }

@@ -364,6 +364,7 @@ namespace AlbeRo.Viper.WpfPresenter
         {
             try
             {
+                if (task.Exception != null) throw task.Exception.InnerException;
                 this._sqliteProvider.RemoveAllDrivers();
                 this._allAlgos.Clear();
                 this.UiDispatcher.Invoke(new Action(() => this.RemoteAlgoList.Clear()));

@@ -68,7 +68,7 @@ namespace AlbeRo.Viper.ProgrammerCommunications.Client
         /// Creates the binding of the programmer service: large messages (job data, logs) and generous timeouts.
         /// </summary>
         /// <returns>The binding.</returns>
-        internal static BasicHttpBinding CreateBinding()
+        public static BasicHttpBinding CreateBinding()
         {
             var binding = new BasicHttpBinding
                 {

@@ -1,5 +1,3 @@
-using System;
-
 namespace AlbeRo.Viper.ProgrammerCommunications.Udp
 {
     /// <summary>
@@ -8,11 +6,11 @@ namespace AlbeRo.Viper.ProgrammerCommunications.Udp
     public class UdpDataServer
     {
         /// <summary>
-        /// Stops sending and releases the socket.
+        /// Stops sending and releases the socket. Job data goes over <see cref="CUdp.CUdpDataServer"/>, which opens
+        /// a connection per download and keeps none, so there is nothing to release.
         /// </summary>
         public void Disconnect()
         {
-            throw new NotImplementedException("Issue #7: UdpDataServer.Disconnect");
         }
     }
 }

@@ -191,6 +191,7 @@ namespace AlbeRo.Viper.WpfPresenter
         private void StartJobFileWatcher()
         {
             fileWatcherEvent = new AutoResetEvent(true);
+            if (!Directory.Exists(this.DirectoryPresenter.JobDirectory)) { this.StatusText = this.CheckNewDirectoryForError(this.DirectoryPresenter.JobDirectory); return; }
             var fsw = new FileSystemWatcher(this.DirectoryPresenter.JobDirectory);
 
             // All events will indicate something has been changed
@@ -1137,7 +1138,7 @@ namespace AlbeRo.Viper.WpfPresenter
         {
             _cancelToken = new CancellationTokenSource();
 
-            var duts = new int[0];
+            var duts = Enumerable.Range(1, EnabledDuts.Count).Where(i => !EnabledDuts[i - 1]).ToArray();
             
             if (SelectedJobPresenter.GetSelectedJob() == null)
             {

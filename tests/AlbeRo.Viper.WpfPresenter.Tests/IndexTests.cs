@@ -1,0 +1,362 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using AlbeRo.Viper.Data.Helpers;
+using AlbeRo.Viper.ProgrammerInterface.Data;
+using AlbeRo.Viper.UI.Service.Provider.SQLite;
+using Xunit;
+
+namespace AlbeRo.Viper.WpfPresenter.Tests
+{
+    /// <summary>
+    /// The job, algorithm and programmer indexes behind the Job Runner and Job Creator (issue 5).
+    /// </summary>
+    public class IndexTests
+    {
+        [Fact]
+        public void ProgrammersAddedInOneJobRunnerAreThereInTheNext()
+        {
+            var sim = "sim" + new Random().Next(100000, 999999);
+            var first = NewRunner(NewFolder("jobs"));
+            try
+            {
+                first.ProgrammerListPresenter.NewProgrammerIP = sim;
+                first.ProgrammerListPresenter.NewProgrammerName = "Bench " + sim;
+                first.ProgrammerListPresenter.AddProgrammer(false);
+            }
+            finally
+            {
+                Stop(first);
+            }
+
+            var second = NewRunner(NewFolder("jobs"));
+            try
+            {
+                var again = second.ProgrammerListPresenter.ProgrammerList.SingleOrDefault(p => p.IpAddress == sim);
+                Assert.NotNull(again);
+                Assert.Equal("Bench " + sim, again.DisplayName);
+                Assert.True(again.IsSimulator);
+                second.ProgrammerListPresenter.RemoveProgrammer(again);
+            }
+            finally
+            {
+                Stop(second);
+            }
+
+            using (var index = new SqLiteProvider(string.Empty, string.Empty, "C:\\LumenX"))
+            {
+                Assert.DoesNotContain(index.GetAllProgrammers(), p => p.IpAddress == sim);
+            }
+        }
+
+        [Fact]
+        public void EmptyJobFolderListsNoJobs()
+        {
+            var runner = NewRunner(NewFolder("jobs"));
+            try
+            {
+                runner.LoadJobList(string.Empty);
+                WaitFor(() => !runner.IsBusy);
+                Assert.Equal("Job(s) not found.", runner.StatusText);
+                Assert.Empty(runner.JobList);
+            }
+            finally
+            {
+                Stop(runner);
+            }
+        }
+
+        [Fact]
+        public void JobRunnerListsFiltersSelectsAndSavesNotes()
+        {
+            using (var data = new PackageTestData())
+            {
+                var jobs = NewFolder("jobs");
+                File.Copy(MakeJob(data, "Alpha Board"), Path.Combine(jobs, "Alpha Board.jobpkg"));
+                var runner = NewRunner(jobs);
+                try
+                {
+                    Load(runner, string.Empty);
+                    Assert.Equal(new[] { "Alpha Board" }, runner.JobList.Select(j => j.JobName));
+                    Assert.Equal("Job list updated.", runner.StatusText);
+
+                    // A package copied in later appears (file watcher or the 5 s poll).
+                    File.Copy(MakeJob(data, "Beta Board"), Path.Combine(jobs, "Beta Board.jobpkg"));
+                    WaitFor(() => runner.JobList.Any(j => j.JobName == "Beta Board") && !runner.IsBusy);
+
+                    Load(runner, "BETA");
+                    Assert.Equal(new[] { "Beta Board" }, runner.JobList.Select(j => j.JobName));
+                    Load(runner, "no such job");
+                    Assert.Equal("Job(s) not found.", runner.StatusText);
+                    Load(runner, string.Empty);
+
+                    Assert.NotNull(runner.SelectJobByJobName("alpha board"));
+                    Assert.Equal("Alpha Board", runner.SelectedJobPresenter.JobName);
+                    Assert.True(runner.SelectJobByIndex(runner.JobList.IndexOf(runner.JobList.Single(j => j.JobName == "Beta Board"))));
+                    Assert.Equal("Beta Board", runner.SelectedJobPresenter.JobName);
+
+                    runner.SelectedJobPresenter.OperatorNotes = "Use the blue tray";
+                    runner.SaveNotes(string.Empty);
+                    WaitFor(() => !runner.IsBusy);
+                    Assert.Equal("Use the blue tray", runner.JobList.Single(j => j.JobName == "Beta Board").Notes);
+                    Assert.Equal("Use the blue tray", data.Packager.LoadPackage(Path.Combine(jobs, "Beta Board.jobpkg")).Notes);
+                    Load(runner, "blue tray");
+                    Assert.Equal(new[] { "Beta Board" }, runner.JobList.Select(j => j.JobName));
+                }
+                finally
+                {
+                    Stop(runner);
+                }
+            }
+        }
+
+        [Fact]
+        public void ChangingTheJobFolderReindexesItAndDeletedJobsGo()
+        {
+            using (var data = new PackageTestData())
+            {
+                var other = NewFolder("other");
+                File.Copy(MakeJob(data, "Gamma"), Path.Combine(other, "Gamma.jobpkg"));
+                var runner = NewRunner(NewFolder("jobs"));
+                try
+                {
+                    Load(runner, string.Empty);
+                    Assert.Empty(runner.JobList);
+
+                    runner.DirectoryPresenter.NewJobDirectory = other + "-missing";
+                    Assert.Equal("Error: could not find directory, go to Settings -> Settings for more information.", runner.DirectoryPresenter["NewJobDirectory"]);
+                    Assert.False(runner.UpdateJobIndex(string.Empty));
+                    Assert.Equal(runner.DirectoryPresenter["NewJobDirectory"], runner.StatusText);
+
+                    runner.DirectoryPresenter.NewJobDirectory = other;
+                    Assert.True(runner.UpdateJobIndex(string.Empty));
+                    WaitFor(() => !runner.IsBusy);
+                    Assert.Equal(new[] { "Gamma" }, runner.JobList.Select(j => j.JobName));
+                    Assert.True(File.Exists(Path.Combine(other, SqLiteProvider.JobIndexFileName)));
+
+                    runner.DbgDeleteSelectedJob(0);
+                    WaitFor(() => !runner.IsBusy && runner.JobList.Count == 0);
+                    Assert.False(File.Exists(Path.Combine(other, "Gamma.jobpkg")));
+                    Load(runner, string.Empty);
+                    Assert.Equal("Job(s) not found.", runner.StatusText);
+                }
+                finally
+                {
+                    Stop(runner);
+                }
+            }
+        }
+
+        [Fact]
+        public void JobRunnerOnAMissingFolderShowsItsErrorText()
+        {
+            var runner = NewRunner(NewFolder("jobs") + "-missing");
+            try
+            {
+                Assert.Equal("Error: could not find directory, go to Settings -> Settings for more information.", runner.StatusText);
+            }
+            finally
+            {
+                Stop(runner);
+            }
+        }
+
+        [Fact]
+        public void JobCreatorListsAlgorithmsAndCreatesEditsDuplicatesAndDeletesJobs()
+        {
+            using (var data = new PackageTestData())
+            {
+                var jobs = NewFolder("jobs");
+                var algos = NewFolder("algos");
+                File.Copy(PackageTestData.SamplePackage, Path.Combine(algos, "SampleFlash.algpkg"));
+                Directory.CreateDirectory(Path.Combine(algos, "AdapterInfo"));
+                foreach (var info in Directory.GetFiles(Path.Combine(PackageTestData.AlgoDirectory, "AdapterInfo")))
+                {
+                    File.Copy(info, Path.Combine(algos, "AdapterInfo", Path.GetFileName(info)));
+                }
+
+                var creator = new JobCreatorPresenter(jobs, algos, null, s => { });
+                EnsureSimulator(creator);
+                try
+                {
+                    WaitFor(() => !creator.IsBusy);
+                    creator.LoadAlgoList(string.Empty);
+                    WaitFor(() => !creator.IsBusy);
+                    Assert.Equal("Algorithm list updated using directory: " + algos, creator.StatusText);
+                    var algo = creator.AlgoList.Single();
+                    Assert.Equal(Path.Combine(algos, "SampleFlash.algpkg"), algo.DriverLocation);
+                    Assert.True(File.Exists(Path.Combine(algos, SqLiteProvider.AlgoIndexFileName)));
+
+                    creator.LoadAlgoList("no such part");
+                    WaitFor(() => !creator.IsBusy);
+                    Assert.Empty(creator.AlgoList);
+                    creator.LoadAlgoList(algo.DeviceMenuName.ToLowerInvariant());
+                    WaitFor(() => !creator.IsBusy);
+                    Assert.Single(creator.AlgoList);
+                    Assert.True(creator.LoadDeviceList(string.Empty));
+                    WaitFor(() => !creator.IsBusy);
+                    Assert.Equal(algo.DeviceMenuName, creator.DeviceList.Single().DeviceMenuName);
+
+                    // Create: refused without an image, saved with one, then listed.
+                    creator.CreateNewJob(0);
+                    creator.NewJobPresenter.SelectedAdapterId = "1001";
+                    creator.NewJobPresenter.JobName = "Created";
+                    Assert.False(creator.SaveJobToDisk());
+                    data.AddImage(creator.NewJobPresenter, 0, data.BootImage);
+                    Assert.True(creator.SaveJobToDisk(), creator.StatusText);
+                    Assert.Equal("Saved job: Created", creator.StatusText);
+                    Load(creator, string.Empty);
+                    Assert.Equal(new[] { "Created" }, creator.JobList.Select(j => j.JobName));
+
+                    // Edit and re-save.
+                    Assert.NotNull(creator.SelectJobByJobName("Created"));
+                    Assert.True(creator.EditSelectedJob());
+                    creator.NewJobPresenter.Description = "Edited once";
+                    Assert.True(creator.SaveJobToDisk(), creator.StatusText);
+                    Load(creator, "edited");
+                    Assert.Equal(new[] { "Created" }, creator.JobList.Select(j => j.JobName));
+
+                    // Duplicate.
+                    creator.DuplicateJob(creator.JobList.Single());
+                    Assert.Equal("Created Copy (1)", creator.NewJobPresenter.JobName);
+                    Assert.True(creator.SaveJobToDisk(), creator.StatusText);
+                    Load(creator, string.Empty);
+                    Assert.Equal(new[] { "Created", "Created Copy (1)" }, creator.JobList.Select(j => j.JobName));
+                    Assert.Equal("Edited once", creator.JobList.Last().Description);
+
+                    // Delete (to the recycle bin): Microsoft.VisualBasic.dll is not in this Mono, so RemoveJobByItem
+                    // cannot even be compiled here; the Job Runner's delete is checked above.
+                    DeleteWithRecycleBin(creator, creator.JobList.Last());
+                }
+                finally
+                {
+                    creator.DbgCancelAlgoLoading();
+                    Stop(creator);
+                }
+            }
+        }
+
+        [Fact]
+        public void UnreadablePackageIsLeftOutAndNotReindexedUntilItChanges()
+        {
+            using (var data = new PackageTestData())
+            {
+                var jobs = NewFolder("jobs");
+                File.Copy(MakeJob(data, "Good"), Path.Combine(jobs, "Good.jobpkg"));
+                var broken = Path.Combine(jobs, "Broken.jobpkg");
+                File.WriteAllText(broken, "not a zip");
+                using (var index = new SqLiteProvider(string.Empty, string.Empty, string.Empty))
+                {
+                    var service = new UI.Service.JobService(data.Packager, index);
+                    Assert.False(service.HasJobsChanged());
+
+                    service.IndexJobs(new[] { jobs });
+                    Assert.Equal(new[] { "Good" }, service.GetAllJobs().Select(j => j.JobName));
+                    Assert.False(service.HasJobsChanged());
+
+                    File.Copy(Path.Combine(jobs, "Good.jobpkg"), broken, true);
+                    File.SetLastWriteTimeUtc(broken, DateTime.UtcNow.AddMinutes(1));
+                    Assert.True(service.HasJobsChanged());
+                    Assert.Equal(new[] { broken }, service.SearchJobIndex("good").Select(j => j.JobLocation).Where(l => l == broken));
+                }
+            }
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// Runs JobCreatorPresenter.RemoveJobByItem where Mono has Microsoft.VisualBasic, and checks its result.
+        /// </summary>
+        private static void DeleteWithRecycleBin(JobCreatorPresenter creator, JobInfo job)
+        {
+            try
+            {
+                creator.RemoveJobByItem(job);
+            }
+            catch (FileNotFoundException fault) when (fault.Message.Contains("Microsoft.VisualBasic"))
+            {
+                return;
+            }
+
+            Assert.Equal(string.Format("'{0}' deleted.", job.JobName), creator.StatusText);
+            Assert.False(File.Exists(job.JobLocation));
+        }
+
+        /// <summary>
+        /// A job package from the sample algorithm, saved as JobCreatorPresenter.SaveJobToDisk saves a new job.
+        /// </summary>
+        private static string MakeJob(PackageTestData data, string name)
+        {
+            var presenter = data.NewJob();
+            presenter.SelectedAdapterId = "1001";
+            data.AddImage(presenter, 0, data.BootImage);
+            presenter.JobName = name;
+            presenter.ValidateJob();
+            presenter.SetProgrammingJobFromProperties();
+            var job = (ProgrammingJob)presenter.GetSelectedJob();
+            job.Driver.GetType().GetProperty("AdapterId").SetValue(job.Driver, presenter.AdapterId, null);
+            job.JobId = Guid.NewGuid().ToString();
+            job.MinRuntimeVersion = "1.0.0.15".FullVersion();
+            job.FilePath = Path.Combine(data.Folder, name + ".jobpkg");
+            using (var output = new FileStream(job.FilePath, FileMode.Create, FileAccess.Write))
+            {
+                data.Packager.SavePackage(job, new MemoryStream(File.ReadAllBytes(PackageTestData.SamplePackage)), output, PackageTestData.AlgoDirectory);
+            }
+
+            return job.FilePath;
+        }
+
+        private static void Load(JobRunnerPresenter runner, string filter)
+        {
+            WaitFor(() => !runner.IsBusy);
+            runner.LoadJobList(filter);
+            WaitFor(() => !runner.IsBusy);
+        }
+
+        private static string NewFolder(string name)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "index-tests", Guid.NewGuid().ToString("N"), name);
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        private static JobRunnerPresenter NewRunner(string jobFolder)
+        {
+            var runner = new JobRunnerPresenter(jobFolder, null, s => { });
+            EnsureSimulator(runner);
+            return runner;
+        }
+
+        /// <summary>
+        /// Keeps the programmer list non-empty so ProgrammerListPresenter never adds its default address.
+        /// </summary>
+        private static void EnsureSimulator(JobRunnerPresenter runner)
+        {
+            if (!runner.ProgrammerListPresenter.ProgrammerList.Any(p => p.IpAddress == "sim1"))
+            {
+                runner.ProgrammerListPresenter.NewProgrammerIP = "sim1";
+                runner.ProgrammerListPresenter.NewProgrammerName = "sim1";
+                runner.ProgrammerListPresenter.AddProgrammer(false);
+            }
+        }
+
+        private static void Stop(JobRunnerPresenter runner)
+        {
+            runner.DbgCancelJobLoading();
+            runner.CancelBackgroundWorkers();
+        }
+
+        private static void WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "Timed out.");
+                Thread.Sleep(100);
+            }
+        }
+
+        #endregion
+    }
+}
