@@ -103,7 +103,13 @@ namespace AlbeRo.Viper.Example
             string imagePath = Path.GetFullPath("example-image.bin");
             File.WriteAllBytes(imagePath, Enumerable.Range(0, 64 * 1024).Select(i => (byte)i).ToArray());
             var region = job.Regions[0];
-            region.Ranges.Add(new SingleMemoryRangePresenter(region) { UserDataPath = imagePath });
+            var range = new SingleMemoryRangePresenter(region) { UserDataPath = imagePath };
+            foreach (var operation in range.Operations)
+            {
+                operation.Enabled = true;    // the operator ticks the range's operations
+            }
+
+            region.Ranges.Add(range);
             Console.WriteLine("   new job {0}: adapter {1}, image {2} ({3} bytes) in region {4}", job.JobName, job.SelectedAdapterId, imagePath, region.Ranges[0].UserFileLength, region.Name);
             bool saved = creator.SaveJobToDisk();
             foreach (var error in job.ValidationErrors ?? Enumerable.Empty<SingleDriverValidationErrorPresenter>())

@@ -1,6 +1,7 @@
 // Stand-in for a networked programmer (a device) on a loopback address given on the command line:
 // the programmer service over WCF at http://<ip>:8080/Programmer, the command port of Utils.ViperExecutor,
-// the log push to the host (RetrieveLogFiles) and the firmware update port 50021 (UpdatePortServer).
+// the log push to the host (RetrieveLogFiles), the job data channel of the real job runner (TcpDataReceiver)
+// and the firmware update port 50021 (UpdatePortServer).
 // Several instances run at once on 127.0.0.1, 127.0.0.2, ... Each keeps its state for its run only.
 using System;
 using System.Threading;
@@ -31,6 +32,7 @@ namespace ProgrammerStandIn
 
             var programmer = new StandInProgrammer(options);
             programmer.Start();
+            new AlbeRo.Viper.ProgrammerCommunications.TcpData.TcpDataReceiver(options.IpAddress, programmer.Service.ReceiveJobData).Start();
             new UpdatePortServer(options.IpAddress, options.RootFolder).Start();
             Console.WriteLine("Programmer {0} ready (serial {1}, files in {2})", options.IpAddress, programmer.Serial, options.RootFolder);
             Thread.Sleep(Timeout.Infinite);

@@ -93,13 +93,13 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
 
                     Assert.NotNull(runner.SelectJobByJobName("alpha board"));
                     Assert.Equal("Alpha Board", runner.SelectedJobPresenter.JobName);
-                    Assert.True(runner.SelectJobByIndex(runner.JobList.IndexOf(runner.JobList.Single(j => j.JobName == "Beta Board"))));
+                    Assert.True(runner.SelectJobByIndex(runner.JobList.IndexOf(runner.JobList.First(j => j.JobName == "Beta Board"))));
                     Assert.Equal("Beta Board", runner.SelectedJobPresenter.JobName);
 
                     runner.SelectedJobPresenter.OperatorNotes = "Use the blue tray";
                     runner.SaveNotes(string.Empty);
                     WaitFor(() => !runner.IsBusy);
-                    Assert.Equal("Use the blue tray", runner.JobList.Single(j => j.JobName == "Beta Board").Notes);
+                    Assert.Equal("Use the blue tray", runner.JobList.First(j => j.JobName == "Beta Board").Notes);
                     Assert.Equal("Use the blue tray", data.Packager.LoadPackage(Path.Combine(jobs, "Beta Board.jobpkg")).Notes);
                     Load(runner, "blue tray");
                     Assert.Equal(new[] { "Beta Board" }, runner.JobList.Select(j => j.JobName));

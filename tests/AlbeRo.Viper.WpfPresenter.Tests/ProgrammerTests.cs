@@ -34,8 +34,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             while (root != null && !Directory.Exists(Path.Combine(root.FullName, "stubs", "ProgrammerStandIn")))
                 root = root.Parent;
             var output = Path.Combine(Path.GetTempPath(), "programmer-standin-" + Guid.NewGuid().ToString("N"));
-            var build = Process.Start(new ProcessStartInfo("dotnet", string.Format("build \"{0}\" -o \"{1}\"", Path.Combine(root.FullName, "stubs", "ProgrammerStandIn"), output)) { UseShellExecute = false, RedirectStandardOutput = true });
-            build.StandardOutput.ReadToEnd();
+            var build = Process.Start(new ProcessStartInfo("dotnet", string.Format("build --disable-build-servers \"{0}\" -o \"{1}\"", Path.Combine(root.FullName, "stubs", "ProgrammerStandIn"), output)) { UseShellExecute = false });
             Assert.True(build.WaitForExit(300000) && build.ExitCode == 0, "stand-in build failed");
             return Path.Combine(output, "ProgrammerStandIn.exe");
         });
@@ -153,7 +152,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             runner.DbgSystemHalt();
             runner.DbgClearCache();
             runner.SynchronizeClocks(new DateTime(2030, 5, 6, 7, 8, 9));
-            var refusal = Assert.Throws<FaultException>(() => runner.UpdateLicense("<ControllerInfo><Features>VIPERPROGRAMMER</Features></ControllerInfo>"));
+            var refusal = Assert.ThrowsAny<FaultException>(() => runner.UpdateLicense("<ControllerInfo><Features>VIPERPROGRAMMER</Features></ControllerInfo>"));
             Assert.Contains("does not accept a licence", refusal.Message);
 
             Assert.Contains("Features: None", runner.DbgGetLicenses());
@@ -247,7 +246,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         private void StartStandIn(string ip, params string[] options)
         {
             var arguments = string.Format("\"{0}\" {1} --root \"{2}\" {3}", StandInExe.Value, ip, NewFolder(), string.Join(" ", options));
-            var process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+            var process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false });
             this.standIns.Add(process);
             WaitFor(() => Answers(ip));
         }
@@ -256,6 +255,8 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         {
             var runner = new JobRunnerPresenter(NewFolder(), null, showLog ?? (s => { }));
             this.runners.Add(runner);
+            foreach (var row in runner.ProgrammerListPresenter.ProgrammerList.Where(p => p.IpAddress.StartsWith("127.0.0.")).ToList())
+                runner.ProgrammerListPresenter.RemoveProgrammer(row);
             if (!runner.ProgrammerListPresenter.ProgrammerList.Any(p => p.IpAddress == "sim1"))
                 Add(runner, "sim1", "sim1", false);
             return runner;

@@ -26,8 +26,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             while (root != null && !Directory.Exists(Path.Combine(root.FullName, "stubs", "AH700StandIn")))
                 root = root.Parent;
             var output = Path.Combine(Path.GetTempPath(), "psv-ah700-" + Guid.NewGuid().ToString("N"));
-            var build = Process.Start(new ProcessStartInfo("dotnet", string.Format("build \"{0}\" -o \"{1}\"", Path.Combine(root.FullName, "stubs", "AH700StandIn"), output)) { UseShellExecute = false, RedirectStandardOutput = true });
-            build.StandardOutput.ReadToEnd();
+            var build = Process.Start(new ProcessStartInfo("dotnet", string.Format("build --disable-build-servers \"{0}\" -o \"{1}\"", Path.Combine(root.FullName, "stubs", "AH700StandIn"), output)) { UseShellExecute = false });
             Assert.True(build.WaitForExit(180000) && build.ExitCode == 0, "stand-in build failed");
             return output;
         });

@@ -25,6 +25,37 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         private static readonly byte[] Data = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
 
         [Fact]
+        public void RunJobOnTwoSimulatorsProgramsEveryEnabledSocket()
+        {
+            var presenter = NewPresenter();
+            var job = NewJob();
+            job.Driver.AlgoVersioning.FpgaId = SimulatedProgrammer.DefaultFpgaId;
+            ((DeviceDriver)job.Driver).AdapterId = SimulatedProgrammer.DefaultAdapterId;
+            presenter.SelectedJobPresenter.SetNewProgrammingJob(job);
+            Add(presenter, "sim86", true);
+            Add(presenter, "sim87", true);
+            presenter.EnabledDuts[4] = false;
+
+            // Under Mono StartJob waits for the metrics poll, which needs WPF's dispatcher: run it as a view does.
+            new Thread(presenter.RunJob) { IsBackground = true }.Start();
+
+            foreach (var name in new[] { "sim86", "sim87" })
+            {
+                var sim = SimulatedProgrammer.Get(name);
+                var until = DateTime.Now.AddSeconds(30);
+                while ((sim.RunStatus.EndTime == DateTime.MinValue || sim.IsBusy) && DateTime.Now < until)
+                    Thread.Sleep(100);
+                Assert.Equal(job.JobId, sim.LoadJobDescription());
+                Assert.Equal(7, sim.RunStatus.DutStatus.Count(d => d.DutState == DutState.Pass));
+                Assert.Equal(DutState.Idle, sim.RunStatus.DutStatus[5].DutState);
+                Assert.Equal(Data.Skip(1000).Take(2000), sim.ReadDeviceMemory(3, 0, 0x1000, 2000));
+            }
+
+            Assert.Equal("Running Job...", presenter.StatusText);
+            presenter.CancelBackgroundWorkers();
+        }
+
+        [Fact]
         public void LoadCacheThenRunFromCacheProgramsEveryEnabledSocket()
         {
             var job = NewJob();

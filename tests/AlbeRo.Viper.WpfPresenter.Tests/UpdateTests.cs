@@ -3,12 +3,17 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
 using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverManagement;
 using AlbeRo.Viper.ProgrammerCommunications.Client;
 using AlbeRo.Viper.ProgrammerInterface.Data;
+using AlbeRo.Viper.ProgrammerInterface.Data.Metrics;
 using AlbeRo.Viper.Versioning;
 using Xunit;
 
@@ -18,11 +23,25 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
     /// Versioning and programmer updates (issue 9): ProgrammerUpdatePresenter and VersionControlPresenter
     /// driven as the Job Runner and Job Creator views drive them, against programmer stand-ins on
     /// 127.0.0.10 .. 127.0.0.14. ApplyUpdate and UpdateFpga wait 5 s per programmer after the reboot
-    /// (first-commit waits), so each of those tests takes about 15 s.
+    /// (first-commit waits), so each of those tests takes about 15 s. Under Mono a WCF service listens on port
+    /// 8080 of every address, so one stand-in runs at a time and nothing else may hold port 8080.
     /// </summary>
     [Collection("Programmers")]
     public class UpdateTests : IDisposable
     {
+        private const int UpdatePort = 50021;
+
+        /// <summary>
+        /// The stand-in, built once on first use (as ProgrammerTests builds it).
+        /// </summary>
+        private static readonly Lazy<string> StandInExe = new Lazy<string>(() =>
+        {
+            var output = Path.Combine(Path.GetTempPath(), "programmer-standin-" + Guid.NewGuid().ToString("N"));
+            var build = Process.Start(new ProcessStartInfo("dotnet", string.Format("build --disable-build-servers \"{0}\" -o \"{1}\"", FindUp("stubs/ProgrammerStandIn"), output)) { UseShellExecute = false });
+            Assert.True(build.WaitForExit(300000) && build.ExitCode == 0, "stand-in build failed");
+            return Path.Combine(output, "ProgrammerStandIn.exe");
+        });
+
         private readonly List<Process> standIns = new List<Process>();
 
         private readonly List<JobRunnerPresenter> runners = new List<JobRunnerPresenter>();
@@ -110,6 +129,85 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Equal("2", Versions("127.0.0.14").FpgaId);
         }
 
+        [Fact]
+        public void VersionControlDialogPinsPackageVersionsAndBundlesThePackagesIntoTheJob()
+        {
+            JobCreatorPresenter creator = null;
+            var updates = this.CopyUpdates();
+            Directory.CreateDirectory(Path.Combine(this.folder, "Jobs"));
+            Directory.CreateDirectory(Path.Combine(this.folder, "Algos"));
+            Bounded(() => creator = new JobCreatorPresenter(Path.Combine(this.folder, "Jobs"), Path.Combine(this.folder, "Algos"), null, s => { }), 30);
+            this.runners.Add(creator);
+            creator.DirectoryPresenter.UpdatesDirectory = updates;
+            var jobFile = Path.Combine(this.folder, "Archived.jobpkg");
+            using (var zip = new Ionic.Zip.ZipFile())
+            {
+                zip.AddEntry("Job.xml", "<ProgrammingJob />");
+                zip.Save(jobFile);
+            }
+
+            var job = new ProgrammingJob(new DeviceDriver { Name = "Flash" }) { Name = "Archived", FilePath = jobFile };
+            job.Driver.AlgoVersioning.FpgaId = "1";
+            creator.SelectedJobPresenter.SetNewProgrammingJob(job);
+
+            var dialog = new VersionControlPresenter(creator);
+            dialog.UpdateArchiveStatus(2);
+            dialog.SelectedArchiveMode = 2;
+            dialog.SelectedHardwareMode = (int)VersionControlHardwareOption.Warn;
+            dialog.FirmwarePackageName = dialog.FirmwarePackageStrings.Single();
+            dialog.SystemPackageName = dialog.SystemwarePackageStrings.Single();
+            Assert.Null(dialog["FirmwarePackageName"]);
+            Assert.Null(dialog["SystemPackageName"]);
+            Assert.Equal("1.0.0.23", dialog.FirmwareVersion);
+            Assert.Equal("1.0.2.0", dialog.SystemVersion);
+            Bounded(dialog.SaveArchiveJobDetails, 60);
+
+            // Job Creator's own save needs the job's algorithm and adapter information, which this job lacks.
+            Assert.False(dialog.Saved);
+            Assert.StartsWith("Save failed!", dialog.StatusText);
+
+            Assert.Equal(2, job.ArchiveMode);
+            Assert.Equal((int)VersionControlHardwareOption.Warn, job.HardwareMismatchMode);
+            Assert.Contains(job.VersionControls, v => v.Id == VersioningComponents.Firmware && v.VersionStr == "1.0.0.23");
+            using (var archive = new SevenZipArchiveFactory().ExtractArchive(jobFile))
+            {
+                Assert.True(archive.ContainsEntry("locked/FirmwareUpdate.1.0.0.23.updpkg"));
+                Assert.True(archive.ContainsEntry("locked/SystemUpdate.1.0.2.0.updpkg"));
+            }
+
+            // Reopened where the updates folder lacks the package, the dialog reads it out of the job package.
+            File.Delete(Path.Combine(updates, "FirmwareUpdate.1.0.0.23.updpkg"));
+            var reopened = new VersionControlPresenter(creator);
+            reopened.FirmwareVersion = string.Empty;
+            Assert.Null(reopened["FirmwarePackageName"]);
+            Assert.Equal("1.0.0.23", reopened.FirmwareVersion);
+        }
+
+        [Fact]
+        public void ArchivedJobRunStopsAtTheWarningWithUnlicensedProgrammersExcluded()
+        {
+            this.StartStandIn("127.0.0.10");
+            var runner = this.NewRunner();
+            var job = new ProgrammingJob { Name = "Archived", ArchiveMode = (int)ArchiveMode.ArchivedWithDevice };
+            job.VersionControls.Add(new VersionControl { Id = VersioningComponents.Firmware, VersionStr = "1.0.0.23" });
+            job.VersionControls.Add(new VersionControl { Id = VersioningComponents.System, VersionStr = "1.0.2.0" });
+            job.VersionControls.Add(new VersionControl { Id = VersioningComponents.Fpga, VersionStr = "1" });
+            job.VersionControls.Add(new VersionControl { Id = VersioningComponents.Mainboard, VersionStr = "1.0" });
+            job.VersionControls.Add(new VersionControl { Id = VersioningComponents.Interposer, VersionStr = "1.0" });
+            job.VersionControls.Add(new VersionControl { Id = VersioningComponents.CacheModule, VersionStr = "1.0" });
+            var programmers = new[] { new ProgrammerInfoV1 { IpAddress = "127.0.0.10" } };
+
+            // The warning's answer comes from the WPF view through UiActions; without a dispatcher there is none
+            // and the (UiActionResult) cast of null throws: the run stops there.
+            Bounded(() => Assert.Throws<NullReferenceException>(() => runner.JobProgressPresenter.StartJob(null, job, programmers, RunType.Run, new int[0], new CancellationTokenSource())), 30);
+
+            Assert.Contains("cannot run Version Controlled jobs", ReadLog());
+            var cache = ((System.Collections.IEnumerable)typeof(VersionControlPresenter).GetField("_programmerData", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Cast<object>().Single();
+            var mismatches = (List<ValidationObject>)cache.GetType().GetProperty("MismatchObjects").GetValue(cache);
+            Assert.Equal(new[] { "License", "Firmware" }, mismatches.Select(m => m.ComponentName));
+            Assert.All(mismatches, m => Assert.True(m.IsExcluded));
+        }
+
         #endregion Jobs
 
         #region Helpers
@@ -147,20 +245,30 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         /// </summary>
         private JobRunnerPresenter NewRunner()
         {
+            var updates = this.CopyUpdates();
+            var jobs = Path.Combine(this.folder, "Jobs");
+            Directory.CreateDirectory(jobs);
+            // Off xUnit's synchronization context, which would wait for the runner's polling worker to end.
+            JobRunnerPresenter runner = null;
+            Bounded(() => runner = new JobRunnerPresenter(jobs, null, s => { }), 30);
+            runner.DirectoryPresenter.UpdatesDirectory = updates;
+            this.runners.Add(runner);
+            return runner;
+        }
+
+        /// <summary>
+        /// An updates folder holding copies of data/Updates.
+        /// </summary>
+        private string CopyUpdates()
+        {
             var updates = Path.Combine(this.folder, "Updates");
             Directory.CreateDirectory(updates);
             foreach (var package in Directory.GetFiles(FindUp("data/Updates"), "*.updpkg"))
             {
-                File.Copy(package, Path.Combine(updates, Path.GetFileName(package)));
+                File.Copy(package, Path.Combine(updates, Path.GetFileName(package)), true);
             }
 
-            var jobs = Path.Combine(this.folder, "Jobs");
-            Directory.CreateDirectory(jobs);
-            // Off xUnit's synchronization context, which would wait for the runner's polling worker to end.
-            var runner = Task.Run(() => new JobRunnerPresenter(jobs, null, s => { })).Result;
-            runner.DirectoryPresenter.UpdatesDirectory = updates;
-            this.runners.Add(runner);
-            return runner;
+            return updates;
         }
 
         /// <summary>
@@ -169,16 +277,22 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         private string StartStandIn(string ip, params string[] options)
         {
             var root = Path.Combine(this.folder, ip);
-            var exe = Path.Combine(FindUp("stubs/ProgrammerStandIn"), "bin/Debug/net48/ProgrammerStandIn.exe");
+            var exe = StandInExe.Value;
             var process = Process.Start(new ProcessStartInfo("mono", string.Join(" ", new[] { exe, ip, "--root", root }.Concat(options)))
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true
                 });
+            process.OutputDataReceived += (sender, e) => { };
+            process.BeginOutputReadLine();
             this.standIns.Add(process);
-            var ready = Task.Run(() => process.StandardOutput.ReadLine());
-            Assert.True(ready.Wait(30000) && ready.Result != null && ready.Result.Contains("ready"), "stand-in " + ip + " did not start");
-            Task.Run(() => process.StandardOutput.ReadToEnd());
+            var end = DateTime.UtcNow.AddSeconds(30);
+            while (!Answers(ip))
+            {
+                Assert.True(DateTime.UtcNow < end, "stand-in " + ip + " did not start");
+                Thread.Sleep(200);
+            }
+
             return root;
         }
 
@@ -190,10 +304,45 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             return versions;
         }
 
+        /// <summary>
+        /// Runs the action on its own thread (not the thread pool, where a queued task may be run inline by the
+        /// wait) and fails when it takes longer than the given seconds.
+        /// </summary>
         private static void Bounded(Action action, int seconds)
         {
-            var task = Task.Run(action);
-            Assert.True(task.Wait(TimeSpan.FromSeconds(seconds)), "timed out");
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            }) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(seconds)), "timed out");
+            if (error != null)
+            {
+                throw new Exception("failed", error);
+            }
+        }
+
+        private static bool Answers(string ip)
+        {
+            using (var client = new TcpClient())
+            {
+                try
+                {
+                    return client.ConnectAsync(ip, UpdatePort).Wait(1000) && client.Connected;
+                }
+                catch (AggregateException)
+                {
+                    return false;
+                }
+            }
         }
 
         private static string ReadLog()

@@ -321,11 +321,8 @@ namespace AlbeRo.Viper.DriverManagement
                 File.Delete(archivePath);
             }
 
-            if (!File.Exists(archivePath))
-            {
-                arguments.Add("-tzip");
-            }
-
+            // The factory writes zip archives, whatever the file's extension.
+            arguments.Add("-tzip");
             arguments.Add(archivePath);
             arguments.AddRange(names);
             Run(workingDirectory, null, arguments.ToArray());

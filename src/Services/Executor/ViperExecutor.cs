@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
@@ -134,7 +135,7 @@ namespace Utils
         {
             using (var client = new TcpClient())
             {
-                var connect = client.ConnectAsync(ip, CommandPort);
+                var connect = client.ConnectAsync(IPAddress.Parse(ip), CommandPort);
                 if (!connect.Wait(ConnectTimeoutMs))
                 {
                     throw new TimeoutException(string.Format("Programmer {0} did not answer on port {1}.", ip, CommandPort));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Threading;
 using System.Linq;
 using System.Text;
 using AlbeRo.Logger;
@@ -484,9 +485,28 @@ namespace AlbeRo.Viper.UI.Service.Provider.SQLite
                     dataSource = Path.Combine(this.directory, this.fileName);
                 }
 
-                // Enlist=N: never join an ambient TransactionScope (one left over by a WCF call made on this thread).
+                // Opened on a thread of its own: Mono's Open reads the ambient transaction, which a WCF call made on
+                // the calling thread can leave completed ("The current TransactionScope is already complete").
                 var opened = new SqliteConnection(string.Format("Data Source={0};Version=3;Enlist=N;Default Timeout=30", dataSource));
-                opened.Open();
+                Exception failure = null;
+                var opener = new Thread(() =>
+                    {
+                        try
+                        {
+                            opened.Open();
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
+                        }
+                    });
+                opener.Start();
+                opener.Join();
+                if (failure != null)
+                {
+                    throw failure;
+                }
+
                 try
                 {
                     // The journal stays in memory: no journal files come and go beside the packages,

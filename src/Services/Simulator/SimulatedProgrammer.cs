@@ -63,6 +63,16 @@ namespace AlbeRo.Viper.Programmer.Simulator
 
         #endregion Fields
 
+        /// <summary>
+        /// The FPGA image a simulator holds: the one the sample algorithm package (data/Algorithms) asks for.
+        /// </summary>
+        public const string DefaultFpgaId = "SAMPLE_FPGA";
+
+        /// <summary>
+        /// The adapter each socket of a simulator holds: the first adapter of the sample algorithm package.
+        /// </summary>
+        public const uint DefaultAdapterId = 1001;
+
         #region Constructors
 
         /// <summary>
@@ -79,7 +89,7 @@ namespace AlbeRo.Viper.Programmer.Simulator
             this.SocketsOpen = false;
             this.DevicePresent = Enumerable.Repeat(true, SocketCount + 1).ToArray();
             this.DevicePresent[0] = false;
-            this.AdapterIds = new uint[SocketCount + 1];
+            this.AdapterIds = Enumerable.Repeat(DefaultAdapterId, SocketCount + 1).ToArray();
             this.AdapterReady = Enumerable.Repeat(true, SocketCount + 1).ToArray();
             this.AcceptsLicense = true;
 
@@ -90,8 +100,8 @@ namespace AlbeRo.Viper.Programmer.Simulator
                     FirmwareSystemConstraint = "1.0.0.0",
                     SystemVersion = "1.0.0.0",
                     AlgorithmConstraint = "1.0.0.0",
-                    FpgaId = "1",
-                    FpgaIds = new[] { "1" },
+                    FpgaId = DefaultFpgaId,
+                    FpgaIds = new[] { DefaultFpgaId },
                     MainBoardVersion = "1",
                     InterposerVersion = "1",
                     CacheModuleVersion = "1",

@@ -1,6 +1,8 @@
 using System;
 using System.ServiceModel;
 using System.Threading;
+using AlbeRo.Viper.Programmer.Simulator;
+using AlbeRo.Viper.ProgrammerInterface.Data;
 using AlbeRo.Viper.ProgrammerInterface.Service;
 
 namespace AlbeRo.Viper.ProgrammerCommunications.Client
@@ -25,13 +27,19 @@ namespace AlbeRo.Viper.ProgrammerCommunications.Client
         /// <summary>
         /// Creates a channel to the programmer service at the given address.
         /// </summary>
-        /// <param name="address">The endpoint, e.g. http://&lt;ip&gt;:8080/Programmer.</param>
+        /// <param name="address">The endpoint, e.g. http://&lt;ip&gt;:8080/Programmer; a simulator's name gives the simulator.</param>
         /// <returns>The service channel; it also implements <see cref="ICommunicationObject"/>.</returns>
         public IProgrammerService Connect(EndpointAddress address)
         {
             if (address == null)
             {
                 throw new ArgumentNullException("address");
+            }
+
+            if (new ProgrammerInfoV1 { IpAddress = address.Uri.Host }.IsSimulator)
+            {
+                // Simulated programmers run in-process; they have no endpoint.
+                return SimulatedProgrammer.Get(address.Uri.Host);
             }
 
             var factory = new ChannelFactory<IProgrammerService>(CreateBinding(), address);
