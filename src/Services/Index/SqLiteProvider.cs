@@ -485,26 +485,33 @@ namespace AlbeRo.Viper.UI.Service.Provider.SQLite
                     dataSource = Path.Combine(this.directory, this.fileName);
                 }
 
-                // Opened on a thread of its own: Mono's Open reads the ambient transaction, which a WCF call made on
-                // the calling thread can leave completed ("The current TransactionScope is already complete").
                 var opened = new SqliteConnection(string.Format("Data Source={0};Version=3;Enlist=N;Default Timeout=30", dataSource));
-                Exception failure = null;
-                var opener = new Thread(() =>
-                    {
-                        try
-                        {
-                            opened.Open();
-                        }
-                        catch (Exception ex)
-                        {
-                            failure = ex;
-                        }
-                    });
-                opener.Start();
-                opener.Join();
-                if (failure != null)
+                try
                 {
-                    throw failure;
+                    opened.Open();
+                }
+                catch (InvalidOperationException)
+                {
+                    // Mono's Open reads the ambient transaction, which a WCF call made on this thread can leave
+                    // completed ("The current TransactionScope is already complete"): open on a thread of its own.
+                    Exception failure = null;
+                    var opener = new Thread(() =>
+                        {
+                            try
+                            {
+                                opened.Open();
+                            }
+                            catch (Exception ex)
+                            {
+                                failure = ex;
+                            }
+                        });
+                    opener.Start();
+                    opener.Join();
+                    if (failure != null)
+                    {
+                        throw failure;
+                    }
                 }
 
                 try

@@ -597,15 +597,19 @@ namespace AlbeRo.Viper.Programmer.Simulator
                 zip.Save(archive);
             }
 
-            using (var client = new TcpClient(host.AddressFamily))
-            {
-                client.Connect(host, TcpReceiver.Port);
-                using (var network = client.GetStream())
+            // Pushed after the call returns: the host reads the push only then.
+            System.Threading.Tasks.Task.Run(() =>
                 {
-                    archive.Position = 0;
-                    archive.CopyTo(network);
-                }
-            }
+                    using (var client = new TcpClient(host.AddressFamily))
+                    {
+                        client.Connect(host, TcpReceiver.Port);
+                        using (var network = client.GetStream())
+                        {
+                            archive.Position = 0;
+                            archive.CopyTo(network);
+                        }
+                    }
+                });
         }
 
         #endregion Log operations
