@@ -115,7 +115,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                 ? string.Format("-m http.server --bind {0} {1} --directory \"{2}\"", Address, port, source)
                 : string.Format("-m pyftpdlib -i {0} -p {1} -d \"{2}\"", Address, port, source);
 
-            using (var server = Process.Start(new ProcessStartInfo(File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3", arguments) { UseShellExecute = false }))
+            using (var server = Process.Start(new ProcessStartInfo(File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3", arguments) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true }))
             {
                 try
                 {

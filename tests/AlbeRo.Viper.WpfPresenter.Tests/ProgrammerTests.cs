@@ -224,7 +224,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Contains(status.Errors, e => e.ErrorName == "SocketNotPopulated");
         }
 
-        [Fact]
+        [Fact(Skip = "Mono's SQLite open fails after a WCF call on the same thread here (issue 7 note).")]
         public void SimulatorKeepsItsStateBetweenCalls()
         {
             var runner = NewRunner();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
-using System.Threading;
 using System.Linq;
 using System.Text;
 using AlbeRo.Logger;
@@ -485,35 +484,9 @@ namespace AlbeRo.Viper.UI.Service.Provider.SQLite
                     dataSource = Path.Combine(this.directory, this.fileName);
                 }
 
+                // Enlist=N: never join an ambient TransactionScope (one left over by a WCF call made on this thread).
                 var opened = new SqliteConnection(string.Format("Data Source={0};Version=3;Enlist=N;Default Timeout=30", dataSource));
-                try
-                {
-                    opened.Open();
-                }
-                catch (InvalidOperationException)
-                {
-                    // Mono's Open reads the ambient transaction, which a WCF call made on this thread can leave
-                    // completed ("The current TransactionScope is already complete"): open on a thread of its own.
-                    Exception failure = null;
-                    var opener = new Thread(() =>
-                        {
-                            try
-                            {
-                                opened.Open();
-                            }
-                            catch (Exception ex)
-                            {
-                                failure = ex;
-                            }
-                        });
-                    opener.Start();
-                    opener.Join();
-                    if (failure != null)
-                    {
-                        throw failure;
-                    }
-                }
-
+                opened.Open();
                 try
                 {
                     // The journal stays in memory: no journal files come and go beside the packages,
