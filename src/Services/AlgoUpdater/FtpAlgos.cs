@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 
 namespace AlbeRo.Viper.AlgoUpdater
@@ -8,7 +7,7 @@ namespace AlbeRo.Viper.AlgoUpdater
     /// <summary>
     /// An algorithm source served over ftp: the address of the served algorithm folder.
     /// </summary>
-    public class FtpAlgos : RemoteAlgoSource
+    public class FtpAlgos : WebAlgoSource
     {
         /// <summary>
         /// Initializes a new instance of the <see cref="FtpAlgos"/> class.
@@ -17,31 +16,14 @@ namespace AlbeRo.Viper.AlgoUpdater
         /// <param name="user">The user name.</param>
         /// <param name="password">The password.</param>
         public FtpAlgos(string url, string user, string password)
+            : base(url, user, password)
         {
-            this.Url = url;
-            this.User = user;
-            this.Password = password;
         }
-
-        /// <summary>
-        /// Gets the source's address.
-        /// </summary>
-        public string Url { get; private set; }
-
-        /// <summary>
-        /// Gets the user name.
-        /// </summary>
-        public string User { get; private set; }
-
-        /// <summary>
-        /// Gets the password.
-        /// </summary>
-        public string Password { get; private set; }
 
         /// <inheritdoc />
         protected override void Fetch(string relativePath, Action<Stream, long> read)
         {
-            var request = (FtpWebRequest)WebRequest.Create(this.Url.TrimEnd('/') + "/" + string.Join("/", relativePath.Split('/').Select(Uri.EscapeDataString)));
+            var request = (FtpWebRequest)WebRequest.Create(this.FileUrl(relativePath));
             request.Method = WebRequestMethods.Ftp.DownloadFile;
             request.UseBinary = true;
             request.Credentials = new NetworkCredential(this.User, this.Password);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 
 namespace AlbeRo.Viper.AlgoUpdater
@@ -8,7 +7,7 @@ namespace AlbeRo.Viper.AlgoUpdater
     /// <summary>
     /// An algorithm source served over http: the address of the served algorithm folder.
     /// </summary>
-    public class HttpAlgos : RemoteAlgoSource
+    public class HttpAlgos : WebAlgoSource
     {
         /// <summary>
         /// Initializes a new instance of the <see cref="HttpAlgos"/> class.
@@ -17,31 +16,14 @@ namespace AlbeRo.Viper.AlgoUpdater
         /// <param name="user">The user name (none if empty).</param>
         /// <param name="password">The password.</param>
         public HttpAlgos(string url, string user, string password)
+            : base(url, user, password)
         {
-            this.Url = url;
-            this.User = user;
-            this.Password = password;
         }
-
-        /// <summary>
-        /// Gets the source's address.
-        /// </summary>
-        public string Url { get; private set; }
-
-        /// <summary>
-        /// Gets the user name.
-        /// </summary>
-        public string User { get; private set; }
-
-        /// <summary>
-        /// Gets the password.
-        /// </summary>
-        public string Password { get; private set; }
 
         /// <inheritdoc />
         protected override void Fetch(string relativePath, Action<Stream, long> read)
         {
-            var request = (HttpWebRequest)WebRequest.Create(this.Url.TrimEnd('/') + "/" + string.Join("/", relativePath.Split('/').Select(Uri.EscapeDataString)));
+            var request = (HttpWebRequest)WebRequest.Create(this.FileUrl(relativePath));
             if (!string.IsNullOrEmpty(this.User))
             {
                 request.Credentials = new NetworkCredential(this.User, this.Password);
