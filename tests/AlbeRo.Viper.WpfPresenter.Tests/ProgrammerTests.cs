@@ -60,7 +60,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             }
         }
 
-        [Fact(Skip = "Hangs when the class runs under dotnet test here (issue 7 note); passed one by one.")]
+        [Fact]
         public void ProgrammerListAddsReachableUnavailableDuplicateAndRefusesInvalid()
         {
             StartStandIn("127.0.0.6", "--firmware", "1.0.0.30", "--serial", "VP0006");
@@ -91,7 +91,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.DoesNotContain(list.ProgrammerList, p => p.IpAddress == "127.0.0.9");
         }
 
-        [Fact(Skip = "Hangs when the class runs under dotnet test here (issue 7 note); passed one by one.")]
+        [Fact]
         public void RowActionsMoveSocketsBlinkAndShowTheSyslogTail()
         {
             StartStandIn("127.0.0.6");
@@ -113,7 +113,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.StartsWith("Simulated Log:", shown);
         }
 
-        [Fact(Skip = "Hangs when the class runs under dotnet test here (issue 7 note); passed one by one.")]
+        [Fact]
         public void ResetWaitsForTheDialogAndTheExecutorResetsAndMovesTheProgrammer()
         {
             StartStandIn("127.0.0.7");
@@ -137,7 +137,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.False(Answers("127.0.0.7"));
         }
 
-        [Fact(Skip = "Hangs when the class runs under dotnet test here (issue 7 note); passed one by one.")]
+        [Fact]
         public void JobRunnerMaintainsTheSelectedProgrammersAndThePollFillsState()
         {
             StartStandIn("127.0.0.6", "--boot", "2.1.0.7");
@@ -171,7 +171,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             WaitFor(() => row.FirmwareVersion == "1.0.0.22" && row.State == "Idle");
         }
 
-        [Fact(Skip = "Hangs when the class runs under dotnet test here (issue 7 note); passed one by one.")]
+        [Fact]
         public void LogsOfEachProgrammerAndTheHostGoIntoOneArchive()
         {
             StartStandIn("127.0.0.6");
@@ -188,7 +188,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Contains("Host/", listing);
         }
 
-        [Fact(Skip = "Hangs when the class runs under dotnet test here (issue 7 note); passed one by one.")]
+        [Fact]
         public void DeviceImageIsReadFromOneProgrammerIntoFiles()
         {
             var image = Path.Combine(NewFolder(), "master.bin");
@@ -208,7 +208,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Equal(files[1], ReadDevice.CurrentFile);
         }
 
-        [Fact(Skip = "Hangs when the class runs under dotnet test here (issue 7 note); passed one by one.")]
+        [Fact]
         public void ReadingASocketWithoutDeviceFailsAndTheStatusReportsIt()
         {
             StartStandIn("127.0.0.7", "--adapter", "5", "--empty", "1");
@@ -224,7 +224,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Contains(status.Errors, e => e.ErrorName == "SocketNotPopulated");
         }
 
-        [Fact(Skip = "Mono's SQLite open fails after a WCF call on the same thread here (issue 7 note).")]
+        [Fact]
         public void SimulatorKeepsItsStateBetweenCalls()
         {
             var runner = NewRunner();
@@ -253,7 +253,12 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
 
         private JobRunnerPresenter NewRunner(Action<string> showLog = null)
         {
-            var runner = new JobRunnerPresenter(NewFolder(), null, showLog ?? (s => { }));
+            // Built on its own thread, off xUnit's synchronization context, which would wait for the runner's polling
+            // worker to end before the test ends.
+            JobRunnerPresenter runner = null;
+            var thread = new Thread(() => runner = new JobRunnerPresenter(NewFolder(), null, showLog ?? (s => { })));
+            thread.Start();
+            thread.Join();
             this.runners.Add(runner);
             foreach (var row in runner.ProgrammerListPresenter.ProgrammerList.Where(p => p.IpAddress.StartsWith("127.0.0.")).ToList())
                 runner.ProgrammerListPresenter.RemoveProgrammer(row);
