@@ -7,6 +7,10 @@ using AlbeRo.Viper.WpfPresenter.JobProgress;
 using AlbeRo.Viper.WpfPresenter.UIActions;
 using Xunit;
 
+// The presenters share one process's state as the programs do (the temp folder that a save or an update cleans,
+// the programmer index, UiActions): the test classes run one after the other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AlbeRo.Viper.WpfPresenter.Tests
 {
     /// <summary>

@@ -174,8 +174,8 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             }
             finally
             {
-                unlicensed.Close();
-                oldFirmware.Close();
+                OnOwnThread(unlicensed.Close);
+                OnOwnThread(oldFirmware.Close);
             }
         }
 
@@ -209,8 +209,19 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             var binding = WcfProgrammerClient.CreateBinding();
             binding.HostNameComparisonMode = HostNameComparisonMode.Exact;
             host.AddServiceEndpoint(typeof(IProgrammerService), binding, string.Empty);
-            host.Open();
+            OnOwnThread(host.Open);
             return host;
+        }
+
+        /// <summary>
+        /// Mono's ServiceHost leaves a completed TransactionScope as the ambient transaction of the thread that opens
+        /// and closes it, and SQLite then fails to open on that thread: the test's hosts do that on their own threads.
+        /// </summary>
+        private static void OnOwnThread(Action action)
+        {
+            var thread = new Thread(() => action());
+            thread.Start();
+            thread.Join();
         }
 
         private static JobRunnerPresenter NewPresenter()
@@ -218,7 +229,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             var folder = Path.Combine(Path.GetTempPath(), "runjob-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Directory.CreateDirectory("Plugins");
-            // A fresh thread: Mono's SQLite open fails on a thread that has made WCF calls (DESIGN.md).
+            // A fresh thread, off xUnit's synchronization context, which would wait for the runner's polling worker.
             JobRunnerPresenter presenter = null;
             var create = new Thread(() => presenter = new JobRunnerPresenter(folder, null, s => { }));
             create.Start();

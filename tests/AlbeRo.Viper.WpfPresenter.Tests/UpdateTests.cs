@@ -23,8 +23,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
     /// Versioning and programmer updates (issue 9): ProgrammerUpdatePresenter and VersionControlPresenter
     /// driven as the Job Runner and Job Creator views drive them, against programmer stand-ins on
     /// 127.0.0.10 .. 127.0.0.14. ApplyUpdate and UpdateFpga wait 5 s per programmer after the reboot
-    /// (first-commit waits), so each of those tests takes about 15 s. Under Mono a WCF service listens on port
-    /// 8080 of every address, so one stand-in runs at a time and nothing else may hold port 8080.
+    /// (first-commit waits), so each of those tests takes about 15 s.
     /// </summary>
     [Collection("Programmers")]
     public class UpdateTests : IDisposable
@@ -71,7 +70,6 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             update.SelectedFirmware = 1;
             var package = Path.Combine(runner.DirectoryPresenter.UpdatesDirectory, update.AvailableFirmwares[update.SelectedFirmware]);
 
-            // Under Mono one process at a time serves port 8080: the programmers are updated one after the other.
             this.StartStandIn("127.0.0.10", "--system", "1.0.0.0");
             runner.ProgrammerListPresenter.SetSelectedProgrammers("127.0.0.10");
             Bounded(() => update.ApplyUpdate(package), 30);

@@ -484,7 +484,7 @@ namespace AlbeRo.Viper.UI.Service.Provider.SQLite
                     dataSource = Path.Combine(this.directory, this.fileName);
                 }
 
-                // Enlist=N: never join an ambient TransactionScope (one left over by a WCF call made on this thread).
+                // Enlist=N: an index never joins the caller's transaction.
                 var opened = new SqliteConnection(string.Format("Data Source={0};Version=3;Enlist=N;Default Timeout=30", dataSource));
                 opened.Open();
                 try
