@@ -286,7 +286,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         /// <summary>
         /// A job package from the sample algorithm, saved as JobCreatorPresenter.SaveJobToDisk saves a new job.
         /// </summary>
-        private static string MakeJob(PackageTestData data, string name)
+        internal static string MakeJob(PackageTestData data, string name)
         {
             var presenter = data.NewJob();
             presenter.SelectedAdapterId = "1001";

@@ -209,6 +209,38 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         }
 
         [Fact]
+        public void LfmReadsTheMasterDevicesSelectedRegionIntoAFile()
+        {
+            var image = Path.Combine(NewFolder(), "master.bin");
+            File.WriteAllBytes(image, Enumerable.Range(0, 65536).Select(i => (byte)(i * 3)).ToArray());
+            StartStandIn("127.0.0.6", "--adapter", "1001", "--device-image", image);
+            var algos = NewFolder();
+            File.Copy(PackageTestData.SamplePackage, Path.Combine(algos, "SampleFlash.algpkg"));
+            JobCreatorPresenter creator = null;
+            var thread = new Thread(() => creator = new JobCreatorPresenter(NewFolder(), algos, null, s => { }));
+            thread.Start();
+            thread.Join();
+            this.runners.Add(creator);
+            WaitFor(() => !creator.IsBusy);
+            creator.LoadAlgoList(string.Empty);
+            WaitFor(() => !creator.IsBusy);
+            Add(creator, "127.0.0.6", "Master", false);
+            creator.ProgrammerListPresenter.SetSelectedProgrammers("127.0.0.6");
+
+            var lfm = creator.LfmPresenter;
+            creator.SetLFMInfo(0);
+            lfm.SelectedAdapterId = "1001";
+            lfm.OutputLocation = NewFolder();
+            lfm.LfmRegions[0].IsSelected = true;
+            creator.LFM_ReadFromMasterDevice();
+
+            // The read ends at the dialog asking to remove the master device (WPF's dispatcher).
+            WaitFor(() => lfm.Progress == 100 && !lfm.IsRunning);
+            Assert.Equal("64 KB / 64 KB", lfm.ProgressStatus);
+            Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(Path.Combine(lfm.OutputLocation, "SampleFlash_Region0_00000000.bin")));
+        }
+
+        [Fact]
         public void ReadingASocketWithoutDeviceFailsAndTheStatusReportsIt()
         {
             StartStandIn("127.0.0.7", "--adapter", "5", "--empty", "1");
@@ -248,7 +280,8 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             var arguments = string.Format("\"{0}\" {1} --root \"{2}\" {3}", StandInExe.Value, ip, NewFolder(), string.Join(" ", options));
             var process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false });
             this.standIns.Add(process);
-            WaitFor(() => Answers(ip));
+            // The update port opens last.
+            WaitFor(() => Answers(ip, 50021));
         }
 
         private JobRunnerPresenter NewRunner(Action<string> showLog = null)
@@ -275,13 +308,13 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             return runner.StatusText;
         }
 
-        private static bool Answers(string ip)
+        private static bool Answers(string ip, int port = 8080)
         {
             using (var client = new TcpClient())
             {
                 try
                 {
-                    return client.ConnectAsync(ip, 8080).Wait(1000) && client.Connected;
+                    return client.ConnectAsync(ip, port).Wait(1000) && client.Connected;
                 }
                 catch (AggregateException)
                 {

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using AlbeRo.Viper.Data;
 using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverManagement;
+using AlbeRo.Viper.Programmer.Simulator;
 using AlbeRo.Viper.ProgrammerInterface.Data;
 using AlbeRo.Viper.WpfPresenter.JobProgress;
 using Xunit;
@@ -53,6 +55,73 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
 
             presenter.SelectedPresenterMode = (int)PresenterModes.Normal;
             Assert.False(ah.IsVisible);
+        }
+
+        [Fact]
+        public void HandlerSettingsAreSavedIntoTheSelectedJobAndComeBackOnSelection()
+        {
+            using (var data = new PackageTestData())
+            {
+                var jobs = NewFolder();
+                var package = Path.Combine(jobs, "Psv Board.jobpkg");
+                File.Copy(IndexTests.MakeJob(data, "Psv Board"), package);
+                var presenter = NewJobRunner(jobs);
+                presenter.AHExecutableLocation = NewHandlerFolder();
+                WaitFor(() => !presenter.IsBusy);
+                presenter.LoadJobList(string.Empty);
+                WaitFor(() => !presenter.IsBusy);
+                presenter.SelectedPresenterMode = (int)PresenterModes.PsvMode;
+                var ah = presenter.CurrentAHPresenter;
+
+                Assert.NotNull(presenter.SelectJobByJobName("Psv Board"));
+                Assert.Equal("999999999", ah.Amount);
+                ah.Amount = "40";
+                ah.Package = NewPackage();
+                ah.SelectedActionIndex = ah.Actions.IndexOf("VERIFY");
+                presenter.SaveAHSettingsToJob();
+                Assert.True(WaitFor(() => ah.IsEnabled));
+
+                ah.Amount = "1";
+                ah.SelectedActionIndex = ah.Actions.IndexOf("PROG");
+                Assert.NotNull(presenter.SelectJobByJobName("Psv Board"));
+                Assert.Equal("40", ah.Amount);
+                Assert.Equal(AHSettings.ActionEnum.VERIFY, ah.CurrentSettings.Action);
+                using (var archive = new DotNetZipArchiveFactory().ExtractArchive(package))
+                {
+                    Assert.True(archive.ContainsEntry("PSV-SN-4711/AHSettings.xml"));
+                }
+            }
+        }
+
+        [Fact]
+        public void PsvRunLoadsTheCacheAndWritesTheHandlersJobFile()
+        {
+            var presenter = RunJobTests.NewPresenter();
+            var job = RunJobTests.NewJob();
+            job.Driver.AlgoVersioning.FpgaId = SimulatedProgrammer.DefaultFpgaId;
+            ((DeviceDriver)job.Driver).AdapterId = SimulatedProgrammer.DefaultAdapterId;
+            presenter.SelectedJobPresenter.SetNewProgrammingJob(job);
+            RunJobTests.Add(presenter, "sim88", true);
+            RunJobTests.Add(presenter, "sim89", true);
+            presenter.AHExecutableLocation = NewHandlerFolder();
+            presenter.SelectedPresenterMode = (int)PresenterModes.PsvMode;
+            var ah = presenter.CurrentAHPresenter;
+            ah.Amount = "24";
+            ah.Package = NewPackage();
+            ah.SelectedActionIndex = ah.Actions.IndexOf("PROG");
+            var jobIni = Path.Combine(@"C:\Optsrvr\Machine1\Job", job.Name + ".ini");
+            File.Delete(jobIni);
+
+            var run = new System.Threading.Thread(presenter.RunJob) { IsBackground = true };
+            run.Start();
+            Assert.True(run.Join(60000), "RunJob did not return");
+
+            // The handler reaches programmers by IP address (the network INI), so it is not started for simulators;
+            // programmer stand-ins stop at the licence check before this.
+            Assert.True(WaitFor(() => File.Exists(jobIni)), "no job INI for the handler");
+            Assert.Contains("Amount=24", File.ReadAllText(jobIni));
+            Assert.Contains("Action=Programmierung", File.ReadAllText(jobIni));
+            Assert.All(new[] { "sim88", "sim89" }, name => Assert.Equal(job.JobId, SimulatedProgrammer.Get(name).LoadJobDescription()));
         }
 
         [Fact]
@@ -129,9 +198,9 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Equal("Invalid action in AHSettings", error.Message);
         }
 
-        private static JobRunnerPresenter NewJobRunner()
+        private static JobRunnerPresenter NewJobRunner(string jobs = null)
         {
-            var create = System.Threading.Tasks.Task.Run(() => new JobRunnerPresenter(NewFolder(), null, s => { }));
+            var create = System.Threading.Tasks.Task.Run(() => new JobRunnerPresenter(jobs ?? NewFolder(), null, s => { }));
             Assert.True(create.Wait(30000), "JobRunnerPresenter not created within 30 s");
             return create.Result;
         }

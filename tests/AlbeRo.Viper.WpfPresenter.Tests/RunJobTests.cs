@@ -224,7 +224,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             thread.Join();
         }
 
-        private static JobRunnerPresenter NewPresenter()
+        internal static JobRunnerPresenter NewPresenter()
         {
             var folder = Path.Combine(Path.GetTempPath(), "runjob-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -238,7 +238,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             return presenter;
         }
 
-        private static SingleProgrammerPresenter Add(JobRunnerPresenter presenter, string ip, bool selected)
+        internal static SingleProgrammerPresenter Add(JobRunnerPresenter presenter, string ip, bool selected)
         {
             var programmer = new SingleProgrammerPresenter(new ProgrammerInfoV1 { IpAddress = ip, Name = ip }) { Selected = selected };
             presenter.ProgrammerListPresenter.ProgrammerList.Add(programmer);
@@ -248,7 +248,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         /// <summary>
         /// A job with one range of two non-blank pieces (1000 bytes at 0, 2000 at 0x1000), programmed then verified.
         /// </summary>
-        private static ProgrammingJob NewJob()
+        internal static ProgrammingJob NewJob()
         {
             var folder = Path.Combine(Path.GetTempPath(), "runjob-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
