@@ -79,7 +79,7 @@ namespace AlbeRo.Viper.ProgrammerCommunications
                 }
 
                 var piece = this.pieces.Dequeue();
-                this.current = this.Open(piece.Item1, piece.Item2);
+                this.current = new MemoryRangeStream(piece.Item1, piece.Item2, this.archiveFactory, MaxRead);
                 this.currentLeft = piece.Item2.ByteLength;
             }
 
@@ -126,23 +126,6 @@ namespace AlbeRo.Viper.ProgrammerCommunications
             }
 
             base.Dispose(disposing);
-        }
-
-        private Stream Open(MemoryRange range, MemorySubRange subRange)
-        {
-            if (range.IsJobPackage)
-            {
-                return new MemoryRangeStream(range, subRange, this.archiveFactory, MaxRead);
-            }
-
-            if (!string.IsNullOrEmpty(subRange.DataFile) && File.Exists(subRange.DataFile))
-            {
-                return File.OpenRead(subRange.DataFile);
-            }
-
-            var image = File.OpenRead(range.UserDataPath);
-            image.Position = range.FileStart + subRange.FileOffset;
-            return image;
         }
 
         private void CloseCurrent()
