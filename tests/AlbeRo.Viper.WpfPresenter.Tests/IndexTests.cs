@@ -168,13 +168,23 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             using (var data = new PackageTestData())
             {
                 var jobs = NewFolder("jobs");
-                var algos = NewFolder("algos");
-                File.Copy(PackageTestData.SamplePackage, Path.Combine(algos, "SampleFlash.algpkg"));
-                Directory.CreateDirectory(Path.Combine(algos, "AdapterInfo"));
-                foreach (var info in Directory.GetFiles(Path.Combine(PackageTestData.AlgoDirectory, "AdapterInfo")))
+                Func<string[], string> algoFolder = packages =>
                 {
-                    File.Copy(info, Path.Combine(algos, "AdapterInfo", Path.GetFileName(info)));
-                }
+                    var folder = NewFolder("algos");
+                    foreach (var package in packages)
+                    {
+                        File.Copy(PackageTestData.SamplePackage, Path.Combine(folder, package));
+                    }
+
+                    Directory.CreateDirectory(Path.Combine(folder, "AdapterInfo"));
+                    foreach (var info in Directory.GetFiles(Path.Combine(PackageTestData.AlgoDirectory, "AdapterInfo")))
+                    {
+                        File.Copy(info, Path.Combine(folder, "AdapterInfo", Path.GetFileName(info)));
+                    }
+
+                    return folder;
+                };
+                var algos = algoFolder(new[] { "SampleFlash.algpkg" });
 
                 var creator = new JobCreatorPresenter(jobs, algos, null, s => { });
                 EnsureSimulator(creator);
@@ -228,6 +238,15 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                     // Delete (to the recycle bin): Microsoft.VisualBasic.dll is not in this Mono, so RemoveJobByItem
                     // cannot even be compiled here; the Job Runner's delete is checked above.
                     DeleteWithRecycleBin(creator, creator.JobList.Last());
+
+                    // Another algorithm folder: its packages are indexed and searchable, the old folder's are gone.
+                    var other = algoFolder(new[] { "First.algpkg", "Second.algpkg" });
+                    creator.DirectoryPresenter.NewAlgoDirectory = other;
+                    Assert.True(creator.UpdateAlgoIndex());
+                    WaitFor(() => !creator.IsBusy);
+                    creator.LoadAlgoList(algo.DeviceMenuName);
+                    WaitFor(() => !creator.IsBusy);
+                    Assert.Equal(new[] { "First.algpkg", "Second.algpkg" }, creator.AlgoList.Select(a => Path.GetFileName(a.DriverLocation)).OrderBy(n => n));
                 }
                 finally
                 {

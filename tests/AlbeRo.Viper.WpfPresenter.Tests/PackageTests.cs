@@ -50,6 +50,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             job.Regions[1].Ranges[0].Validate();
             var vcc = job.Settings.Single(s => s.Name == "Vcc (mV)");
             vcc.InputValue = "1800";
+            job.Regions[0].Settings.Single().InputValue = "LOCK-5A";
 
             string path = this.data.Save(job, "Saved");
 
@@ -73,6 +74,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Equal(0x10000, main.FileLoadLength);
             Assert.Equal(2, again.Regions[0].Ranges[0].GetMemoryRange().SubRangeIndexes.Count);
             Assert.Equal((uint)1800, again.Settings.Single(s => s.Name == "Vcc (mV)").InputValue);
+            Assert.Equal("LOCK-5A", again.Regions[0].Settings.Single().InputValue);
 
             // The range's data comes out of the package: its CRC-32 equals the image file's.
             main.CalculateCrc();

@@ -72,6 +72,10 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Equal("Idle", row.State);
             Assert.Equal("1.0.0.30", row.FirmwareVersion);
             Assert.Equal("VP0006", row.SerialNumber);
+            using (var index = new UI.Service.Provider.SQLite.SqLiteProvider(string.Empty, string.Empty, "C:\\LumenX"))
+            {
+                Assert.Equal("VP0006", index.GetAllProgrammers().Single(p => p.IpAddress == "127.0.0.6").SerialNumber);
+            }
 
             Assert.Equal("Programmer 127.0.0.6 is already in the list", Add(runner, "127.0.0.6", "again", true));
             Assert.Equal("Programmer 127.0.0.9 added; service unavailable.", Add(runner, "127.0.0.9", "nobody", true));

@@ -47,6 +47,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                     Thread.Sleep(100);
                 Assert.Equal(job.JobId, sim.LoadJobDescription());
                 Assert.Equal(7, sim.RunStatus.DutStatus.Count(d => d.DutState == DutState.Pass));
+                Assert.Equal("Complete", sim.RunStatus.GetJobStatusForDisplay());
                 Assert.Equal(DutState.Idle, sim.RunStatus.DutStatus[5].DutState);
                 Assert.Equal(Data.Skip(1000).Take(2000), sim.ReadDeviceMemory(3, 0, 0x1000, 2000));
             }

@@ -149,6 +149,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             creator.SelectedJobPresenter.SetNewProgrammingJob(job);
 
             var dialog = new VersionControlPresenter(creator);
+            Assert.Equal(new[] { "Archive", "Archive/Read-Only" }, dialog.ArchiveOptionStrings);
             dialog.UpdateArchiveStatus(2);
             dialog.SelectedArchiveMode = 2;
             dialog.SelectedHardwareMode = (int)VersionControlHardwareOption.Warn;

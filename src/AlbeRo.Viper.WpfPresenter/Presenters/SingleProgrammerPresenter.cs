@@ -165,7 +165,11 @@ namespace AlbeRo.Viper.WpfPresenter
         public string SerialNumber
         {
             get { return this.serialNumber.Value; }
-            set { this.serialNumber.Value = value; }
+            set
+            {
+                this.serialNumber.Value = value;
+                this.programmerInfo.SerialNumber = value;
+            }
         }
 
         /// <summary>

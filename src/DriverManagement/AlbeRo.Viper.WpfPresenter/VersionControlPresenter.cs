@@ -266,7 +266,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 {
                     var items = Enum.GetValues(typeof(ArchiveMode));
                     _archiveOptionStrings = new ObservableCollection<string>();
-                    foreach (var item in items)
+                    foreach (var item in items.Cast<object>().Distinct())
                     {
                         if ((ArchiveMode)item == ArchiveMode.None) continue;
                         var desc = (item as Enum).GetDescription();

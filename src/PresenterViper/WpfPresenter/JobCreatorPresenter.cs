@@ -512,6 +512,7 @@ namespace AlbeRo.Viper.WpfPresenter
             {
                 this.DirectoryPresenter.AlgoDirectory = this.DirectoryPresenter.NewAlgoDirectory;
                 this.InternalAlgoLoader.AlgoDir = this.DirectoryPresenter.AlgoDirectory;
+                this.InternalAlgoLoader.FilesChanged = true;
 
                 this.ClearAlgoIndex();
                 if (this.LoadDeviceList(string.Empty))

@@ -99,8 +99,8 @@ namespace AlbeRo.Viper.ProgrammerInterface.Data.Metrics
 
         /// <summary>
         /// The job's state on this programmer as the progress view shows it: "Error" when an error other than
-        /// a completion code was raised, else "Caching" or "Running" while the programmer works, "Complete"
-        /// when it reported the job complete, "Idle" otherwise.
+        /// a completion code was raised, else "Complete" when it reported the job complete, "Caching" or
+        /// "Running" while the programmer works, "Idle" otherwise.
         /// </summary>
         public string GetJobStatusForDisplay()
         {
@@ -114,12 +114,12 @@ namespace AlbeRo.Viper.ProgrammerInterface.Data.Metrics
                 return "Error";
             }
 
-            if (this.State != ProgrammerState.NotRunning)
+            if (faults.Any(e => e.ErrorCode == complete))
             {
-                return this.GetProgrammerStateForDisplay();
+                return "Complete";
             }
 
-            return faults.Any(e => e.ErrorCode == complete) ? "Complete" : "Idle";
+            return this.State != ProgrammerState.NotRunning ? this.GetProgrammerStateForDisplay() : "Idle";
         }
 
         #endregion Methods

@@ -651,7 +651,7 @@ namespace AlbeRo.Viper.WpfPresenter
             }
 
             // Update any inputs who were dirty
-            foreach (var presenter in Settings)
+            foreach (var presenter in Settings.Concat(Regions.SelectMany(region => region.Settings)))
             {
                 if (presenter.IsDirty)
                 {
