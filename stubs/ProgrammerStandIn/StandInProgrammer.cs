@@ -48,7 +48,6 @@ namespace ProgrammerStandIn
 
             this.Service = new SimulatedProgrammer(options.IpAddress)
                 {
-                    AcceptsLicense = false,
                     License = new ControllerInfo { SerialNumber = options.SerialNumber, Features = ControllerInfo.FeatureFlags.None, IssueDate = DateTime.MinValue, ApsDate = DateTime.MinValue }.Serialize(),
                     InterposerLicense = new ControllerInfo { SerialNumber = options.SerialNumber, Features = ControllerInfo.FeatureFlags.None, IssueDate = DateTime.MinValue, ApsDate = DateTime.MinValue }.Serialize(),
                     LogSink = this.AppendSyslog,

@@ -271,9 +271,9 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             var service = new SimProgrammerClient(null, false).Connect(new EndpointAddress("http://sim18:8080/Programmer"));
 
             Assert.Equal(1, ((SimulatedProgrammer)service).HaltCount);
-            Assert.Contains("Features: VIPERPROGRAMMER", runner.DbgGetLicenses());
-            service.UpdateLicense("<ControllerInfo><SerialNumber>S18</SerialNumber><Features>VIPERPROGRAMMER</Features></ControllerInfo>");
-            Assert.Contains("Serial number: S18", runner.DbgGetLicenses());
+            Assert.Contains("Features: None", runner.DbgGetLicenses());
+            Assert.Throws<FaultException>(() => service.UpdateLicense("<ControllerInfo><SerialNumber>S18</SerialNumber><Features>VIPERPROGRAMMER</Features></ControllerInfo>"));
+            Assert.DoesNotContain("S18", runner.DbgGetLicenses());
             runner.ProgrammerListPresenter.RemoveProgrammer(runner.ProgrammerListPresenter.ProgrammerList.Single(p => p.IpAddress == "sim18"));
         }
 

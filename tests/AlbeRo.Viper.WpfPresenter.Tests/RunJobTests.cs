@@ -150,7 +150,8 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         [Fact]
         public void PreRunChecksStopTheRunWithANotificationPerProgrammer()
         {
-            var unlicensed = Host("127.0.8.1", p => p.Versions.ApsDate = DateTime.MinValue);
+            // Neither programmer holds a licence; the second also has old firmware.
+            var unlicensed = Host("127.0.8.1", p => { });
             var oldFirmware = Host("127.0.8.2", p => p.Versions.FirmwareVersion = "1.0.0.10");
             try
             {
@@ -165,8 +166,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
 
                 Assert.Equal("Check notifications, resolve issues, and then click Run.", presenter.StatusText);
                 var alerts = presenter.JobProgressPresenter.GetAllAlerts();
-                Assert.Contains("License date", alerts);
-                Assert.Contains("127.0.8.1 ]", alerts.Split('\n').Single(l => l.Contains("License date")));
+                Assert.All(new[] { "127.0.8.1 ]", "127.0.8.2 ]" }, ip => Assert.Single(alerts.Split('\n'), l => l.Contains("License date") && l.Contains(ip)));
                 Assert.Contains("127.0.8.2 ]", alerts.Split('\n').Single(l => l.Contains("Firmware (V1.0.0.10)")));
                 Assert.All(new[] { "127.0.8.1", "127.0.8.2" }, ip => Assert.Equal(string.Empty, SimulatedProgrammer.Get(ip).LoadJobDescription()));
 

@@ -91,7 +91,6 @@ namespace AlbeRo.Viper.Programmer.Simulator
             this.DevicePresent[0] = false;
             this.AdapterIds = Enumerable.Repeat(DefaultAdapterId, SocketCount + 1).ToArray();
             this.AdapterReady = Enumerable.Repeat(true, SocketCount + 1).ToArray();
-            this.AcceptsLicense = true;
 
             var serial = address.ToUpperInvariant().Replace(".", string.Empty) + "004501";
             this.Versions = new ViperVersionProviderWrapper
@@ -106,18 +105,12 @@ namespace AlbeRo.Viper.Programmer.Simulator
                     InterposerVersion = "1",
                     CacheModuleVersion = "1",
                     CacheCapacity = 65536,
-                    SerialNumber = serial,
-                    ApsDate = this.CreatedAt.Date.AddYears(1)
+                    SerialNumber = serial
                 };
 
-            this.License = new ControllerInfo
-                {
-                    SerialNumber = serial,
-                    Features = ControllerInfo.FeatureFlags.VIPERPROGRAMMER,
-                    IssueDate = this.CreatedAt.Date,
-                    ApsDate = this.CreatedAt.Date.AddYears(1)
-                }.Serialize();
-            this.InterposerLicense = new ControllerInfo { SerialNumber = serial + "-I", Features = ControllerInfo.FeatureFlags.INTERPOSER, IssueDate = this.CreatedAt.Date, ApsDate = this.CreatedAt.Date.AddYears(1) }.Serialize();
+            // A simulated programmer holds no licence: no features and no APS date.
+            this.License = new ControllerInfo { SerialNumber = serial }.Serialize();
+            this.InterposerLicense = new ControllerInfo { SerialNumber = serial + "-I" }.Serialize();
 
             this.RunStatus = NewStatus(false);
             this.CacheStatus = NewStatus(true);
@@ -242,11 +235,6 @@ namespace AlbeRo.Viper.Programmer.Simulator
         /// The interposer's licence as XML.
         /// </summary>
         public string InterposerLicense { get; set; }
-
-        /// <summary>
-        /// False when <see cref="UpdateLicense"/> is refused (a programmer that takes no licence).
-        /// </summary>
-        public bool AcceptsLicense { get; set; }
 
         /// <summary>
         /// The files sent by <see cref="RetrieveLogFiles"/>; null to send the log text as one file.
@@ -540,25 +528,12 @@ namespace AlbeRo.Viper.Programmer.Simulator
         }
 
         /// <summary>
-        /// Installs a licence, or refuses it with a fault when this programmer takes none.
+        /// Refuses the licence with a fault: a simulated programmer takes none.
         /// </summary>
         public void UpdateLicense(string license)
         {
-            if (!this.AcceptsLicense)
-            {
-                this.Log("Licence update refused");
-                throw new FaultException(string.Format("Programmer {0} does not accept a licence.", this.Address));
-            }
-
-            var info = ControllerInfo.Deserialize(license, true);
-            if (info.Features == ControllerInfo.FeatureFlags.None)
-            {
-                this.Log("Licence update refused: not a licence");
-                throw new FaultException("The licence is not valid.");
-            }
-
-            this.License = license;
-            this.Log("Licence updated: {0}", info.Features);
+            this.Log("Licence update refused");
+            throw new FaultException(string.Format("Programmer {0} does not accept a licence.", this.Address));
         }
 
         #endregion Licence operations
