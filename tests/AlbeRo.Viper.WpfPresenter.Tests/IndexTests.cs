@@ -235,9 +235,33 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                     Assert.Equal(new[] { "Created", "Created Copy (1)" }, creator.JobList.Select(j => j.JobName));
                     Assert.Equal("Edited once", creator.JobList.Last().Description);
 
-                    // Delete (to the recycle bin): Microsoft.VisualBasic.dll is not in this Mono, so RemoveJobByItem
-                    // cannot even be compiled here; the Job Runner's delete is checked above.
-                    DeleteWithRecycleBin(creator, creator.JobList.Last());
+                    // Delete to the recycle bin (stubs/Microsoft.VisualBasic: the freedesktop trash under XDG_DATA_HOME),
+                    // then a job whose package is already gone.
+                    var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+                    var trash = NewFolder("data");
+                    Environment.SetEnvironmentVariable("XDG_DATA_HOME", trash);
+                    try
+                    {
+                        var copy = creator.JobList.Last();
+                        creator.RemoveJobByItem(copy);
+                        Assert.Equal("'Created Copy (1)' deleted.", creator.StatusText);
+                        var kept = creator.JobList.Single();
+                        Assert.Equal("Created", kept.JobName);
+                        var package = Path.GetFileName(copy.JobLocation);
+                        Assert.False(File.Exists(copy.JobLocation));
+                        Assert.True(File.Exists(Path.Combine(trash, "Trash", "files", package)));
+                        Assert.StartsWith("[Trash Info]\nPath=", File.ReadAllText(Path.Combine(trash, "Trash", "info", package + ".trashinfo")));
+                        Assert.True(File.Exists(kept.JobLocation));
+
+                        File.Delete(kept.JobLocation);
+                        creator.RemoveJobByItem(kept);
+                        Assert.Equal("Error deleting job; check logs", creator.StatusText);
+                        Assert.Equal(new[] { kept }, creator.JobList);
+                    }
+                    finally
+                    {
+                        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+                    }
 
                     // Another algorithm folder: its packages are indexed and searchable, the old folder's are gone.
                     var other = algoFolder(new[] { "First.algpkg", "Second.algpkg" });
@@ -283,24 +307,6 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         }
 
         #region Helpers
-
-        /// <summary>
-        /// Runs JobCreatorPresenter.RemoveJobByItem where Mono has Microsoft.VisualBasic, and checks its result.
-        /// </summary>
-        private static void DeleteWithRecycleBin(JobCreatorPresenter creator, JobInfo job)
-        {
-            try
-            {
-                creator.RemoveJobByItem(job);
-            }
-            catch (FileNotFoundException fault) when (fault.Message.Contains("Microsoft.VisualBasic"))
-            {
-                return;
-            }
-
-            Assert.Equal(string.Format("'{0}' deleted.", job.JobName), creator.StatusText);
-            Assert.False(File.Exists(job.JobLocation));
-        }
 
         /// <summary>
         /// A job package from the sample algorithm, saved as JobCreatorPresenter.SaveJobToDisk saves a new job.
