@@ -68,40 +68,18 @@ namespace Microsoft.VisualBasic.FileIO
             var files = Directory.CreateDirectory(Path.Combine(data, "Trash", "files")).FullName;
             var info = Directory.CreateDirectory(Path.Combine(data, "Trash", "info")).FullName;
             var name = Path.GetFileName(path);
-            for (var n = 2; ; n++)
+            for (var n = 2; File.Exists(Path.Combine(files, name)) || File.Exists(Path.Combine(info, name + ".trashinfo")); n++)
             {
-                var entry = Path.Combine(info, name + ".trashinfo");
-                try
-                {
-                    if (!File.Exists(Path.Combine(files, name)))
-                    {
-                        // CreateNew claims the name; the file follows it.
-                        using (var writer = new StreamWriter(new FileStream(entry, FileMode.CreateNew, FileAccess.Write)))
-                        {
-                            writer.Write("[Trash Info]\nPath={0}\nDeletionDate={1}\n",
-                                string.Join("/", path.Split('/').Select(Uri.EscapeDataString)),
-                                DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture));
-                        }
-
-                        break;
-                    }
-                }
-                catch (IOException) when (File.Exists(entry))
-                {
-                }
-
                 name = Path.GetFileNameWithoutExtension(path) + "." + n + Path.GetExtension(path);
             }
 
-            try
-            {
-                File.Move(path, Path.Combine(files, name));
-            }
-            catch
-            {
-                File.Delete(Path.Combine(info, name + ".trashinfo"));
-                throw;
-            }
+            File.WriteAllText(
+                Path.Combine(info, name + ".trashinfo"),
+                string.Format(
+                    "[Trash Info]\nPath={0}\nDeletionDate={1}\n",
+                    string.Join("/", path.Split('/').Select(Uri.EscapeDataString)),
+                    DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)));
+            File.Move(path, Path.Combine(files, name));
         }
     }
 }
