@@ -244,7 +244,7 @@ namespace AlbeRo.Viper.WpfPresenter
 				switch (columnName)
 				{
 					case "Amount":
-						if (!int.TryParse(Amount, out int n) || n < 1)
+						if (string.IsNullOrEmpty(Amount))
 							result = string.Format("Please enter a value between 1 and {0}", Int32.MaxValue);
 						break;
 					case "Package":

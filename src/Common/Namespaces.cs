@@ -9,13 +9,3 @@ namespace StaticallyTypedCodeGeneration.Utility.Expressions
     {
     }
 }
-
-namespace AlbeRo.Viper.Data
-{
-    /// <summary>
-    /// Marks the namespace (imported by presenters, no type used).
-    /// </summary>
-    internal static class DataNamespaceMarker
-    {
-    }
-}

@@ -32,7 +32,7 @@ namespace ProgrammerStandIn
 
             var programmer = new StandInProgrammer(options);
             programmer.Start();
-            new AlbeRo.Viper.ProgrammerCommunications.TcpData.TcpDataReceiver(options.IpAddress, programmer.Service.ReceiveJobData).Start();
+            new TcpDataReceiver(options.IpAddress, programmer.Service.ReceiveJobData).Start();
             new UpdatePortServer(options.IpAddress, options.RootFolder).Start();
             Console.WriteLine("Programmer {0} ready (serial {1}, files in {2})", options.IpAddress, programmer.Serial, options.RootFolder);
             Thread.Sleep(Timeout.Infinite);

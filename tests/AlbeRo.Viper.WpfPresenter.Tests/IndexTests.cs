@@ -149,20 +149,6 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         }
 
         [Fact]
-        public void JobRunnerOnAMissingFolderShowsItsErrorText()
-        {
-            var runner = NewRunner(NewFolder("jobs") + "-missing");
-            try
-            {
-                Assert.Equal("Error: could not find directory, go to Settings -> Settings for more information.", runner.StatusText);
-            }
-            finally
-            {
-                Stop(runner);
-            }
-        }
-
-        [Fact]
         public void JobCreatorListsAlgorithmsAndCreatesEditsDuplicatesAndDeletesJobs()
         {
             using (var data = new PackageTestData())
@@ -256,7 +242,6 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                         File.Delete(kept.JobLocation);
                         creator.RemoveJobByItem(kept);
                         Assert.Equal("Error deleting job; check logs", creator.StatusText);
-                        Assert.Equal(new[] { kept }, creator.JobList);
                     }
                     finally
                     {

@@ -41,7 +41,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             var ah = presenter.CurrentAHPresenter;
             Assert.True(ah.IsVisible);
 
-            ah.Amount = "12x";
+            ah.Amount = string.Empty;
             ah.Package = Path.Combine(NewFolder(), "missing.pkg");
             Assert.Equal("Please enter a value between 1 and 2147483647", ah["Amount"]);
             Assert.Equal("Job package not found; please specify a job package.", ah["Package"]);

@@ -17,34 +17,14 @@ namespace AlbeRo.Viper.WpfPresenter
         string ExecutableFolder { get; }
 
         /// <summary>
-        /// File name of the handler program.
-        /// </summary>
-        string ExecutableName { get; }
-
-        /// <summary>
         /// Full path of the handler program.
         /// </summary>
         string FullName { get; }
 
         /// <summary>
-        /// Arguments the handler program is started with.
-        /// </summary>
-        string[] Arguments { get; }
-
-        /// <summary>
-        /// Whether the handler program is running.
-        /// </summary>
-        bool IsRunning { get; }
-
-        /// <summary>
         /// Writes the job files and starts the handler program.
         /// </summary>
         void StartAH();
-
-        /// <summary>
-        /// Stops the handler program.
-        /// </summary>
-        void StopAH();
 
         /// <summary>
         /// Waits for the handler program to end (-1: no time limit).

@@ -83,19 +83,7 @@ namespace AlbeRo.Viper.WpfPresenter
         public bool IsRunning
         {
             get { return this.isRunning.Value; }
-            set
-            {
-                this.isRunning.Value = value;
-                this.OnPropertyChanged("IsEditable");
-            }
-        }
-
-        /// <summary>
-        /// Whether the row can be edited.
-        /// </summary>
-        public bool IsEditable
-        {
-            get { return !this.IsRunning; }
+            set { this.isRunning.Value = value; }
         }
 
         /// <summary>
@@ -148,25 +136,9 @@ namespace AlbeRo.Viper.WpfPresenter
             get { return this.byteLengthActual.Value; }
         }
 
-        /// <summary>
-        /// Whether start and length are numbers that lie inside the region.
-        /// </summary>
-        public bool HasError
-        {
-            get { return !string.IsNullOrEmpty(this["StartAddress"]) || !string.IsNullOrEmpty(this["ByteLength"]); }
-        }
-
         #endregion Properties
 
         #region Methods
-
-        /// <summary>
-        /// The region shown.
-        /// </summary>
-        public IMemoryRegion GetMemoryRegion()
-        {
-            return this.region;
-        }
 
         /// <summary>
         /// Formats a number as 0x-prefixed hex.

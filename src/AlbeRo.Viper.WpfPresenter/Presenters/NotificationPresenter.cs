@@ -1,7 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Linq;
-using System.Text;
 using ViperExceptions;
 
 namespace AlbeRo.Viper.WpfPresenter
@@ -65,7 +63,6 @@ namespace AlbeRo.Viper.WpfPresenter
         #region Members
 
         private readonly object notificationsLock = new object();
-        private readonly JobRunnerPresenter appPresenter;
 
         #endregion Members
 
@@ -74,7 +71,6 @@ namespace AlbeRo.Viper.WpfPresenter
         /// </summary>
         public NotificationPresenter(JobRunnerPresenter appPresenter)
         {
-            this.appPresenter = appPresenter;
             this.Notifications = new ObservableCollection<SingleNotificationPresenter>();
 
             if (appPresenter != null && appPresenter.NotificationHelper != null)
@@ -89,22 +85,6 @@ namespace AlbeRo.Viper.WpfPresenter
         /// The notifications, newest first.
         /// </summary>
         public ObservableCollection<SingleNotificationPresenter> Notifications { get; private set; }
-
-        /// <summary>
-        /// Number of notifications.
-        /// </summary>
-        public int NotificationCount
-        {
-            get { return this.Notifications.Count; }
-        }
-
-        /// <summary>
-        /// Whether there is any notification.
-        /// </summary>
-        public bool HasNotifications
-        {
-            get { return this.Notifications.Count > 0; }
-        }
 
         #endregion Properties
 
@@ -133,84 +113,11 @@ namespace AlbeRo.Viper.WpfPresenter
             {
                 this.Notifications.Insert(0, new SingleNotificationPresenter(title, message, errorCode, source));
             }
-
-            this.NotifyCountChanged();
-        }
-
-        /// <summary>
-        /// Removes one notification (the user dismissed it).
-        /// </summary>
-        public void DismissNotification(object notification)
-        {
-            var item = notification as SingleNotificationPresenter;
-            if (item == null)
-            {
-                return;
-            }
-
-            lock (this.notificationsLock)
-            {
-                this.Notifications.Remove(item);
-            }
-
-            this.NotifyCountChanged();
-        }
-
-        /// <summary>
-        /// Removes every notification with the given error code.
-        /// </summary>
-        public void DismissSpecificNotifications(int errorCode)
-        {
-            lock (this.notificationsLock)
-            {
-                foreach (var item in this.Notifications.Where(n => n.ErrorCode == errorCode).ToList())
-                {
-                    this.Notifications.Remove(item);
-                }
-            }
-
-            this.NotifyCountChanged();
-        }
-
-        /// <summary>
-        /// Removes every notification.
-        /// </summary>
-        public void ClearAllNotifications()
-        {
-            lock (this.notificationsLock)
-            {
-                this.Notifications.Clear();
-            }
-
-            this.NotifyCountChanged();
-        }
-
-        /// <summary>
-        /// All notifications as text, one line each, oldest first.
-        /// </summary>
-        public string GetAllNotificationsText()
-        {
-            var text = new StringBuilder();
-            lock (this.notificationsLock)
-            {
-                foreach (var item in this.Notifications.Reverse())
-                {
-                    text.AppendLine(item.ToString());
-                }
-            }
-
-            return text.ToString();
         }
 
         private void NotificationHelperNotificationRaised(object sender, NotificationEventArgs e)
         {
             this.AddNewNotification(e.Title, e.Message, e.ErrorCode, e.Source);
-        }
-
-        private void NotifyCountChanged()
-        {
-            this.OnPropertyChanged("NotificationCount");
-            this.OnPropertyChanged("HasNotifications");
         }
 
         #endregion Methods

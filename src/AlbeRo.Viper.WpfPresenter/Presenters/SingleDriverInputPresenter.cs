@@ -134,14 +134,6 @@ namespace AlbeRo.Viper.WpfPresenter
             get { return this.input.Presentation; }
         }
 
-        /// <summary>
-        /// The input this presenter edits.
-        /// </summary>
-        public DriverInput GetDriverInput()
-        {
-            return this.input;
-        }
-
         #endregion Properties
 
         #region Methods

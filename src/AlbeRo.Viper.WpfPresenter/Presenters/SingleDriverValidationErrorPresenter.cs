@@ -28,14 +28,6 @@ namespace AlbeRo.Viper.WpfPresenter
         }
 
         /// <summary>
-        /// The error shown.
-        /// </summary>
-        public DriverValidationError GetValidationError()
-        {
-            return this.error;
-        }
-
-        /// <summary>
         /// Text of the error.
         /// </summary>
         public override string ToString()

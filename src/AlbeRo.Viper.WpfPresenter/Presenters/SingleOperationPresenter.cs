@@ -54,14 +54,6 @@ namespace AlbeRo.Viper.WpfPresenter
         #endregion Properties
 
         /// <summary>
-        /// The operation shown.
-        /// </summary>
-        public ISliceOperation GetOperation()
-        {
-            return this.operation;
-        }
-
-        /// <summary>
         /// The operation's name.
         /// </summary>
         public override string ToString()

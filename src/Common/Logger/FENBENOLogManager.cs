@@ -33,17 +33,8 @@ namespace AlbeRo.Logger
         {
             var method = new StackFrame(1, false).GetMethod();
             var type = method == null ? null : method.DeclaringType;
-            return GetLogger(type == null ? "AlbeRo" : type.FullName);
-        }
-
-        /// <summary>
-        /// Gets the logger with the given name.
-        /// </summary>
-        /// <param name="name">The logger name.</param>
-        public static FENBENOLogger GetLogger(string name)
-        {
             EnsureConfigured();
-            return new FENBENOLogger(LogManager.GetLogger(name));
+            return new FENBENOLogger(LogManager.GetLogger(type == null ? "AlbeRo" : type.FullName));
         }
 
         /// <summary>

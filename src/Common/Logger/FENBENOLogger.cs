@@ -21,14 +21,6 @@ namespace AlbeRo.Logger
             this.logger = logger;
         }
 
-        /// <summary>
-        /// Gets the logger name.
-        /// </summary>
-        public string Name
-        {
-            get { return this.logger.Name; }
-        }
-
         #region Messages
 
         /// <summary>Logs a debug message.</summary>

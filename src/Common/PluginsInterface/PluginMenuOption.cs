@@ -1,5 +1,3 @@
-using System;
-
 namespace PluginsInterface.Options
 {
     /// <summary>
@@ -7,14 +5,5 @@ namespace PluginsInterface.Options
     /// </summary>
     public class PluginMenuOption
     {
-        /// <summary>
-        /// Gets or sets the menu text.
-        /// </summary>
-        public string Name { get; set; }
-
-        /// <summary>
-        /// Gets or sets what the entry does when chosen.
-        /// </summary>
-        public Action Action { get; set; }
     }
 }

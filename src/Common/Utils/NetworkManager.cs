@@ -16,7 +16,7 @@ namespace Utils
         /// </summary>
         public const int PingTimeoutMs = 1000;
 
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetLogger("Utils.NetworkManager");
+        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Pings a host (ICMP echo).

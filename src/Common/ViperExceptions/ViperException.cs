@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Serialization;
 using AlbeRo.Viper.Data.Helpers;
 using AlbeRo.Viper.WpfPresenter;
 using ErrorCodes = AlbeRo.Viper.Programmer.ErrorCodes;
@@ -10,35 +9,9 @@ namespace ViperExceptions
     /// An error reported to the user: a name (title), where it came from, a message and a numeric code
     /// (a programmer <see cref="ErrorCodes"/> value or a <see cref="PresenterErrorCodes"/> value).
     /// </summary>
-    [Serializable]
     public class ViperException : Exception
     {
         #region Constructors
-
-        /// <summary>
-        /// Creates an error without code.
-        /// </summary>
-        public ViperException()
-        {
-        }
-
-        /// <summary>
-        /// Creates an error with a message.
-        /// </summary>
-        public ViperException(string message)
-            : base(message)
-        {
-            this.ErrorMessage = message;
-        }
-
-        /// <summary>
-        /// Creates an error with a message and its cause.
-        /// </summary>
-        public ViperException(string message, Exception innerException)
-            : base(message, innerException)
-        {
-            this.ErrorMessage = message;
-        }
 
         /// <summary>
         /// Creates a presenter error; the name is the code's description.
@@ -58,15 +31,6 @@ namespace ViperExceptions
         }
 
         /// <summary>
-        /// Creates a programmer error with a message (may be null).
-        /// </summary>
-        public ViperException(ErrorCodes code, string message)
-            : this(GetErrorCodeValue(code), message)
-        {
-            this.ErrorName = NameOf(code);
-        }
-
-        /// <summary>
         /// Creates an error from a numeric code and a message (may be null).
         /// </summary>
         public ViperException(int errorCode, string message)
@@ -74,18 +38,6 @@ namespace ViperExceptions
         {
             this.ErrorCode = errorCode;
             this.ErrorMessage = message;
-        }
-
-        /// <summary>
-        /// Deserialisation constructor.
-        /// </summary>
-        protected ViperException(SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
-            this.ErrorName = info.GetString("ErrorName");
-            this.ErrorFrom = info.GetString("ErrorFrom");
-            this.ErrorMessage = info.GetString("ErrorMessage");
-            this.ErrorCode = info.GetInt32("ErrorCode");
         }
 
         #endregion //Constructors
@@ -138,18 +90,6 @@ namespace ViperExceptions
         public static int GetErrorCodeValue(PresenterErrorCodes code)
         {
             return (int)code;
-        }
-
-        /// <summary>
-        /// Stores the error fields for serialisation.
-        /// </summary>
-        public override void GetObjectData(SerializationInfo info, StreamingContext context)
-        {
-            base.GetObjectData(info, context);
-            info.AddValue("ErrorName", this.ErrorName);
-            info.AddValue("ErrorFrom", this.ErrorFrom);
-            info.AddValue("ErrorMessage", this.ErrorMessage);
-            info.AddValue("ErrorCode", this.ErrorCode);
         }
 
         private static string NameOf(Enum code)

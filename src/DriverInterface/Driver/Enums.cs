@@ -81,13 +81,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         Development = 0,
 
         /// <summary>Released for evaluation.</summary>
-        Beta = 1,
-
-        /// <summary>Released for production.</summary>
-        Production = 2,
-
-        /// <summary>No longer supported.</summary>
-        Obsolete = 3
+        Beta = 1
     }
 
     /// <summary>
@@ -97,15 +91,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
     {
         /// <summary>The programmer's maker.</summary>
         [Description("AlbeRo")]
-        AlbeRo = 0,
-
-        /// <summary>The device's manufacturer.</summary>
-        [Description("Device manufacturer")]
-        Manufacturer = 1,
-
-        /// <summary>A customer.</summary>
-        [Description("Customer")]
-        Customer = 2
+        AlbeRo = 0
     }
 
     /// <summary>
@@ -120,10 +106,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
         Advanced = 1,
 
         /// <summary>Settings that tune speed.</summary>
-        Performance = 2,
-
-        /// <summary>Factory and service.</summary>
-        Factory = 3
+        Performance = 2
     }
 
     /// <summary>
@@ -133,9 +116,6 @@ namespace AlbeRo.Viper.DriverInterface.Driver
     {
         /// <summary>Shown and editable.</summary>
         Normal = 0,
-
-        /// <summary>Shown, not editable.</summary>
-        ReadOnly = 1,
 
         /// <summary>Not shown.</summary>
         Hidden = 2

@@ -22,11 +22,6 @@ namespace AlbeRo.Viper.ProgrammerInterface.Service.DataProvider
         void RemoveDriver(string driverLocation);
 
         /// <summary>
-        /// Empties the index.
-        /// </summary>
-        void RemoveAllDrivers();
-
-        /// <summary>
         /// Gets every indexed algorithm.
         /// </summary>
         /// <returns>The algorithms.</returns>

@@ -209,7 +209,9 @@ namespace AlbeRo.Viper.UI.Service.Provider.SQLite
             this.algoDatabase.Execute("DELETE FROM Drivers WHERE DriverLocation = @loc", "@loc", driverLocation);
         }
 
-        /// <inheritdoc />
+        /// <summary>
+        /// Empties the algorithm index.
+        /// </summary>
         public void RemoveAllDrivers()
         {
             this.algoDatabase.Execute("DELETE FROM Drivers");

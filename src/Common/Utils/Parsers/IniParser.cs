@@ -50,14 +50,6 @@ namespace Utils.Parsers
         }
 
         /// <summary>
-        /// Gets the names of the sections.
-        /// </summary>
-        public IEnumerable<string> Sections
-        {
-            get { return this.sections.Keys; }
-        }
-
-        /// <summary>
         /// Gets a section's keys and values; a missing section, or a missing key of the section,
         /// throws <see cref="KeyNotFoundException"/>.
         /// </summary>

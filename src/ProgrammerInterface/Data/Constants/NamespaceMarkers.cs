@@ -1,13 +1,3 @@
-namespace AlbeRo.Viper.ProgrammerInterface
-{
-    /// <summary>
-    /// Holds the namespace AlbeRo.Viper.ProgrammerInterface, which the presenters import.
-    /// </summary>
-    internal static class ProgrammerInterfaceNamespace
-    {
-    }
-}
-
 namespace AlbeRo.Viper.ProgrammerInterface.Data.Constants
 {
     /// <summary>

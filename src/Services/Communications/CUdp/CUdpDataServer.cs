@@ -31,14 +31,6 @@ namespace AlbeRo.Viper.ProgrammerCommunications.CUdp
         }
 
         /// <summary>
-        /// Gets a value indicating whether a download is running.
-        /// </summary>
-        public bool IsSending
-        {
-            get { return this.sending; }
-        }
-
-        /// <summary>
         /// Sends a job's data to every programmer at once and returns when all have it or failed.
         /// </summary>
         /// <param name="ipAddresses">The programmers' addresses.</param>

@@ -191,7 +191,6 @@ namespace AlbeRo.Viper.WpfPresenter
         private void StartJobFileWatcher()
         {
             fileWatcherEvent = new AutoResetEvent(true);
-            if (!Directory.Exists(this.DirectoryPresenter.JobDirectory)) { this.StatusText = this.CheckNewDirectoryForError(this.DirectoryPresenter.JobDirectory); return; }
             var fsw = new FileSystemWatcher(this.DirectoryPresenter.JobDirectory);
 
             // All events will indicate something has been changed

@@ -1,3 +1,4 @@
+// Stand-in for a programmer's end of the job data channel of the real job runner (TcpDataSender).
 using System;
 using System.IO;
 using System.Net;
@@ -5,8 +6,9 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using AlbeRo.Logger;
+using AlbeRo.Viper.ProgrammerCommunications.TcpData;
 
-namespace AlbeRo.Viper.ProgrammerCommunications.TcpData
+namespace ProgrammerStandIn
 {
     /// <summary>
     /// The programmer's end of the TCP job data channel (see <see cref="TcpDataSender"/>): it listens on
