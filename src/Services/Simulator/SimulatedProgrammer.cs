@@ -518,13 +518,7 @@ namespace AlbeRo.Viper.Programmer.Simulator
             }
 
             var programmer = ControllerInfo.Deserialize(this.License, true);
-            return new ControllerInfo
-                {
-                    SerialNumber = string.Format("{0}-A{1}-{2}", programmer.SerialNumber, dut, status.AdapterId),
-                    Features = programmer.Features == ControllerInfo.FeatureFlags.None ? ControllerInfo.FeatureFlags.None : ControllerInfo.FeatureFlags.ADAPTER,
-                    IssueDate = programmer.IssueDate,
-                    ApsDate = programmer.ApsDate
-                }.Serialize();
+            return new ControllerInfo { SerialNumber = string.Format("{0}-A{1}-{2}", programmer.SerialNumber, dut, status.AdapterId) }.Serialize();
         }
 
         /// <summary>
