@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using AlbeRo.Viper.Programmer.Simulator;
 using Utils;
@@ -44,8 +43,7 @@ namespace ProgrammerStandIn
         /// </summary>
         public void Start()
         {
-            this.listener.Start();
-            new Thread(this.AcceptLoop) { IsBackground = true, Name = "Commands " + this.programmer.IpAddress }.Start();
+            Program.AcceptConnections(this.listener, "Commands " + this.programmer.IpAddress, this.Serve);
         }
 
         /// <summary>
@@ -54,31 +52,6 @@ namespace ProgrammerStandIn
         public void Stop()
         {
             this.listener.Stop();
-        }
-
-        /// <summary>
-        /// Accepts connections until stopped, each served on its own thread.
-        /// </summary>
-        private void AcceptLoop()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = this.listener.AcceptTcpClient();
-                }
-                catch (SocketException)
-                {
-                    return;
-                }
-                catch (ObjectDisposedException)
-                {
-                    return;
-                }
-
-                new Thread(() => this.Serve(client)) { IsBackground = true }.Start();
-            }
         }
 
         /// <summary>

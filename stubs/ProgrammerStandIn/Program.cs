@@ -4,6 +4,7 @@
 // and the firmware update port 50021 (UpdatePortServer).
 // Several instances run at once on 127.0.0.1, 127.0.0.2, ... Each keeps its state for its run only.
 using System;
+using System.Net.Sockets;
 using System.Threading;
 
 namespace ProgrammerStandIn
@@ -37,6 +38,31 @@ namespace ProgrammerStandIn
             Console.WriteLine("Programmer {0} ready (serial {1}, files in {2})", options.IpAddress, programmer.Serial, options.RootFolder);
             Thread.Sleep(Timeout.Infinite);
             return 0;
+        }
+
+        /// <summary>
+        /// Starts the listener and serves each connection on its own background thread until the listener stops.
+        /// </summary>
+        internal static void AcceptConnections(TcpListener listener, string name, Action<TcpClient> serve)
+        {
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    TcpClient client;
+                    try
+                    {
+                        client = listener.AcceptTcpClient();
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+
+                    new Thread(() => serve(client)) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true, Name = name }.Start();
         }
     }
 }

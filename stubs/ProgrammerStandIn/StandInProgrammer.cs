@@ -48,8 +48,8 @@ namespace ProgrammerStandIn
 
             this.Service = new SimulatedProgrammer(options.IpAddress)
                 {
-                    License = new ControllerInfo { SerialNumber = options.SerialNumber, Features = ControllerInfo.FeatureFlags.None, IssueDate = DateTime.MinValue, ApsDate = DateTime.MinValue }.Serialize(),
-                    InterposerLicense = new ControllerInfo { SerialNumber = options.SerialNumber, Features = ControllerInfo.FeatureFlags.None, IssueDate = DateTime.MinValue, ApsDate = DateTime.MinValue }.Serialize(),
+                    License = new ControllerInfo { SerialNumber = options.SerialNumber }.Serialize(),
+                    InterposerLicense = new ControllerInfo { SerialNumber = options.SerialNumber }.Serialize(),
                     LogSink = this.AppendSyslog,
                     VersionSource = this.ReadVersions,
                     LogFileSource = this.LogFiles

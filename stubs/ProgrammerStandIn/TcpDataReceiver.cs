@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using AlbeRo.Logger;
 using AlbeRo.Viper.ProgrammerCommunications.TcpData;
 
@@ -39,8 +38,7 @@ namespace ProgrammerStandIn
         /// <returns>This receiver.</returns>
         public TcpDataReceiver Start()
         {
-            this.listener.Start();
-            new Thread(this.Serve) { IsBackground = true, Name = "TcpDataReceiver" }.Start();
+            Program.AcceptConnections(this.listener, "TcpDataReceiver", this.Receive);
             return this;
         }
 
@@ -50,24 +48,6 @@ namespace ProgrammerStandIn
         public void Dispose()
         {
             this.listener.Stop();
-        }
-
-        private void Serve()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = this.listener.AcceptTcpClient();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                new Thread(() => this.Receive(client)) { IsBackground = true }.Start();
-            }
         }
 
         private void Receive(TcpClient client)

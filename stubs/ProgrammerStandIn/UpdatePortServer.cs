@@ -6,7 +6,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace ProgrammerStandIn
 {
@@ -64,18 +63,7 @@ namespace ProgrammerStandIn
         /// </summary>
         public void Start()
         {
-            var listener = new TcpListener(IPAddress.Parse(this.ip), Port);
-            listener.Start();
-            var thread = new Thread(() =>
-            {
-                while (true)
-                {
-                    var client = listener.AcceptTcpClient();
-                    new Thread(() => this.Serve(client)) { IsBackground = true }.Start();
-                }
-            });
-            thread.IsBackground = true;
-            thread.Start();
+            Program.AcceptConnections(new TcpListener(IPAddress.Parse(this.ip), Port), "Updates " + this.ip, this.Serve);
         }
 
         /// <summary>
