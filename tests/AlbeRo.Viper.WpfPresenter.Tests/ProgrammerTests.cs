@@ -104,16 +104,16 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Add(runner, "127.0.0.6", "Bench 6", true);
             var row = runner.ProgrammerListPresenter.ProgrammerList.Single(p => p.IpAddress == "127.0.0.6");
 
-            Act(row, ProgrammerAction.ActuateDown);
-            Act(row, ProgrammerAction.ActuateUp);
-            Act(row, ProgrammerAction.BlinkLEDs);
-            Act(row, ProgrammerAction.ShowLog);
+            row.OnProgrammerAction(ProgrammerAction.ActuateDown);
+            row.OnProgrammerAction(ProgrammerAction.ActuateUp);
+            row.OnProgrammerAction(ProgrammerAction.BlinkLEDs);
+            row.OnProgrammerAction(ProgrammerAction.ShowLog);
 
             Assert.Contains("Sockets opened", shown);
             Assert.True(shown.IndexOf("Sockets opened") < shown.IndexOf("Sockets closed") && shown.IndexOf("Sockets closed") < shown.IndexOf("LEDs blinked"));
 
             var sim = runner.ProgrammerListPresenter.ProgrammerList.Single(p => p.IpAddress == "sim1");
-            Act(sim, ProgrammerAction.ShowLog);
+            sim.OnProgrammerAction(ProgrammerAction.ShowLog);
             Assert.StartsWith("Simulated Log:", shown);
         }
 
@@ -127,8 +127,8 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             var row = runner.ProgrammerListPresenter.ProgrammerList.Single(p => p.IpAddress == "127.0.0.7");
             UiActions.Set(UiAction.ShowOkCancelDialog, o => true);
 
-            Act(row, ProgrammerAction.Reset);
-            Act(row, ProgrammerAction.ShowLog);
+            row.OnProgrammerAction(ProgrammerAction.Reset);
+            row.OnProgrammerAction(ProgrammerAction.ShowLog);
             Assert.DoesNotContain("Command RESET", shown);
 
             ViperExecutor.ResetProgrammer("127.0.0.7");
@@ -301,15 +301,6 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             if (!runner.ProgrammerListPresenter.ProgrammerList.Any(p => p.IpAddress == "sim1"))
                 Add(runner, "sim1", "sim1", false);
             return runner;
-        }
-
-        /// <summary>
-        /// Raises the row's ProgrammerActionEvent, as its context menu in the view does.
-        /// </summary>
-        private static void Act(SingleProgrammerPresenter row, ProgrammerAction action)
-        {
-            var handler = (ProgrammerActionDelegate)typeof(SingleProgrammerPresenter).GetField("ProgrammerActionEvent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(row);
-            handler(row, action);
         }
 
         private static string Add(JobRunnerPresenter runner, string ip, string name, bool check)

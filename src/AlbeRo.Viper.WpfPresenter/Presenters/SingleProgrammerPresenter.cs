@@ -258,6 +258,26 @@ namespace AlbeRo.Viper.WpfPresenter
         }
 
         /// <summary>
+        /// Asks for an action on this programmer (bound to its context menu).
+        /// </summary>
+        public void OnProgrammerAction(ProgrammerAction programmerAction)
+        {
+            if (programmerAction == ProgrammerAction.UpdateProperty)
+            {
+                // The properties dialog starts from the current values.
+                this.NewName = this.Name;
+                this.NewIpAddress = this.IpAddress;
+                this.StatusText = string.Empty;
+            }
+
+            var handler = this.ProgrammerActionEvent;
+            if (handler != null)
+            {
+                handler(this, programmerAction);
+            }
+        }
+
+        /// <summary>
         /// The display name.
         /// </summary>
         public override string ToString()
