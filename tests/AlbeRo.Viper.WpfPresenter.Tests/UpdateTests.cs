@@ -4,8 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using AlbeRo.Logger;
@@ -15,6 +17,7 @@ using AlbeRo.Viper.ProgrammerCommunications.Client;
 using AlbeRo.Viper.ProgrammerInterface.Data;
 using AlbeRo.Viper.ProgrammerInterface.Data.Metrics;
 using AlbeRo.Viper.Versioning;
+using Utils.FirmwareUpdate;
 using Xunit;
 
 namespace AlbeRo.Viper.WpfPresenter.Tests
@@ -22,7 +25,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
     /// <summary>
     /// Versioning and programmer updates (issue 9): ProgrammerUpdatePresenter and VersionControlPresenter
     /// driven as the Job Runner and Job Creator views drive them, against programmer stand-ins on
-    /// 127.0.0.10 .. 127.0.0.14. ApplyUpdate and UpdateFpga wait 5 s per programmer after the reboot
+    /// 127.0.0.10 .. 127.0.0.15. ApplyUpdate and UpdateFpga wait 5 s per programmer after the reboot
     /// (first-commit waits), so each of those tests takes about 15 s.
     /// </summary>
     [Collection("Programmers")]
@@ -82,6 +85,66 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Bounded(() => update.ApplyUpdate(package), 60);
             Assert.Equal("1.0.0.23", Versions("127.0.0.11").FirmwareVersion);
             Assert.Empty(runner.ProgrammerListPresenter.GetSelectedProgrammerList());
+        }
+
+        [Theory]
+        [InlineData("CONT")]
+        [InlineData("NEXT")]
+        [InlineData("ENDS")]
+        public void UpdateFailsWhenTheProgrammerRefusesAStep(string refused)
+        {
+            // A programmer that answers one step of the update port's protocol with FAIL and the others as asked.
+            var files = FirmwareFile.ExtractFiles(Path.Combine(this.CopyUpdates(), "SystemUpdate.1.0.2.0.updpkg"), Path.Combine(this.folder, "files"));
+            var listener = new TcpListener(IPAddress.Parse("127.0.0.15"), UpdatePort);
+            listener.Start();
+            Action<Stream, string> reply = (stream, step) => stream.Write(Encoding.ASCII.GetBytes(step == refused ? "FAIL" : step), 0, 4);
+            Task.Run(() =>
+            {
+                using (var version = listener.AcceptTcpClient())
+                {
+                    new BinaryReader(version.GetStream()).ReadBytes(4);
+                    reply(version.GetStream(), "1.02");
+                }
+
+                using (var update = listener.AcceptTcpClient())
+                {
+                    var reader = new BinaryReader(update.GetStream());
+                    reader.ReadBytes(4);
+                    for (var count = reader.ReadInt32(); count > 0; count--)
+                    {
+                        var header = string.Empty;
+                        for (int b; (b = update.GetStream().ReadByte()) > '\n';)
+                            header += (char)b;
+                        reply(update.GetStream(), "CONT");
+                        reader.ReadBytes(int.Parse(header.Split('|')[2]));
+                        reply(update.GetStream(), "NEXT");
+                    }
+
+                    reader.ReadBytes(4);
+                    reply(update.GetStream(), "ENDS");
+                }
+            });
+            try
+            {
+                Bounded(() => Assert.Throws<IOException>(() => SendUpdateFiles.SendUpdateFilesToProgrammer(files, "127.0.0.15")), 20);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void UpdateSendsAFileThatIsOpenElsewhereForReading()
+        {
+            var root = this.StartStandIn("127.0.0.15");
+            var files = FirmwareFile.ExtractFiles(Path.Combine(this.CopyUpdates(), "SystemUpdate.1.0.2.0.updpkg"), Path.Combine(this.folder, "files"));
+            using (new FileStream(files[0].Location, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Bounded(() => SendUpdateFiles.SendUpdateFilesToProgrammer(files, "127.0.0.15"), 20);
+            }
+
+            Assert.True(File.Exists(Path.Combine(root + files[0].RemoteLocation, files[0].Name)));
         }
 
         [Fact]

@@ -534,6 +534,13 @@ namespace AlbeRo.Viper.WpfPresenter
                                         Logger.Debug("Path: {0} FileName: {1}", SystemPackagePath, SystemPackageName);
                                         _isFirmwareValid = false;
                                     }
+                                    else if (string.IsNullOrEmpty(updatePackage.SystemConstraint))
+                                    {
+                                        retVal = "Could not retrieve system constraint from firmware update package.";
+                                        StatusText = retVal;
+                                        Logger.Debug(StatusText);
+                                        _isFirmwareValid = false;
+                                    }
                                     else
                                     {
                                         var firmwareConstraint = new Version(updatePackage.SystemConstraint);
@@ -736,12 +743,13 @@ namespace AlbeRo.Viper.WpfPresenter
                 return;
             }
 
+            IProgrammerService programmerService = null;
             try
             {
                 var baseAddress = string.Format("http://{0}:{1}/Programmer", deviceAddress, "8080");
                 var remoteAddress = new EndpointAddress(baseAddress);
                 IProgrammerClient client = new WcfProgrammerClient();
-                var programmerService = client.Connect(remoteAddress);
+                programmerService = client.Connect(remoteAddress);
 
                 if (programmerService != null)
                 {
@@ -759,6 +767,7 @@ namespace AlbeRo.Viper.WpfPresenter
             }
             catch (Exception ex)
             {
+                WcfHelper.Close(programmerService);
                 StatusText = "Error when connecting to programmer at " + deviceAddress;
                 Logger.Warn("{0}\r\n{1}", StatusText, ex.Message);
             }
@@ -910,7 +919,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     }
                     catch (Exception ex)
                     {
-                        Logger.DebugException("Could not determine if archive contains update package.", ex);
+                        Logger.DebugException("Could not add the update package to the job package.", ex);
                     }
                 }
             }
@@ -956,6 +965,7 @@ namespace AlbeRo.Viper.WpfPresenter
                                     using (var memStream = new MemoryStream())
                                     {
                                         archive.ExtractFile(entry.Filename, memStream);
+                                        memStream.Seek(0, SeekOrigin.Begin);
                                         memStream.CopyTo(fs);
                                     }
                                 }
@@ -1061,7 +1071,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 Logger.Debug(item.ToString());
 
             if (_programmerData.Count(p => p.HasSoftwareMismatch) < 1 && _programmerData.Count(p => p.HasHardwareMismatch) < 1 &&
-                _programmerData.Count(p => p.HasLicense) == _programmerData.Count)
+                _programmerData.Count(p => p.HasLicense) == ActiveProgrammers.Count)
             {
                 Logger.Debug("Passed all version control checks for {0} on all programmers.", _runner.JobProgressPresenter.RunningJob.Name);
                 return true;
@@ -1305,12 +1315,13 @@ namespace AlbeRo.Viper.WpfPresenter
                     if (!ap.IpAddress.Equals(ipAddress))
                         continue;
 
+                IProgrammerService programmerService = null;
                 try
                 {
                     var baseAddress = string.Format("http://{0}:{1}/Programmer", ap.IpAddress, "8080");
                     var remoteAddress = new EndpointAddress(baseAddress);
                     IProgrammerClient client = new WcfProgrammerClient();
-                    var programmerService = client.Connect(remoteAddress);
+                    programmerService = client.Connect(remoteAddress);
                     if (_programmerData == null) _programmerData = new List<ProgrammerDataCache>();
 
                     var info = programmerService.GetProgrammerInfo();
@@ -1331,6 +1342,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 }
                 catch (Exception)
                 {
+                    WcfHelper.Close(programmerService);
                     Logger.Warn("Error: Unable to contact programmer at: {0}", ap.IpAddress);
                 }
             }
@@ -1371,6 +1383,7 @@ namespace AlbeRo.Viper.WpfPresenter
                             {
                                 archive.ExtractFile(fileName, "locked", memStream);
                             }
+                            memStream.Seek(0, SeekOrigin.Begin);
                             memStream.CopyTo(fs);
                         }
                     }

@@ -122,7 +122,7 @@ namespace AlbeRo.Viper.WpfPresenter
     {
       get
       {
-        return (_hasAvailableFirmwares.Value =  AvailableFirmwares.Count() > 0);
+        return (_hasAvailableFirmwares.Value =  _availableFirmwares.Count() > 0);
       }
     }
 
@@ -159,7 +159,7 @@ namespace AlbeRo.Viper.WpfPresenter
     {
       get
       {
-        return (_hasAvailableSystemwares.Value = AvailableSystemwares.Count() > 0);
+        return (_hasAvailableSystemwares.Value = _availableSystemwares.Count() > 0);
       }
     }
 
@@ -805,7 +805,7 @@ namespace AlbeRo.Viper.WpfPresenter
         // Check to see if programmers listed are in a state where they can be updated from this package
         IProgrammerClient progClient = new WcfProgrammerClient();
         var endpoint = new EndpointAddress( $"http://{programmerIpAddress}:8080/Programmer" );
-        IProgrammerService programmerService;
+        IProgrammerService programmerService = null;
 
         try
         {
@@ -815,6 +815,7 @@ namespace AlbeRo.Viper.WpfPresenter
         catch( Exception )
         {
           DoLoggingAndNotification( LogLevel.Warn, $"ProgrammerService unavailable on {programmerIpAddress}; attempting update." );
+          WcfHelper.Close( programmerService );
           return true;
         }
 
@@ -849,6 +850,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     DoLoggingAndNotification( LogLevel.Warn,
                       $"Current firmware system constraint (V{fw}) will not work with System update package (V{canUpdatePackage}).  " +
                       $"Please update firmware after installing the System update package.", programmerIpAddress );
+                    WcfHelper.Close( programmerService );
                     return false;
                 }
             }
@@ -873,6 +875,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     DoLoggingAndNotification( LogLevel.Warn,
                       string.Format( "Firmware update package requires a system version of V{0} or greater.  Please update your System Version to V{0}.",
                       sysConstraint ), programmerIpAddress );
+                    WcfHelper.Close( programmerService );
                     return false;
                 }
 
@@ -898,6 +901,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 DoLoggingAndNotification( LogLevel.Warn,
                   string.Format( "{0} update package is not compatible with Hardware.  Please contact Data I/O Support.  Mainboard: {1} vs. {2}",
                   package.Type, mainBoard, mainBoardReq ), programmerIpAddress );
+                WcfHelper.Close( programmerService );
                 return false;
             }
         }
@@ -918,6 +922,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 DoLoggingAndNotification( LogLevel.Warn,
                   string.Format( "{0} update package is not compatible with Hardware.  Please contact Data I/O Support.  Interposer: {1} vs. {2}",
                   package.Type, interposer, interposerReq ), programmerIpAddress );
+                WcfHelper.Close( programmerService );
                 return false;
             }
         }
@@ -938,6 +943,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 DoLoggingAndNotification( LogLevel.Warn,
                   string.Format( "{0} update package is not compatible with Hardware.  Please contact Data I/O Support.  Cache: {1} vs. {2}",
                   package.Type, cache, cacheReq ), programmerIpAddress );
+                WcfHelper.Close( programmerService );
                 return false;
             }
         }
@@ -948,6 +954,7 @@ namespace AlbeRo.Viper.WpfPresenter
               programmerIpAddress ) );
         }
 
+        WcfHelper.Close( programmerService );
         return true;
     }
 
@@ -1101,17 +1108,19 @@ namespace AlbeRo.Viper.WpfPresenter
 
             if (checkProgrammerService)
             {
+              IProgrammerService programmerService = null;
               try
               {
                 var address = string.Format("http://{0}:8080/Programmer", programmer);
                 var endpoint = new EndpointAddress(address);
                 IProgrammerClient progClient = new WcfProgrammerClient();
-                var programmerService = progClient.Connect(endpoint);
+                programmerService = progClient.Connect(endpoint);
                 programmerService.LoadJobDescription();
                 WcfHelper.Close(programmerService);
               }
               catch (Exception)
               {
+                WcfHelper.Close(programmerService);
                 compareResult = -1;
               }
             }

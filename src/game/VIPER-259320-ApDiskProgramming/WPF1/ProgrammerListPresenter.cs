@@ -205,7 +205,8 @@ namespace AlbeRo.Viper.WpfPresenter
                     Logger.Debug("Attempting to add {0} to programmer list.", parsed[0]);
                     NewProgrammerIP = parsed[0];
                     NewProgrammerName = parsed.Length < 2 ? NewProgrammerIP : parsed[1];
-                    var programmer = AddProgrammer(tempSimulator);
+                    var programmer = AddProgrammer(!tempSimulator);
+                    if (programmer == null) continue;
                     programmer.Selected = tempSelected;
                     UpdateProgrammer(programmer);
                     continue;
@@ -416,7 +417,7 @@ namespace AlbeRo.Viper.WpfPresenter
 		    }
 			IProgrammerClient clientFactory;
 			EndpointAddress endpoint;
-			IProgrammerService channel;
+			IProgrammerService channel = null;
 			switch (programmerAction)
 			{
 				case ProgrammerAction.ActuateDown:
@@ -430,8 +431,12 @@ namespace AlbeRo.Viper.WpfPresenter
 
                         WcfHelper.Close(channel);
                     }
-                    catch(Exception)
-                    { }
+                    catch(Exception ex)
+                    {
+                        WcfHelper.Close(channel);
+                        appPresenter.StatusText = "Unable to actuate down " + presenter.IpAddress + "; check logs.";
+                        Logger.DebugException(appPresenter.StatusText, ex);
+                    }
 					break;
 				case ProgrammerAction.ActuateUp:
                     try
@@ -444,8 +449,12 @@ namespace AlbeRo.Viper.WpfPresenter
 
                         WcfHelper.Close(channel);
                     }
-                    catch (Exception)
-                    { }
+                    catch (Exception ex)
+                    {
+                        WcfHelper.Close(channel);
+                        appPresenter.StatusText = "Unable to actuate up " + presenter.IpAddress + "; check logs.";
+                        Logger.DebugException(appPresenter.StatusText, ex);
+                    }
                     break;
                 case ProgrammerAction.BlinkLEDs:
                     try
@@ -460,6 +469,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     }
                     catch(Exception ex)
 				    {
+					    WcfHelper.Close(channel);
 					    Logger.DebugException("Could not blink LEDs on " + presenter.IpAddress, ex);
 				    }
 				    break;

@@ -84,22 +84,22 @@ namespace Utils.FirmwareUpdate
                         // The programmer reads back what the action is, we in put
                         // a sanity check to make sure the programmer understood us.
 
-                        byte[] recvBuffer = new byte[4];
+                        byte[] recvBuffer = new BinaryReader(stream).ReadBytes(4);
 
-                        stream.Read(recvBuffer, 0, 4);
-                        recvBuffer.SequenceEqual(Encoding.ASCII.GetBytes(commandMap[Command.CONTINUE]));
+                        if (!recvBuffer.SequenceEqual(Encoding.ASCII.GetBytes(commandMap[Command.CONTINUE])))
+                            throw new IOException(string.Format("Programmer {0} did not accept the header of {1}.", programmerIp, file.Name));
 
                         // The file header was received ok, so now we send the file.
-                        using (var updaterStream = new FileStream(file.Location, FileMode.Open))
+                        using (var updaterStream = new FileStream(file.Location, FileMode.Open, FileAccess.Read))
                         {
                             updaterStream.CopyTo(stream);
                         }
 
                         // The programmer reads back what the action is, we in put
                         // a sanity check to make sure the programmer understood us.
-                        recvBuffer = new byte[4];
-                        stream.Read(recvBuffer, 0, 4);
-                        recvBuffer.SequenceEqual(Encoding.ASCII.GetBytes(commandMap[Command.NEXT]));
+                        recvBuffer = new BinaryReader(stream).ReadBytes(4);
+                        if (!recvBuffer.SequenceEqual(Encoding.ASCII.GetBytes(commandMap[Command.NEXT])))
+                            throw new IOException(string.Format("Programmer {0} did not accept {1}.", programmerIp, file.Name));
                     }
                     catch (Exception)
                     {
@@ -110,9 +110,9 @@ namespace Utils.FirmwareUpdate
 
                 // Tell the programmer to stop updating.
                 stream.Write(Encoding.ASCII.GetBytes(commandMap[Command.ENDS]), 0, 4);
-                byte[] endBuffer = new byte[4];
-                stream.Read(endBuffer, 0, 4);
-                endBuffer.SequenceEqual(Encoding.ASCII.GetBytes(commandMap[Command.ENDS]));
+                byte[] endBuffer = new BinaryReader(stream).ReadBytes(4);
+                if (!endBuffer.SequenceEqual(Encoding.ASCII.GetBytes(commandMap[Command.ENDS])))
+                    throw new IOException(string.Format("Programmer {0} did not confirm the end of the update.", programmerIp));
             }
         }
 
