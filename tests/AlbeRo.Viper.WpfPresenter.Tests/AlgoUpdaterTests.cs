@@ -165,6 +165,22 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Empty(Directory.GetFiles(algoDir));
         }
 
+        [Fact]
+        public void PackageListedInASubfolderIsWrittenIntoTheAlgorithmFolder()
+        {
+            // A list written on Windows names the package in a subfolder of the source with '\'.
+            string source = Publish();
+            Directory.CreateDirectory(Path.Combine(source, "Drivers"));
+            File.Move(Path.Combine(source, "SampleFlash.algpkg"), Path.Combine(source, "Drivers", "SampleFlash.algpkg"));
+            string list = Path.Combine(source, NetworkAlgos.AlgoListFileName);
+            File.WriteAllText(list, File.ReadAllText(list).Replace(">SampleFlash.algpkg<", ">Drivers\\SampleFlash.algpkg<"));
+            string algoDir = NewFolder("algos");
+
+            new WindowsShare(source).DownloadDrivers(new[] { SampleId }, algoDir);
+
+            Assert.Equal(new[] { Path.Combine(algoDir, "SampleFlash.algpkg") }, Directory.GetFiles(algoDir));
+        }
+
         #region Helpers
 
         /// <summary>
@@ -266,6 +282,22 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                 }
 
                 base.Fetch(relativePath, read);
+            }
+        }
+
+        /// <summary>
+        /// The share source as Windows reads it, where '\' also separates folders.
+        /// </summary>
+        private sealed class WindowsShare : NetworkAlgos
+        {
+            public WindowsShare(string folder)
+                : base(folder)
+            {
+            }
+
+            protected override void Fetch(string relativePath, Action<Stream, long> read)
+            {
+                base.Fetch(relativePath.Replace('\\', '/'), read);
             }
         }
 

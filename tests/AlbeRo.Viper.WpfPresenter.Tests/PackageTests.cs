@@ -228,6 +228,12 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             using (var archive = new SevenZipArchiveFactory().CreateArchive())
             {
                 archive.AddEntry("locked/driver.algpkg", PackageTestData.SamplePackage, false);
+                using (var stream = new MemoryStream())
+                {
+                    archive.ExtractFile("driver.algpkg", "locked", stream);
+                    Assert.Equal(File.ReadAllBytes(PackageTestData.SamplePackage), stream.ToArray());
+                }
+
                 using (var output = File.Create(sevenZip))
                 {
                     archive.Save(output);

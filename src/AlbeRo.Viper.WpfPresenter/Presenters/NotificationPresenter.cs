@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Windows.Threading;
 using ViperExceptions;
 
 namespace AlbeRo.Viper.WpfPresenter
@@ -64,6 +65,11 @@ namespace AlbeRo.Viper.WpfPresenter
 
         private readonly object notificationsLock = new object();
 
+        /// <summary>
+        /// The dispatcher of the view the list is bound to (none under Mono or without a view).
+        /// </summary>
+        private readonly Dispatcher uiDispatcher;
+
         #endregion Members
 
         /// <summary>
@@ -72,6 +78,7 @@ namespace AlbeRo.Viper.WpfPresenter
         public NotificationPresenter(JobRunnerPresenter appPresenter)
         {
             this.Notifications = new ObservableCollection<SingleNotificationPresenter>();
+            this.uiDispatcher = appPresenter == null ? null : appPresenter.UiDispatcher;
 
             if (appPresenter != null && appPresenter.NotificationHelper != null)
             {
@@ -105,10 +112,16 @@ namespace AlbeRo.Viper.WpfPresenter
         }
 
         /// <summary>
-        /// Adds a notification.
+        /// Adds a notification; from another thread, on the view's thread.
         /// </summary>
         public void AddNewNotification(string title, string message, int errorCode, string source)
         {
+            if (this.uiDispatcher != null && !this.uiDispatcher.CheckAccess())
+            {
+                this.uiDispatcher.Invoke(new Action(() => this.AddNewNotification(title, message, errorCode, source)));
+                return;
+            }
+
             lock (this.notificationsLock)
             {
                 this.Notifications.Insert(0, new SingleNotificationPresenter(title, message, errorCode, source));

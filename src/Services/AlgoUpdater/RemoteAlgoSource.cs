@@ -122,7 +122,7 @@ namespace AlbeRo.Viper.AlgoUpdater
 
             for (int i = 0; i < relativePaths.Length && !this.cancelled; i++)
             {
-                string name = relativePaths[i].Substring(relativePaths[i].LastIndexOf('/') + 1);
+                string name = Path.GetFileName(relativePaths[i].Replace('\\', '/'));
                 string target = Path.Combine(targetFolder, name);
                 string part = target + ".part";
                 this.CurrentFile = name;

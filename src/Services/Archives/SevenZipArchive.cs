@@ -115,7 +115,20 @@ namespace AlbeRo.Viper.DriverManagement
         {
             long start = destination.CanSeek ? destination.Position : 0;
             string name = this.FindEntryName(entryName);
-            Run(null, destination, "e", "-so", "-spd", this.ArchivePath, name);
+            var added = this.addedEntries.FirstOrDefault(e => string.Equals(e.Key, name, StringComparison.OrdinalIgnoreCase));
+            if (added.Key != null)
+            {
+                // Added but not saved yet: the entry is still its source file.
+                using (var source = File.OpenRead(added.Value))
+                {
+                    source.CopyTo(destination);
+                }
+            }
+            else
+            {
+                Run(null, destination, "e", "-so", "-spd", this.ArchivePath, name);
+            }
+
             if (destination.CanSeek)
             {
                 destination.Position = start;

@@ -290,9 +290,9 @@ namespace AlbeRo.Viper.WpfPresenter
             this._updateTask = new Task(this.StartUpdateRemoteList);
             this._updateTask.ContinueWith(this.FinishUpdateRemoteList);
             Logger.Info(string.Format("Beginning update from {0}", this.UpdateLocation));
-            this._updateTask.Start();
 
             this._isUpdating = true;
+            this._updateTask.Start();
         }
 
         /// <summary>
