@@ -1071,7 +1071,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 Logger.Debug(item.ToString());
 
             if (_programmerData.Count(p => p.HasSoftwareMismatch) < 1 && _programmerData.Count(p => p.HasHardwareMismatch) < 1 &&
-                _programmerData.Count(p => p.HasLicense) == ActiveProgrammers.Count)
+                _programmerData.Count(p => p.HasLicense) == _programmerData.Count)
             {
                 Logger.Debug("Passed all version control checks for {0} on all programmers.", _runner.JobProgressPresenter.RunningJob.Name);
                 return true;
