@@ -389,6 +389,12 @@ namespace AlbeRo.Viper.WpfPresenter
         /// <param name="programmerInfo">ip address and socket used for lfm</param>
         public void StartRead(ProgrammerInfoV1 programmerInfo)
         {
+            if (_worker != null)
+            {
+                Logger.Info("Another read has already been started");
+                return;
+            }
+
             ErrorOccurred = false;
             ProgressPanelVisibility = true;
             ProgrammerInfo = programmerInfo;
@@ -401,13 +407,6 @@ namespace AlbeRo.Viper.WpfPresenter
                 Logger.Error("Driver not set for LFM");
                 this.ErrorOccurred = true;
                 this.IsRunning = false;
-                return;
-            }
-
-            if (_worker != null)
-            {
-                Logger.Info("Another read has already been started");
-                ErrorOccurred = true;
                 return;
             }
 
@@ -532,6 +531,7 @@ namespace AlbeRo.Viper.WpfPresenter
             long startAddress;
             long byteLength;
             int regionId;
+            dataFileNames = new List<string>();
             foreach (var region in LfmRegions)
             {
                 if (region.IsSelected)
@@ -542,9 +542,9 @@ namespace AlbeRo.Viper.WpfPresenter
 
                     Utils.Windows.LocalDebug("INFO: Start Reading Task for : Name={0} \tStartAddress={1} \tByteLength={2} \tSelected={3}", region.Name, region.StartAddress, region.ByteLength, region.IsSelected);
 
-                    dataFileNames = new List<string>();
-                    dataFileNames = ReadDevice.ReadDeviceUsingAlgoFile(AlgorithmLocation, ProgrammerInfo.IpAddress, OutputLocation, regionId, startAddress, byteLength, this._currentDriver.AdapterId);
-                    foreach (var f in dataFileNames)
+                    var regionFileNames = ReadDevice.ReadDeviceUsingAlgoFile(AlgorithmLocation, ProgrammerInfo.IpAddress, OutputLocation, regionId, startAddress, byteLength, this._currentDriver.AdapterId);
+                    dataFileNames.AddRange(regionFileNames);
+                    foreach (var f in regionFileNames)
                     {
                         Utils.Windows.LocalDebug("INFO: Output File = {0}", f);
                     }
@@ -595,6 +595,7 @@ namespace AlbeRo.Viper.WpfPresenter
             catch (Exception ex)
             {
                 _presenter.StatusText = "Error occurred during read";
+                ErrorOccurred = true;
                 Logger.Error("Error occurred in LFM read task: {0}\r\n{1}", ex.Message, ex.StackTrace);
                 for (var innerException = ex.InnerException; innerException != null; innerException = innerException.InnerException)
                 {

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -6,6 +8,7 @@ using AlbeRo.Viper.DriverInterface.Driver;
 using AlbeRo.Viper.DriverManagement;
 using AlbeRo.Viper.ProgrammerInterface.Data;
 using AlbeRo.Viper.WpfPresenter;
+using PluginsInterface;
 using Xunit;
 
 namespace AlbeRo.Viper.WpfPresenter.Tests
@@ -79,6 +82,9 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             // The range's data comes out of the package: its CRC-32 equals the image file's.
             main.CalculateCrc();
             Assert.Equal(Crc32(File.ReadAllBytes(this.data.MainImage)), main.CrcValue);
+            var boot = File.ReadAllBytes(this.data.BootImage);
+            again.Regions[0].Ranges[0].CalculateCrc();
+            Assert.Equal(Crc32(boot.Take(0x1000).Concat(boot.Skip(0x3000)).ToArray()), again.Regions[0].Ranges[0].CrcValue);
 
             // Re-save as JobCreatorPresenter.SaveJobToDisk does: the driver and the data come from the old package,
             // also when the user's image files are gone.
@@ -130,6 +136,17 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         }
 
         [Fact]
+        public void RangeWithoutAPieceListIsCheckedForItsImageFile()
+        {
+            var job = new ProgrammingJob(this.data.LoadSampleDriver());
+            job.Ranges.Add(new MemoryRange { UserDataPath = "gone.bin", ByteLength = 0x1000, SubRangeIndexes = null });
+            var errors = new Collection<DriverValidationError>();
+
+            Assert.True(job.Validate(errors));
+            Assert.Contains(errors, e => e.Message == "Image file gone.bin of region Boot does not exist.");
+        }
+
+        [Fact]
         public void ImageIsSplitIntoItsNonBlankPieces()
         {
             var job = this.data.NewJob();
@@ -142,6 +159,23 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Equal(new long[] { 0x1000, 0x1000 }, pieces.Select(p => p.ByteLength));
             var image = File.ReadAllBytes(this.data.BootImage);
             Assert.Equal(image.Skip(0x3000).ToArray(), File.ReadAllBytes(pieces[1].DataFile));
+        }
+
+        [Fact]
+        public void WithoutOptimizationTheImagePartStillStartsAtTheRangeStart()
+        {
+            var range = this.data.AddImage(this.data.NewJob(), 1, this.data.MainImage);
+            range.FileStartOffsetForDisplay = "1000";
+            range.FileLoadLengthForDisplay = "F000";
+            Assert.True(range.Validate());
+            range.OptimizationEnabled = false;
+
+            range.ApplyToModel();
+
+            // The runner places a piece at the range's StartByteOffset + FileOffset.
+            var piece = range.GetMemoryRange().SubRangeIndexes.Single();
+            Assert.Equal(0, piece.FileOffset);
+            Assert.Equal(File.ReadAllBytes(this.data.MainImage).Skip(0x1000), File.ReadAllBytes(piece.DataFile));
         }
 
         [Fact]
@@ -161,11 +195,15 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                 Crc32(bytes),
                 BitConverter.ToString(MD5.Create().ComputeHash(bytes)).Replace("-", string.Empty)
             };
-            for (int i = 0; i < expected.Length; i++)
+            // The image is also open in another program (for reading).
+            using (File.OpenRead(this.data.MainImage))
             {
-                range.SelectedCrc = i;
-                range.CalculateCrc();
-                Assert.Equal(expected[i], range.CrcValue);
+                for (int i = 0; i < expected.Length; i++)
+                {
+                    range.SelectedCrc = i;
+                    range.CalculateCrc();
+                    Assert.Equal(expected[i], range.CrcValue);
+                }
             }
         }
 
@@ -193,6 +231,25 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             options.SavePluginSettings();
 
             Assert.Empty(options.PluginOptions);
+        }
+
+        [Fact]
+        public void RangesAndPluginOptionsOpenWithoutAPluginFolderOrBesideABrokenPlugin()
+        {
+            var job = this.data.NewJob();
+            string working = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = this.data.Folder;
+            try
+            {
+                Assert.Equal(3, this.data.AddImage(job, 1, this.data.MainImage).CrcList.Count);
+                Directory.CreateDirectory("Plugins");
+                File.Copy(typeof(BrokenPluginOptions).Assembly.Location, Path.Combine("Plugins", "Broken.dll"));
+                Assert.Empty(new PluginsOptionsPresenter().PluginOptions);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = working;
+            }
         }
 
         [Fact]
@@ -252,6 +309,22 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                 archive.ExtractFile("PSV-SN-1/AHSettings.xml", stream);
                 Assert.Equal(new byte[] { 4 }, stream.ToArray());
             }
+        }
+
+        /// <summary>A plug-in that cannot be made: its settings file is unreadable.</summary>
+        [Export(typeof(IPluginOptions))]
+        public class BrokenPluginOptions : IPluginOptions
+        {
+            public BrokenPluginOptions()
+            {
+                throw new IOException("settings file unreadable");
+            }
+
+            public string Name { get; private set; }
+
+            public bool Load() { return true; }
+
+            public bool Save() { return true; }
         }
 
         private static string Crc32(byte[] bytes)

@@ -91,7 +91,7 @@ namespace AlbeRo.Viper.DriverInterface.Driver
 
         /// <summary>
         /// Completes the driver once: links each setting to its operation, gives settings without a value their
-        /// default, and sets AdapterId to the first of AdapterIds when it is not set.
+        /// default, and sets AdapterId to the only one of AdapterIds when it is not set (of several, the user picks one).
         /// </summary>
         public void InitOnce()
         {

@@ -220,7 +220,7 @@ namespace AlbeRo.Viper.ProgrammerInterface.Data
                 errors.Add(new DriverValidationError(DriverValidationError.NoImage,
                     string.Format("Image {0} in region {1} has no image file.", number, region.Name)));
             }
-            else if (!range.IsJobPackage && range.SubRangeIndexes.Count == 0 && !string.IsNullOrEmpty(range.UserDataPath) && !File.Exists(range.UserDataPath))
+            else if (!range.IsJobPackage && (range.SubRangeIndexes == null || range.SubRangeIndexes.Count == 0) && !string.IsNullOrEmpty(range.UserDataPath) && !File.Exists(range.UserDataPath))
             {
                 errors.Add(new DriverValidationError(DriverValidationError.MissingImage,
                     string.Format("Image file {0} of region {1} does not exist.", range.UserDataPath, region.Name)));

@@ -110,7 +110,8 @@ namespace AlbeRo.Viper.DriverManagement
 
         /// <summary>
         /// Widens each run found by <see cref="ScanFile"/> to whole blocks of <see cref="MinSubRegionSize"/>
-        /// (counted from <see cref="FileStartOffset"/>, clipped to the scanned part) and joins runs that then
+        /// (counted from <see cref="FileStartOffset"/>, clipped to <see cref="FileStartOffset"/> + <see cref="FileLoadLength"/>,
+        /// which may reach past the file's end into the 4 KiB padding the caller rounds to) and joins runs that then
         /// touch, i.e. that were separated by less than one block of blank bytes; fills <see cref="TrimmedNonBlankRunList"/>.
         /// </summary>
         public void TrimBlankRuns()

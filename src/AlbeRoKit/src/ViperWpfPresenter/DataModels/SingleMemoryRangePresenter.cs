@@ -126,8 +126,11 @@ namespace AlbeRo.Viper.WpfPresenter
 
             this.catalog = new AggregateCatalog();
 
-            this.catalog.Catalogs.Add(
-                new DirectoryCatalog(Path.Combine(Environment.CurrentDirectory, "Plugins"), "*.dll"));
+            if (Directory.Exists(Plugins.PluginDirectory))
+            {
+                this.catalog.Catalogs.Add(
+                    new DirectoryCatalog(Path.Combine(Environment.CurrentDirectory, "Plugins"), "*.dll"));
+            }
 
             this.container = new CompositionContainer(this.catalog);
 
@@ -138,6 +141,7 @@ namespace AlbeRo.Viper.WpfPresenter
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                this.plugin = new List<ICrcPluginBase>();
             }
 
             // Load built in CRCs
@@ -727,7 +731,7 @@ namespace AlbeRo.Viper.WpfPresenter
                                     this.FileStartOffset + this.FileLoadLength);
 
                         this.range.SubRangeIndexes.Add(
-                                new MemorySubRange(trimmedFile, this.range.StartByteOffset, this.FileStartOffset, this.FileLoadLength, 0));
+                                new MemorySubRange(trimmedFile, this.range.StartByteOffset, 0, this.FileLoadLength, 0));
                     }
                 }
             }
@@ -789,9 +793,9 @@ namespace AlbeRo.Viper.WpfPresenter
                                 return;
                             }
 
-                            if ((this.range.ByteLength - totalCount) < maxRead)
+                            if (count < maxRead)
                             {
-                                var subBuffer = new byte[this.range.ByteLength - totalCount];
+                                var subBuffer = new byte[count];
                                 Buffer.BlockCopy(buffer, 0, subBuffer, 0, subBuffer.Length);
                                 accumulatedCrc = crc.ComputeCrc(subBuffer, ~accumulatedCrc);
                             }
@@ -809,7 +813,7 @@ namespace AlbeRo.Viper.WpfPresenter
             }
             else
             {
-                using (var file = new FileStream(this.UserDataPath, FileMode.Open))
+                using (var file = new FileStream(this.UserDataPath, FileMode.Open, FileAccess.Read))
                 {
                     this.CrcValue = crc.ComputeCrc(file, this.FileStartOffset, this.FileStartOffset + this.FileLoadLength);
                 }

@@ -20,6 +20,7 @@ namespace AlbeRo.Viper.WpfPresenter
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                this.PluginOptions = new ObservableCollection<IPluginOptions>();
             }
 
             foreach (var po in this.PluginOptions)
@@ -39,8 +40,13 @@ namespace AlbeRo.Viper.WpfPresenter
             }
         }
 
-        public void SavePluginSettings()
+        /// <summary>
+        /// Saves the settings of each plugin.
+        /// </summary>
+        /// <returns>False when saving a plugin's settings threw an error.</returns>
+        public bool SavePluginSettings()
         {
+            var saved = true;
             foreach (var t in this.PluginOptions)
             {
                 try
@@ -53,8 +59,11 @@ namespace AlbeRo.Viper.WpfPresenter
                 catch (Exception e)
                 {
                     Console.WriteLine("Fatal error saving {0}\r\n{1}", t.Name, e.Message);
+                    saved = false;
                 }
             }
+
+            return saved;
         }
     }
 }
