@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
 using System.Threading;
+using System.Xml;
 using AlbeRo.Viper.Data.Helpers;
 using AlbeRo.Viper.ProgrammerInterface.Data;
 using AlbeRo.Viper.UI.Service.Provider.SQLite;
@@ -171,6 +174,8 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                     return folder;
                 };
                 var algos = algoFolder(new[] { "SampleFlash.algpkg" });
+                File.WriteAllBytes(Path.Combine(algos, "Same.algpkg"), new byte[0]);
+                File.WriteAllBytes(Path.Combine(algos, "Other.algpkg"), new byte[0]);
 
                 var creator = new JobCreatorPresenter(jobs, algos, null, s => { });
                 EnsureSimulator(creator);
@@ -187,12 +192,22 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                     creator.LoadAlgoList("no such part");
                     WaitFor(() => !creator.IsBusy);
                     Assert.Empty(creator.AlgoList);
+                    creator.LoadAlgoList(null);
+                    WaitFor(() => !creator.IsBusy);
+                    Assert.Single(creator.AlgoList);
                     creator.LoadAlgoList(algo.DeviceMenuName.ToLowerInvariant());
                     WaitFor(() => !creator.IsBusy);
                     Assert.Single(creator.AlgoList);
                     Assert.True(creator.LoadDeviceList(string.Empty));
                     WaitFor(() => !creator.IsBusy);
                     Assert.Equal(algo.DeviceMenuName, creator.DeviceList.Single().DeviceMenuName);
+
+                    // Packages whose content arrives after their file was made (the watcher sees no change) reach the device
+                    // list through the 5 s index poll: one row a device.
+                    File.WriteAllBytes(Path.Combine(algos, "Same.algpkg"), Package(20014564376584, "SF25N08"));
+                    File.WriteAllBytes(Path.Combine(algos, "Other.algpkg"), Package(20031744245767, "SF25N16"));
+                    WaitFor(() => creator.DeviceList.Any(d => d.DeviceMenuName == "SF25N16"));
+                    Assert.Equal(new[] { "SF25N08", "SF25N16" }, creator.DeviceList.Select(d => d.DeviceMenuName));
 
                     // Create: refused without an image, saved with one, then listed.
                     creator.CreateNewJob(0);
@@ -207,6 +222,11 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
 
                     // Edit and re-save.
                     Assert.NotNull(creator.SelectJobByJobName("Created"));
+                    var selected = creator.SelectedJobPresenter.GetSelectedJob();
+                    selected.ArchiveMode = JobArchiveMode.ReadyToPerform;
+                    Assert.False(creator.EditSelectedJob());
+                    Assert.Equal("Cannot edit archived job that is in the Ready state.", creator.StatusText);
+                    selected.ArchiveMode = JobArchiveMode.Disabled;
                     Assert.True(creator.EditSelectedJob());
                     creator.NewJobPresenter.Description = "Edited once";
                     Assert.True(creator.SaveJobToDisk(), creator.StatusText);
@@ -315,6 +335,36 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             }
 
             return job.FilePath;
+        }
+
+        /// <summary>
+        /// A signed algorithm package of the sample algorithm with another driver id and part name (data/README.md).
+        /// </summary>
+        private static byte[] Package(ulong driverId, string part)
+        {
+            var doc = new XmlDocument { PreserveWhitespace = true };
+            doc.Load(Path.Combine(PackageTestData.AlgoDirectory, "SampleFlash.xml"));
+            doc.SelectSingleNode("/Driver/DriverId").InnerText = driverId.ToString();
+            foreach (XmlNode node in doc.SelectNodes("/Driver/DeviceMenuName|/Driver/PartNames/PartName"))
+            {
+                node.InnerText = part;
+            }
+
+            var key = new DSACryptoServiceProvider(1024);
+            var signed = new SignedXml(doc) { SigningKey = key, KeyInfo = new KeyInfo() };
+            var reference = new Reference(string.Empty);
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+            signed.AddReference(reference);
+            signed.KeyInfo.AddClause(new DSAKeyValue(key));
+            signed.ComputeSignature();
+            doc.DocumentElement.AppendChild(doc.ImportNode(signed.GetXml(), true));
+            using (var zip = new Ionic.Zip.ZipFile())
+            using (var stream = new MemoryStream())
+            {
+                zip.AddEntry("driver.xml", doc.OuterXml);
+                zip.Save(stream);
+                return stream.ToArray();
+            }
         }
 
         private static void Load(JobRunnerPresenter runner, string filter)

@@ -42,6 +42,8 @@ namespace AlbeRo.Viper.WpfPresenter
         private AlgoListLoader InternalAlgoLoader;
 
         private BackgroundWorker AlgoLoaderBackgroundWorker;
+
+        private FileSystemWatcher AlgoFileWatcher;
         
         private DriverInfo _currentAlgo;
 
@@ -253,6 +255,7 @@ namespace AlbeRo.Viper.WpfPresenter
             watcher.Deleted += handler;
             watcher.Created += handler;
             watcher.EnableRaisingEvents = true;
+            this.AlgoFileWatcher = watcher;
         }
 
         /// <summary>
@@ -261,6 +264,13 @@ namespace AlbeRo.Viper.WpfPresenter
         /// </summary>
         protected void UpdateAlgoList()
         {
+            if (this.UiDispatcher != null && !this.UiDispatcher.CheckAccess())
+            {
+                // The bound lists are compared and changed on the UI thread only.
+                this.UiDispatcher.Invoke(new Action(this.UpdateAlgoList));
+                return;
+            }
+
             Logger.Debug("Algo list updated!");
 
             DriverInfo[] newAlgos, deletedAlgos, newDevices, deletedDevices;
@@ -395,7 +405,15 @@ namespace AlbeRo.Viper.WpfPresenter
 		/// </summary>
 		public void AlgoLoaderBackgroundWorkerWorkCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-            foreach (var algo in this.InternalAlgoLoader.LoadedAlgos)
+            if (e.Error != null)
+            {
+                this.StatusText = "Error indexing algorithms.";
+                Logger.DebugException(this.StatusText, e.Error);
+                this.IsBusy = false;
+                return;
+            }
+
+            foreach (var algo in this.InternalAlgoLoader.LoadedAlgos ?? Enumerable.Empty<DriverInfo>())
 		    {
 		        if (this.InternalAlgoLoader.DeviceList)
 		        {
@@ -473,7 +491,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 InternalAlgoLoader.DeviceFilterDevicePackage = String.Empty;
                 InternalAlgoLoader.DeviceFilterPartname = String.Empty;
             }
-            return false;
+            return selectedDevice is DriverInfo;
         }
 
         /// <summary>
@@ -512,6 +530,7 @@ namespace AlbeRo.Viper.WpfPresenter
             {
                 this.DirectoryPresenter.AlgoDirectory = this.DirectoryPresenter.NewAlgoDirectory;
                 this.InternalAlgoLoader.AlgoDir = this.DirectoryPresenter.AlgoDirectory;
+                this.AlgoFileWatcher.Path = this.DirectoryPresenter.AlgoDirectory;
                 this.InternalAlgoLoader.FilesChanged = true;
 
                 this.ClearAlgoIndex();
@@ -538,7 +557,7 @@ namespace AlbeRo.Viper.WpfPresenter
         {
             IProgrammingJob selectedJob = this.SelectedJobPresenter.GetSelectedJob();
             
-            if (selectedJob.MinRuntimeVersion <= Version)
+            if (selectedJob.MinRuntimeVersion <= Version && selectedJob.ArchiveMode != JobArchiveMode.ReadyToPerform)
             {
                 IProgrammingJob newJob = null;
                 try
@@ -884,7 +903,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     
                     // Wait half a second between retries.
                     Thread.Sleep(500);
-                    if (++counter == 5)
+                    if (counter == 4)
                     {
                         Logger.Warn(tempJobPath + " is still locked after waiting for archive to close.");
 						cleanFilesCreate = true;
@@ -1347,90 +1366,99 @@ namespace AlbeRo.Viper.WpfPresenter
             /// <param name="e">The rrguments for this event.</param>
             public void LoadAlgoList(object sender, DoWorkEventArgs e)
             {
-                if (this.isIndexing)
+                lock (this)
                 {
-                    return;
-                }
-                else
-                {
-                    this.isIndexing = true;
-                }
-
-                if (sender is BackgroundWorker)
-                {
-                    Action<string, int> uiUpdater = (uiString, progress) =>
-                        {
-                            BackgroundWorker worker = sender as BackgroundWorker;
-                            if (worker != null && worker.IsBusy)
-                            {
-                                try
-                                {
-                                    worker.ReportProgress(progress, uiString);
-                                }
-                                catch (Exception)
-                                {
-                                    Logger.Error("Error updating Algorithm indexing progress");
-                                }
-                            }
-                        };
-                    this.algoSvc.UIProgress = uiUpdater;
-                }
-
-                if (e != null && e.Argument != null)
-                {
-                    _filter = e.Argument as string;
-                }
-
-                if (!string.IsNullOrEmpty(_filter))
-                {
-                    _filter = _filter.Trim();
-                }
-
-                // Update the index if there were file changes.
-                var pathsToIndex = new[] { this.AlgoDir };
-                if (this._filesChanged)
-                {
-                    this.algoSvc.IndexDrivers(pathsToIndex);
-                    this._filesChanged = false;
-                }
-
-                IEnumerable<DriverInfo> returnSearch = string.IsNullOrEmpty(_filter) ? this.algoSvc.GetAllDrivers() : this.algoSvc.SearchDriverIndex(_filter);
-                List<DriverInfo> activeAlgoSearch = new List<DriverInfo>(returnSearch);
-
-                // This would be a nice LINQ but it breaks with deferred execution
-                foreach (DriverInfo algo in returnSearch.ToArray())
-                {
-                    if (algo.PartNames.Count > 1)
+                    if (this.isIndexing)
                     {
-                        foreach (string partName in algo.PartNames)
-                        {
-                            DriverInfo newAlgo = DriverInfo.DeepCopy(algo);
-                            newAlgo.PartNameDuplicate = true;
-                            newAlgo.PartNames = new List<string>();
-                            newAlgo.PartNames.Add(partName);
-                            newAlgo.DeviceMenuName = partName;
-                            activeAlgoSearch.Insert(activeAlgoSearch.IndexOf(algo), newAlgo);
-                        }
+                        return;
+                    }
+                    else
+                    {
+                        this.isIndexing = true;
                     }
                 }
-                returnSearch = activeAlgoSearch;
 
-                if (this.DeviceList)
+                try
                 {
-                    returnSearch =
-                        returnSearch.GroupBy(
-                            g =>
-                            new {g.DevicePackage, g.DeviceMenuName, g.AdapterId}).Select(
-                                g => g.First());
-                }
+                    if (sender is BackgroundWorker)
+                    {
+                        Action<string, int> uiUpdater = (uiString, progress) =>
+                            {
+                                BackgroundWorker worker = sender as BackgroundWorker;
+                                if (worker != null && worker.IsBusy)
+                                {
+                                    try
+                                    {
+                                        worker.ReportProgress(progress, uiString);
+                                    }
+                                    catch (Exception)
+                                    {
+                                        Logger.Error("Error updating Algorithm indexing progress");
+                                    }
+                                }
+                            };
+                        this.algoSvc.UIProgress = uiUpdater;
+                    }
 
-                if (this.DeviceFilterPartname != string.Empty && this.DeviceFilterDevicePackage != String.Empty)
-                {
-                    returnSearch = returnSearch.Where(x => x.DeviceMenuName == this.DeviceFilterPartname && x.DevicePackage == DeviceFilterDevicePackage);
-                }
+                    if (e != null)
+                    {
+                        _filter = e.Argument as string;
+                    }
+
+                    if (!string.IsNullOrEmpty(_filter))
+                    {
+                        _filter = _filter.Trim();
+                    }
+
+                    // Update the index if there were file changes.
+                    var pathsToIndex = new[] { this.AlgoDir };
+                    if (this._filesChanged)
+                    {
+                        this.algoSvc.IndexDrivers(pathsToIndex);
+                        this._filesChanged = false;
+                    }
+
+                    IEnumerable<DriverInfo> returnSearch = string.IsNullOrEmpty(_filter) ? this.algoSvc.GetAllDrivers() : this.algoSvc.SearchDriverIndex(_filter);
+                    List<DriverInfo> activeAlgoSearch = new List<DriverInfo>(returnSearch);
+
+                    // This would be a nice LINQ but it breaks with deferred execution
+                    foreach (DriverInfo algo in returnSearch.ToArray())
+                    {
+                        if (algo.PartNames.Count > 1)
+                        {
+                            foreach (string partName in algo.PartNames)
+                            {
+                                DriverInfo newAlgo = DriverInfo.DeepCopy(algo);
+                                newAlgo.PartNameDuplicate = true;
+                                newAlgo.PartNames = new List<string>();
+                                newAlgo.PartNames.Add(partName);
+                                newAlgo.DeviceMenuName = partName;
+                                activeAlgoSearch.Insert(activeAlgoSearch.IndexOf(algo), newAlgo);
+                            }
+                        }
+                    }
+                    returnSearch = activeAlgoSearch;
+
+                    if (this.DeviceList)
+                    {
+                        returnSearch =
+                            returnSearch.GroupBy(
+                                g =>
+                                new {g.DevicePackage, g.DeviceMenuName, g.AdapterId}).Select(
+                                    g => g.First());
+                    }
+
+                    if (this.DeviceFilterPartname != string.Empty && this.DeviceFilterDevicePackage != String.Empty)
+                    {
+                        returnSearch = returnSearch.Where(x => x.DeviceMenuName == this.DeviceFilterPartname && x.DevicePackage == DeviceFilterDevicePackage);
+                    }
                 
-                this.LoadedAlgos = returnSearch;
-                this.isIndexing = false;
+                    this.LoadedAlgos = returnSearch;
+                }
+                finally
+                {
+                    this.isIndexing = false;
+                }
             }
 
             /// <summary>
@@ -1451,7 +1479,7 @@ namespace AlbeRo.Viper.WpfPresenter
             {
                 if (this.algoSvc.HasAlgosChanged())
                 {
-                    this.LoadedAlgos = string.IsNullOrEmpty(_filter) ? this.algoSvc.GetAllDrivers() : this.algoSvc.SearchDriverIndex(_filter);
+                    this.LoadAlgoList(null, null);
 
                     return true;
                 }
