@@ -118,7 +118,8 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             {
                 var other = NewFolder("other");
                 File.Copy(MakeJob(data, "Gamma"), Path.Combine(other, "Gamma.jobpkg"));
-                var runner = NewRunner(NewFolder("jobs"));
+                var jobs = NewFolder("jobs");
+                var runner = NewRunner(jobs);
                 try
                 {
                     Load(runner, string.Empty);
@@ -134,6 +135,16 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                     WaitFor(() => !runner.IsBusy);
                     Assert.Equal(new[] { "Gamma" }, runner.JobList.Select(j => j.JobName));
                     Assert.True(File.Exists(Path.Combine(other, SqLiteProvider.JobIndexFileName)));
+
+                    // Notes saved now go into the new folder's index, not the old one's
+                    Assert.NotNull(runner.SelectJobByJobName("Gamma"));
+                    runner.SelectedJobPresenter.OperatorNotes = "Gamma notes";
+                    runner.SaveNotes(string.Empty);
+                    WaitFor(() => !runner.IsBusy);
+                    using (var oldIndex = new SqLiteProvider(jobs, string.Empty, string.Empty))
+                        Assert.Empty(oldIndex.GetAllJobs());
+                    using (var newIndex = new SqLiteProvider(other, string.Empty, string.Empty))
+                        Assert.Equal("Gamma notes", newIndex.GetAllJobs().Single().Notes);
 
                     runner.DbgDeleteSelectedJob(0);
                     WaitFor(() => !runner.IsBusy && runner.JobList.Count == 0);

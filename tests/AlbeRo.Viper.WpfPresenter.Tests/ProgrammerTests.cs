@@ -175,6 +175,22 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         }
 
         [Fact]
+        public void PollClosesTheChannelOfABusyProgrammer()
+        {
+            StartStandIn("127.0.0.7");
+            var service = new WcfProgrammerClient().Connect(new EndpointAddress("http://127.0.0.7:8080/Programmer"));
+            service.LoadJob(new ProgrammerInterface.Service.JobRequestV1 { JobId = "busy", RunType = ProgrammerInterface.Data.Metrics.RunType.Cache });
+            WcfHelper.Close(service);
+            var channels = WcfProgrammerClient.channelCount;
+            var runner = NewRunner();
+            Add(runner, "127.0.0.7", "Busy 7", false);
+
+            // Two polls (every 5 s) find it busy; their channels are closed.
+            Thread.Sleep(11000);
+            WaitFor(() => WcfProgrammerClient.channelCount <= channels, 5);
+        }
+
+        [Fact]
         public void LogsOfEachProgrammerAndTheHostGoIntoOneArchive()
         {
             StartStandIn("127.0.0.6");

@@ -82,6 +82,11 @@ namespace AlbeRo.Viper.WpfPresenter
         private static AutoResetEvent fileWatcherEvent;
 
         /// <summary>
+        /// The watcher of the job directory.
+        /// </summary>
+        private FileSystemWatcher jobFileWatcher;
+
+        /// <summary>
         /// The job runner used for the current job.
         /// </summary>
         private IJobRunner _jobRunner;
@@ -100,7 +105,7 @@ namespace AlbeRo.Viper.WpfPresenter
             displayProgressBar = new ChangeNotifier<bool>(() => DisplayProgressBar, NotifyAction);
             showOverallSpeed = new ChangeNotifier<bool>(() => ShowOverallSpeed, NotifyAction);
             selectedPresenterMode = new ChangeNotifier<int>(() => SelectedPresenterMode, NotifyAction);
-            _licenseText = new ChangeNotifier<string>(() => LicenseStatusText, NotifyAction);
+            _licenseText = new ChangeNotifier<string>(() => LicenseText, NotifyAction);
             _changeLog = new ChangeNotifier<string>(() => ChangeLog, NotifyAction);
             _showArchivedJobs = new ChangeNotifier<bool>(() => ShowArchivedJobs, NotifyAction);
             _showReadyArchivedJobs = new ChangeNotifier<bool>(() => ShowReadyArchivedJobs, NotifyAction);
@@ -192,6 +197,7 @@ namespace AlbeRo.Viper.WpfPresenter
         {
             fileWatcherEvent = new AutoResetEvent(true);
             var fsw = new FileSystemWatcher(this.DirectoryPresenter.JobDirectory);
+            this.jobFileWatcher = fsw;
 
             // All events will indicate something has been changed
             FileSystemEventHandler eh = (s, e) =>
@@ -817,7 +823,7 @@ namespace AlbeRo.Viper.WpfPresenter
         public object SelectJobByJobName(string JobName)
         {
             //I wouldn't mind this being a list, just in case of several copies of a filter.
-            var filterJob = JobList.SingleOrDefault(j => j.JobName.Equals(JobName, StringComparison.OrdinalIgnoreCase));
+            var filterJob = JobList.FirstOrDefault(j => j.JobName.Equals(JobName, StringComparison.OrdinalIgnoreCase));
                 
             //Return null if there is no match or the selection did not actually select.
             if(!SelectJobByItem(filterJob))
@@ -894,12 +900,15 @@ namespace AlbeRo.Viper.WpfPresenter
             if(string.IsNullOrEmpty(result))
             {
                 DirectoryPresenter.JobDirectory = DirectoryPresenter.NewJobDirectory;
+                this.jobFileWatcher.Path = DirectoryPresenter.JobDirectory;
 
                 InternalJobLoader.JobDir = DirectoryPresenter.JobDirectory;
                 JobIndexDirectory = InternalJobLoader.JobDir;
 
                 SqLiteProvider.Dispose();
                 SqLiteProvider = new SqLiteProvider(JobIndexDirectory, AlgorithmIndexDirectory, ProgrammerIndexDirectory);
+                this.InternalProgrammerProvider = this.SqLiteProvider;
+                this.InternalProgrammingJobProvider = this.SqLiteProvider;
 
                 InternalJobService = new JobService(this.InternalJobPackager, this.SqLiteProvider);
 
@@ -991,6 +1000,7 @@ namespace AlbeRo.Viper.WpfPresenter
                         {
                             if (service.IsBusy)
                             {
+                                WcfHelper.Close(service);
                                 return;
                             }
                             
@@ -1036,6 +1046,13 @@ namespace AlbeRo.Viper.WpfPresenter
         {
             JobInfo[] newJobs;
             JobInfo[] deletedJobs;
+
+            if (this.UiDispatcher != null && !this.UiDispatcher.CheckAccess())
+            {
+                // The job list belongs to the UI thread: compare it and change it there
+                this.UiDispatcher.Invoke(new Action(this.UpdateJobList));
+                return;
+            }
 
             Console.WriteLine(@"Job list updated!");
             if (InternalJobLoader.LoadedJobs == null)
@@ -1322,6 +1339,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     var endpointAddress = new EndpointAddress(baseAddress);
                     var remoteProgrammer = client.Connect(endpointAddress);
                     remoteProgrammer.SystemHalt();
+                    WcfHelper.Close(remoteProgrammer);
                 }
                 catch (Exception)
                 {
@@ -1348,6 +1366,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 var endpointAddress = new EndpointAddress(baseAddress);
                 var remoteProgrammer = client.Connect(endpointAddress);
                 licenses.Add(ControllerInfo.Deserialize(remoteProgrammer.GetLicense(), true));
+                WcfHelper.Close(remoteProgrammer);
             }
 
             var sb = new StringBuilder();
@@ -1374,6 +1393,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 var endpointAddress = new EndpointAddress(baseAddress);
                 var remoteProgrammer = client.Connect(endpointAddress);
                 licenses.Add(ControllerInfo.Deserialize(remoteProgrammer.GetInterposerLicense(), false));
+                WcfHelper.Close(remoteProgrammer);
             }
 
             var sb = new StringBuilder();
@@ -1400,6 +1420,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 var endpointAddress = new EndpointAddress(baseAddress);
                 var remoteProgrammer = client.Connect(endpointAddress);
                 licenses.Add(ControllerInfo.Deserialize(remoteProgrammer.GetAdapterLicense(dutNum), false));
+                WcfHelper.Close(remoteProgrammer);
             }
 
             var sb = new StringBuilder();
@@ -1427,6 +1448,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 var endpointAddress = new EndpointAddress(baseAddress);
                 var remoteProgrammer = client.Connect(endpointAddress);
                 sb.AppendLine(String.Format("  {0}: {1} ", address.DisplayName, remoteProgrammer.GetAdapterReady(dutNum)));
+                WcfHelper.Close(remoteProgrammer);
             }
             return sb.ToString();
         }
@@ -1453,6 +1475,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 var endpointAddress = new EndpointAddress(baseAddress);
                 var remoteProgrammer = client.Connect(endpointAddress);
                 remoteProgrammer.CloseSockets();
+                WcfHelper.Close(remoteProgrammer);
             }
         }
 
@@ -1470,6 +1493,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 var endpointAddress = new EndpointAddress(baseAddress);
                 var remoteProgrammer = client.Connect(endpointAddress);
                 remoteProgrammer.OpenSockets();
+                WcfHelper.Close(remoteProgrammer);
             }
         }
         /// <summary>
@@ -1498,6 +1522,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 var endpointAddress = new EndpointAddress(baseAddress);
                 var remoteProgrammer = client.Connect(endpointAddress);
                 remoteProgrammer.BlinkLeds();
+                WcfHelper.Close(remoteProgrammer);
             }
         }
 
@@ -1854,7 +1879,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     UiActions.Execute(UiAction.SetBusyState, false);
                     CurrentAHPresenter.IsEnabled = true;
                 }
-            });
+            }).ContinueWith(HandleTaskErrors, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
