@@ -900,7 +900,6 @@ namespace AlbeRo.Viper.WpfPresenter
             if(string.IsNullOrEmpty(result))
             {
                 DirectoryPresenter.JobDirectory = DirectoryPresenter.NewJobDirectory;
-                this.jobFileWatcher.Path = DirectoryPresenter.JobDirectory;
 
                 InternalJobLoader.JobDir = DirectoryPresenter.JobDirectory;
                 JobIndexDirectory = InternalJobLoader.JobDir;
@@ -914,6 +913,7 @@ namespace AlbeRo.Viper.WpfPresenter
 
                 InternalJobLoader = new JobListLoader(DirectoryPresenter.JobDirectory, InternalJobService);
                 CreateJobService();
+                this.jobFileWatcher.Path = DirectoryPresenter.JobDirectory;
 
                 this.ClearJobIndex();
                 this.LoadJobList(filterText);
