@@ -227,7 +227,8 @@ namespace AlbeRo.Viper.WpfPresenter
 
 		public bool Validated()
 		{
-			if (string.IsNullOrEmpty(this.Amount))
+			int amount;
+			if (!int.TryParse(this.Amount, out amount) || amount < 1)
 				return false;
 
 			if (string.IsNullOrEmpty(Package) || File.Exists(Package) == false)
@@ -244,7 +245,8 @@ namespace AlbeRo.Viper.WpfPresenter
 				switch (columnName)
 				{
 					case "Amount":
-						if (string.IsNullOrEmpty(Amount))
+						int amount;
+						if (!int.TryParse(Amount, out amount) || amount < 1)
 							result = string.Format("Please enter a value between 1 and {0}", Int32.MaxValue);
 						break;
 					case "Package":

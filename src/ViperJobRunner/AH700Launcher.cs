@@ -41,7 +41,7 @@ namespace AlbeRo.Viper.WpfPresenter
         #region Constructors
         public AH700Launcher(AHSettings settings, ProgrammerInterface.Data.IProgrammingJob job, int socketCount)
         {
-            Setup(settings, job, socketCount, @"C:\AH700\AH700.exe", new[] { "10.0.0.10" });
+            Setup(settings, job, socketCount, @"C:\AH700", new[] { "10.0.0.10" });
         }
         public AH700Launcher(AHSettings settings, ProgrammerInterface.Data.IProgrammingJob job, int socketCount, string executableLocation)
         {
@@ -86,6 +86,9 @@ namespace AlbeRo.Viper.WpfPresenter
                 return;
             }
 
+            if (_process != null)
+                _process.Dispose();
+
             _process = new Process
             {
                 StartInfo = {
@@ -105,7 +108,15 @@ namespace AlbeRo.Viper.WpfPresenter
             _isRunning = true;
             _process.Exited += ProcessExited;
             _process.EnableRaisingEvents = true;
-            _process.Start();
+            try
+            {
+                _process.Start();
+            }
+            catch
+            {
+                _isRunning = false;
+                throw;
+            }
 
             Logger.Debug("AH700 started with arguments: {0}", _process.StartInfo.Arguments);
         }

@@ -112,6 +112,15 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             var jobIni = Path.Combine(@"C:\Optsrvr\Machine1\Job", job.Name + ".ini");
             File.Delete(jobIni);
 
+            // Without the handler program in its folder the run stops before the handler's job file.
+            var handler = presenter.AHExecutableLocation;
+            presenter.AHExecutableLocation = NewFolder();
+            var missing = new System.Threading.Thread(presenter.RunJob) { IsBackground = true };
+            missing.Start();
+            Assert.True(missing.Join(60000) && WaitFor(() => presenter.StatusText == string.Empty), "run without the handler did not end");
+            Assert.False(File.Exists(jobIni));
+            presenter.AHExecutableLocation = handler;
+
             var run = new System.Threading.Thread(presenter.RunJob) { IsBackground = true };
             run.Start();
             Assert.True(run.Join(60000), "RunJob did not return");
@@ -155,6 +164,15 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             Assert.Matches(@"Overall Device Yield:\s+100%", report);
             Assert.Contains("Job Processing Time:", report);
             Assert.Matches(@"Site 7\s+Programmer\s+: 127.0.0.7:8080\s+Sockets\s+: 8\s+Passed\s+: 20", report);
+
+            // The same handler installed in its default folder (C:\AH700, a folder name here) gives its report too.
+            foreach (var file in Directory.GetFiles(ahFolder, "*", SearchOption.AllDirectories))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(@"C:\AH700" + file.Substring(ahFolder.Length)));
+                File.Copy(file, @"C:\AH700" + file.Substring(ahFolder.Length), true);
+            }
+
+            Assert.True(new AH700Launcher(settings, job, 8).CreateReport(new RunDetails { StartTime = start, EndTime = DateTime.Now }, out report));
         }
 
         [Fact]

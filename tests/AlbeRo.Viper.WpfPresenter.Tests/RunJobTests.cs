@@ -1,12 +1,15 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
+using System.Timers;
 using AlbeRo.Viper.DriverInterface.Driver;
 using AlbeRo.Viper.Programmer.Simulator;
 using AlbeRo.Viper.ProgrammerCommunications;
 using AlbeRo.Viper.ProgrammerCommunications.Client;
+using AlbeRo.Viper.ProgrammerCommunications.Udp;
 using AlbeRo.Viper.ProgrammerInterface.Data;
 using AlbeRo.Viper.ProgrammerInterface.Data.Metrics;
 using AlbeRo.Viper.ProgrammerInterface.Service;
@@ -54,6 +57,48 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
 
             Assert.Equal("Running Job...", presenter.StatusText);
             presenter.CancelBackgroundWorkers();
+        }
+
+        [Fact]
+        public void APollWithNoneAheadOfItRunsAtOnce()
+        {
+            var progress = NewPresenter().JobProgressPresenter;
+            var type = typeof(JobProgressPresenter).GetNestedType("ProgrammerPoller", BindingFlags.NonPublic);
+            var poller = Activator.CreateInstance(type, new ElapsedEventHandler((s, e) => { }));
+            typeof(JobProgressPresenter).GetField("poller", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(progress, poller);
+            type.GetMethod("StartPolling").Invoke(poller, null);
+
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            progress.PollProgrammerHandler(null, null);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 3000);
+        }
+
+        [Fact]
+        public void DownloadPollSkipsAProgrammerTheRebuiltListLacks()
+        {
+            var presenter = NewPresenter();
+            var download = new UdpDownloadStatus { ClientIPAddesses = new[] { "127.0.8.50" }, NumberOfClients = 1, ClientStatus = new[] { CLIENT_DOWNLOAD_STATUS.DOWNLOADING } };
+            typeof(JobProgressPresenter).GetField("jobRunner", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(presenter.JobProgressPresenter, new ProgrammerJobRunner(new NotificationHelper(), null, null, null, () => download, null));
+
+            // The programmer is not among the selected ones, so the rebuilt metrics list leaves it out.
+            presenter.JobProgressPresenter.PollProgrammerHandler(null, null);
+            Assert.Empty(presenter.JobProgressPresenter.ProgrammersWithMetrics);
+        }
+
+        [Fact]
+        public void AFailureWithoutSocketStatusEndsTheProgrammerInError()
+        {
+            var presenter = NewPresenter();
+            var row = new ProgrammerMetricsPresenter(new ProgrammerInfoV1 { IpAddress = "sim90", Name = "sim90" }, NewJob());
+            presenter.JobProgressPresenter.ProgrammersWithMetrics.Add(row);
+            var fault = new ViperExceptions.ViperException(PresenterErrorCodes.UnknownError, "Socket fault") { ErrorFrom = "sim90" };
+            var failed = new ProgrammerStatusV1 { State = ProgrammerState.NotRunning, Errors = new[] { ViperFault.ToViperFault(fault) } };
+
+            typeof(JobProgressPresenter).GetMethod("MetricsAction", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(presenter.JobProgressPresenter, new object[] { failed, row });
+
+            Assert.Equal("Error", row.Status);
+            Assert.Equal("Job completed with error(s) - see Alerts Window.", presenter.StatusText);
         }
 
         [Fact]

@@ -103,19 +103,25 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
             static public void Add(Guid pollGuid)
             {
                 var thisItem = new Tuple<Guid, AutoResetEvent>(pollGuid, new AutoResetEvent(false));
-                ProcessQueue.Enqueue(thisItem);
-                ProcessingItems.TryAdd(thisItem.Item1, thisItem.Item2);
-                if (ProcessQueue.Count == 0)
-                    thisItem.Item2.Set();
+                lock (ProcessQueue)
+                {
+                    ProcessQueue.Enqueue(thisItem);
+                    ProcessingItems.TryAdd(thisItem.Item1, thisItem.Item2);
+                    if (ProcessingItems.Count == 1)
+                        ProcessQueue.Dequeue().Item2.Set();
+                }
 
             }
             static public void SignalNext(Guid pollGuid)
             {
                 AutoResetEvent nxtEvent;
-                if (ProcessingItems.TryRemove(pollGuid, out nxtEvent))
+                lock (ProcessQueue)
                 {
-                    var nextItem = ProcessQueue.Count > 0 ? ProcessQueue.Dequeue() : null;
-                    if (null != nextItem) nextItem.Item2.Set();
+                    if (ProcessingItems.TryRemove(pollGuid, out nxtEvent))
+                    {
+                        var nextItem = ProcessQueue.Count > 0 ? ProcessQueue.Dequeue() : null;
+                        if (null != nextItem) nextItem.Item2.Set();
+                    }
                 }
             }
             static public PollState Wait(Guid pollGuid)
@@ -125,7 +131,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
                 try
                 {
-                    while (ProcessingItems[pollGuid].WaitOne(5000))
+                    while (!ProcessingItems[pollGuid].WaitOne(5000))
                     {
                         if (State == PollState.Exit)
                             break;
@@ -415,6 +421,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                                                     string.Format("http://{0}:8080/Programmer", x.IpAddress));
                                 var p = chosenClient.Connect(address);
                                 var clientCacheJobId = p.LoadJobDescription();
+                                p.Close();
 
                                 if (clientCacheJobId == string.Empty || clientCacheJobId != RunningJob.JobId)
                                     _clientCacheMismatch = true;
@@ -666,7 +673,10 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                 _AHLauncher = new AH700Launcher(CurrentAHSettings, RunningJob, 8 - _disabledDuts.Length, AHExecutableLocation, _activeProgrammers.Select(x => x.IpAddress).ToArray());
 
                 if (!File.Exists(_AHLauncher.FullName))
+                {
                     appPresenter.StatusText = string.Format("Cannot launch AH from '{0}'", _AHLauncher.FullName);
+                    return;
+                }
 
                 if (!CheckForContinueJob())
                 {
@@ -856,14 +866,17 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                 {
                     if (CLIENT_DOWNLOAD_STATUS.COMPLETE != clientInfo.ClientStatus[i])
                     {
-                        ProgrammerMetricsPresenter programmerPresenter = ProgrammersWithMetrics[i];
+                        ProgrammerMetricsPresenter programmerPresenter = ProgrammersWithMetrics.FirstOrDefault(p => p.Programmer.IpAddress.Equals(clientInfo.ClientIPAddesses[i], StringComparison.InvariantCultureIgnoreCase));
+                        if (null == programmerPresenter)
+                            continue;
+
                         var cacheMetric = new AlbeRo.Viper.ProgrammerInterface.Data.Metrics.ProgrammerStatusV1();
                         cacheMetric.IsCache = true;
                         cacheMetric.TotalBytes = (clientInfo.BytesSentSoFar > _actualProgrammingSize) ? _actualProgrammingSize : clientInfo.BytesSentSoFar;
                         cacheMetric.StartTime = clientInfo.StartTime;
                         cacheMetric.CurrentTime = DateTime.Now;
 
-                        Dispatcher.CurrentDispatcher.Invoke(new Action(() =>
+                        (this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher).Invoke(new Action(() =>
                         {
                             this.MetricsAction(cacheMetric, programmerPresenter);
                         }));
@@ -956,7 +969,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                     {
                         if (cacheMetric != null)
                         {
-                            Dispatcher.CurrentDispatcher.Invoke(new Action(() =>
+                            (this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher).Invoke(new Action(() =>
                             {
                                 this.MetricsAction(cacheMetric, programmerPresenter);
                             }));
@@ -964,7 +977,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
                         if (dutMetric != null)
                         {
-                            Dispatcher.CurrentDispatcher.Invoke(new Action(() =>
+                            (this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher).Invoke(new Action(() =>
                             {
                                 this.MetricsAction(dutMetric, programmerPresenter);
                             }));
@@ -1028,19 +1041,19 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
             {
                 if (programmerStatus.Errors.Count(e => null != e && e.ErrorCode == ProgrammingComplete) > 0)
                 {
-                    if (programmerStatus.Errors.Count(e => e.ErrorCode == ProgrammingComplete) > 1)
+                    if (programmerStatus.Errors.Count(e => null != e && e.ErrorCode == ProgrammingComplete) > 0)
                     {
                         Logger.Info("ProgrammingComplete signalled: " + programmerPresenter.Name);
                         programmerPresenter.ProgrammingComplete = true;
                     }
-                    errors = new List<ViperFault>(programmerStatus.Errors.Where(error => error.ErrorCode != ViperException.GetErrorCodeValue(ErrorCodes.ProgrammingJobComplete)
+                    errors = new List<ViperFault>(programmerStatus.Errors.Where(error => null != error && error.ErrorCode != ViperException.GetErrorCodeValue(ErrorCodes.ProgrammingJobComplete)
                                  && error.ErrorCode != ViperException.GetErrorCodeValue(ErrorCodes.DutPass)
                                  && error.ErrorCode != ViperException.GetErrorCodeValue(ErrorCodes.ProgrammingJobIdle)));
                 }
                 else
                 {
                     if (programmerStatus.Errors.Count(e => null != e) > 0)
-                        errors = new List<ViperFault>(programmerStatus.Errors);
+                        errors = new List<ViperFault>(programmerStatus.Errors.Where(e => null != e));
                 }
             }
 
@@ -1243,7 +1256,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
             }
 
             var errorMessages = new StringBuilder();
-            foreach (var failedDut in programmerStatus.DutStatus.Where(d => d.DutState == AlbeRo.Viper.DriverInterface.Driver.DutState.Fail))
+            foreach (var failedDut in (programmerStatus.DutStatus ?? new DutStatusV1[0]).Where(d => d.DutState == AlbeRo.Viper.DriverInterface.Driver.DutState.Fail))
             {
                 var errorMessage = string.Format("Dut {0} has failed on {1}", failedDut.DutId, programmerPresenter.Programmer.DisplayName);
                 Logger.Error(errorMessage);
@@ -1251,7 +1264,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                 alertsDisplayed = true;
             }
 
-            foreach (var overcurrentDut in programmerStatus.DutStatus.Where(d => d.DutState == AlbeRo.Viper.DriverInterface.Driver.DutState.OverCurrent))
+            foreach (var overcurrentDut in (programmerStatus.DutStatus ?? new DutStatusV1[0]).Where(d => d.DutState == AlbeRo.Viper.DriverInterface.Driver.DutState.OverCurrent))
             {
                 var errorMessage = string.Format("Dut {0} overcurrent on {1}", overcurrentDut.DutId, programmerPresenter.Programmer.DisplayName);
                 Logger.Error(errorMessage);
@@ -1364,7 +1377,10 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                 foreach (var subRange in range.SubRangeIndexes)
                 {
                     if (range.Fill && runType != RunType.Cache)
+                    {
                         byteCount += range.FillLength;
+                        break;
+                    }
                     else
                         byteCount += subRange.ByteLength;
                 }
@@ -1385,7 +1401,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
                 var programmerStatus = new ProgrammerStatusV1 { Errors = new[] { ViperFault.ToViperFault(viperException) }, State = ProgrammerState.NotRunning };
                 var presenter = ProgrammersWithMetrics.SingleOrDefault(p => p.Programmer.DisplayName.Equals(viperException.ErrorFrom) || p.Programmer.IpAddress.Equals(viperException.ErrorFrom));
-                Dispatcher.CurrentDispatcher.Invoke(new Action(() =>
+                (this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher).Invoke(new Action(() =>
                     {
                         MetricsAction(programmerStatus, presenter);
                     }));
@@ -1404,7 +1420,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         var viperException = e as ViperException;
                         var programmerStatus = new ProgrammerStatusV1 { Errors = new[] { ViperFault.ToViperFault(viperException) }, State = ProgrammerState.NotRunning };
                         var metrics = ProgrammersWithMetrics.SingleOrDefault(p => p.Programmer.DisplayName.Equals(viperException.ErrorFrom) || p.Programmer.IpAddress.Equals(viperException.ErrorFrom));
-                        Dispatcher.CurrentDispatcher.Invoke(new Action(() =>
+                        (this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher).Invoke(new Action(() =>
                         {
                             MetricsAction(programmerStatus, metrics);
                         }));
@@ -2575,7 +2591,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         doc.Save(memStream);
                         memStream.Seek(0, SeekOrigin.Begin);
 
-                        using (var archive = new SevenZipArchiveFactory().CreateArchive())
+                        using (var archive = new SevenZipArchiveFactory().ExtractArchive(archiveFilePath))
                         {
                             if (archive.ContainsEntry(filename))
                             {
