@@ -95,10 +95,18 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             var fault = new ViperExceptions.ViperException(PresenterErrorCodes.UnknownError, "Socket fault") { ErrorFrom = "sim90" };
             var failed = new ProgrammerStatusV1 { State = ProgrammerState.NotRunning, Errors = new[] { ViperFault.ToViperFault(fault) } };
 
-            typeof(JobProgressPresenter).GetMethod("MetricsAction", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(presenter.JobProgressPresenter, new object[] { failed, row });
+            var update = typeof(JobProgressPresenter).GetMethod("MetricsAction", BindingFlags.NonPublic | BindingFlags.Instance);
+            update.Invoke(presenter.JobProgressPresenter, new object[] { failed, row });
 
             Assert.Equal("Error", row.Status);
             Assert.Equal("Job completed with error(s) - see Alerts Window.", presenter.StatusText);
+
+            // A lost programmer leaves the list with its own message.
+            fault = new ViperExceptions.ViperException(PresenterErrorCodes.LostConnection, "Error: Lost contact with programmer at: sim90") { ErrorFrom = "sim90" };
+            failed.Errors = new[] { ViperFault.ToViperFault(fault) };
+            update.Invoke(presenter.JobProgressPresenter, new object[] { failed, row });
+            Assert.Equal(fault.ErrorMessage, presenter.StatusText);
+            Assert.Empty(presenter.JobProgressPresenter.ProgrammersWithMetrics);
         }
 
         [Fact]

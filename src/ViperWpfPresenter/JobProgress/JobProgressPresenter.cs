@@ -1059,7 +1059,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
             if (errors.Count > 0)
             {
-                if (errors.Count(e => e.ErrorCode.Equals(PresenterErrorCodes.LostConnection)) > 0)
+                if (errors.Count(e => e.ErrorCode == ViperException.GetErrorCodeValue(PresenterErrorCodes.LostConnection)) > 0)
                 {
                     UpdateProgrammerListStatus(errors[0].ErrorFrom, "No Contact");
                     appPresenter.StatusText = errors[0].ErrorMessage;
