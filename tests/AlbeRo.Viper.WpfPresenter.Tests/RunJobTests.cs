@@ -84,6 +84,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             // The programmer is not among the selected ones, so the rebuilt metrics list leaves it out.
             presenter.JobProgressPresenter.PollProgrammerHandler(null, null);
             Assert.Empty(presenter.JobProgressPresenter.ProgrammersWithMetrics);
+            presenter.ProgrammerListPresenter.RemoveProgrammer(presenter.ProgrammerListPresenter.ProgrammerList.First(p => p.IpAddress == "127.0.8.50"));
         }
 
         [Fact]
