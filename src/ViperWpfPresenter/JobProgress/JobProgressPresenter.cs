@@ -152,6 +152,15 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
         public IProgrammingJob RunningJob { get; private set; }
 
         private JobRunnerPresenter appPresenter;
+
+        /// <summary>
+        /// Where the metrics rows are changed: the view's dispatcher, or without a view the current thread's.
+        /// </summary>
+        private Dispatcher MetricsDispatcher
+        {
+            get { return this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher; }
+        }
+
         private ManualResetEvent jobDoneEvent;
         private CancellationTokenSource cancelToken;
         private ProgrammerPoller poller;
@@ -876,7 +885,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         cacheMetric.StartTime = clientInfo.StartTime;
                         cacheMetric.CurrentTime = DateTime.Now;
 
-                        (this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher).Invoke(new Action(() =>
+                        this.MetricsDispatcher.Invoke(new Action(() =>
                         {
                             this.MetricsAction(cacheMetric, programmerPresenter);
                         }));
@@ -969,7 +978,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                     {
                         if (cacheMetric != null)
                         {
-                            (this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher).Invoke(new Action(() =>
+                            this.MetricsDispatcher.Invoke(new Action(() =>
                             {
                                 this.MetricsAction(cacheMetric, programmerPresenter);
                             }));
@@ -977,7 +986,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
                         if (dutMetric != null)
                         {
-                            (this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher).Invoke(new Action(() =>
+                            this.MetricsDispatcher.Invoke(new Action(() =>
                             {
                                 this.MetricsAction(dutMetric, programmerPresenter);
                             }));
@@ -1041,11 +1050,8 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
             {
                 if (programmerStatus.Errors.Count(e => null != e && e.ErrorCode == ProgrammingComplete) > 0)
                 {
-                    if (programmerStatus.Errors.Count(e => null != e && e.ErrorCode == ProgrammingComplete) > 0)
-                    {
-                        Logger.Info("ProgrammingComplete signalled: " + programmerPresenter.Name);
-                        programmerPresenter.ProgrammingComplete = true;
-                    }
+                    Logger.Info("ProgrammingComplete signalled: " + programmerPresenter.Name);
+                    programmerPresenter.ProgrammingComplete = true;
                     errors = new List<ViperFault>(programmerStatus.Errors.Where(error => null != error && error.ErrorCode != ViperException.GetErrorCodeValue(ErrorCodes.ProgrammingJobComplete)
                                  && error.ErrorCode != ViperException.GetErrorCodeValue(ErrorCodes.DutPass)
                                  && error.ErrorCode != ViperException.GetErrorCodeValue(ErrorCodes.ProgrammingJobIdle)));
@@ -1401,7 +1407,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
                 var programmerStatus = new ProgrammerStatusV1 { Errors = new[] { ViperFault.ToViperFault(viperException) }, State = ProgrammerState.NotRunning };
                 var presenter = ProgrammersWithMetrics.SingleOrDefault(p => p.Programmer.DisplayName.Equals(viperException.ErrorFrom) || p.Programmer.IpAddress.Equals(viperException.ErrorFrom));
-                (this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher).Invoke(new Action(() =>
+                this.MetricsDispatcher.Invoke(new Action(() =>
                     {
                         MetricsAction(programmerStatus, presenter);
                     }));
@@ -1420,7 +1426,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         var viperException = e as ViperException;
                         var programmerStatus = new ProgrammerStatusV1 { Errors = new[] { ViperFault.ToViperFault(viperException) }, State = ProgrammerState.NotRunning };
                         var metrics = ProgrammersWithMetrics.SingleOrDefault(p => p.Programmer.DisplayName.Equals(viperException.ErrorFrom) || p.Programmer.IpAddress.Equals(viperException.ErrorFrom));
-                        (this.appPresenter.UiDispatcher ?? Dispatcher.CurrentDispatcher).Invoke(new Action(() =>
+                        this.MetricsDispatcher.Invoke(new Action(() =>
                         {
                             MetricsAction(programmerStatus, metrics);
                         }));

@@ -84,10 +84,7 @@ namespace Utils.FirmwareUpdate
                         // The programmer reads back what the action is, we in put
                         // a sanity check to make sure the programmer understood us.
 
-                        byte[] recvBuffer = new BinaryReader(stream).ReadBytes(4);
-
-                        if (!recvBuffer.SequenceEqual(Encoding.ASCII.GetBytes(commandMap[Command.CONTINUE])))
-                            throw new IOException(string.Format("Programmer {0} did not accept the header of {1}.", programmerIp, file.Name));
+                        ExpectReply(stream, Command.CONTINUE, string.Format("Programmer {0} did not accept the header of {1}.", programmerIp, file.Name));
 
                         // The file header was received ok, so now we send the file.
                         using (var updaterStream = new FileStream(file.Location, FileMode.Open, FileAccess.Read))
@@ -97,9 +94,7 @@ namespace Utils.FirmwareUpdate
 
                         // The programmer reads back what the action is, we in put
                         // a sanity check to make sure the programmer understood us.
-                        recvBuffer = new BinaryReader(stream).ReadBytes(4);
-                        if (!recvBuffer.SequenceEqual(Encoding.ASCII.GetBytes(commandMap[Command.NEXT])))
-                            throw new IOException(string.Format("Programmer {0} did not accept {1}.", programmerIp, file.Name));
+                        ExpectReply(stream, Command.NEXT, string.Format("Programmer {0} did not accept {1}.", programmerIp, file.Name));
                     }
                     catch (Exception)
                     {
@@ -110,10 +105,17 @@ namespace Utils.FirmwareUpdate
 
                 // Tell the programmer to stop updating.
                 stream.Write(Encoding.ASCII.GetBytes(commandMap[Command.ENDS]), 0, 4);
-                byte[] endBuffer = new BinaryReader(stream).ReadBytes(4);
-                if (!endBuffer.SequenceEqual(Encoding.ASCII.GetBytes(commandMap[Command.ENDS])))
-                    throw new IOException(string.Format("Programmer {0} did not confirm the end of the update.", programmerIp));
+                ExpectReply(stream, Command.ENDS, string.Format("Programmer {0} did not confirm the end of the update.", programmerIp));
             }
+        }
+
+        /// <summary>
+        /// Reads the programmer's four-byte reply, waiting for all four, and throws when it is not the one expected.
+        /// </summary>
+        private static void ExpectReply(Stream stream, Command reply, string failure)
+        {
+            if (!new BinaryReader(stream).ReadBytes(4).SequenceEqual(Encoding.ASCII.GetBytes(commandMap[reply])))
+                throw new IOException(failure);
         }
 
         public static string GetUpdaterVersion(string ipAddress)
