@@ -25,7 +25,7 @@ namespace AlbeRo.Viper.ProgrammerCommunications
     {
         #region Members
 
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private readonly NotificationHelper notificationHelper;
         private readonly IArchiveFactory archiveFactory;

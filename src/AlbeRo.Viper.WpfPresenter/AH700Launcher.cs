@@ -16,7 +16,7 @@ namespace AlbeRo.Viper.WpfPresenter
 {
     public class AH700Launcher : IAHLauncher
     {
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private readonly string _executableName = @"AH700.exe";
 
         private ProgrammerInterface.Data.IProgrammingJob _job;

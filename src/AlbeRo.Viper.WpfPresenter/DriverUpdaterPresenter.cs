@@ -97,7 +97,7 @@ namespace AlbeRo.Viper.WpfPresenter
         /// <summary>
         /// Logger
         /// </summary>
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Gets or sets the remote algo list.

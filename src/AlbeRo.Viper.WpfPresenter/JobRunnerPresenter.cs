@@ -54,7 +54,7 @@ namespace AlbeRo.Viper.WpfPresenter
         /// <summary>
         /// Logger for this class.
         /// </summary>
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly AlbeRo.Logger.DAIOLogger Logger = AlbeRo.Logger.DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// The UI Dispatcher to execute UI operations on

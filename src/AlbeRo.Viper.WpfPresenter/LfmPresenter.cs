@@ -29,7 +29,7 @@ namespace AlbeRo.Viper.WpfPresenter
         /// <summary>
         /// Logger
         /// </summary>
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         #region Notified Properties
 
         private ChangeNotifier<List<LfmRegionPresenter>> lfmRegions;

@@ -46,7 +46,7 @@ namespace AlbeRo.Viper.WpfPresenter
     /// </summary>
     public class NotificationHelper
     {
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Raised for each notification.

@@ -20,7 +20,7 @@ namespace AlbeRo.Viper.WpfPresenter
 {
 	public class ProgrammerListPresenter : PresenterBase, IDataErrorInfo
 	{
-		protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+		protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private const string SimulatorLog = @"Simulated Log:
 

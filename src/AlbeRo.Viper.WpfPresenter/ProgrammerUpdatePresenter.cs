@@ -54,7 +54,7 @@ namespace AlbeRo.Viper.WpfPresenter
     private readonly ChangeNotifier<string> _selectedPackageNote;
     private readonly ChangeNotifier<string> _updatePackagePath;
 
-    protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+    protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 #endregion
     #region Instance Constructors

@@ -82,7 +82,7 @@ namespace AlbeRo.Viper.WpfPresenter
             }
         }
 
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         // =================================================================
         // Properties

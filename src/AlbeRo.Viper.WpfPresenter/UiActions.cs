@@ -7,7 +7,7 @@ namespace AlbeRo.Viper.WpfPresenter
 {
     public static class UiActions
     {
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private static Dictionary<UiAction, Func<object, object>> actionMap = new Dictionary<UiAction, Func<object, object>>();
         public static Dispatcher UiDispatcher { get; set; }
 

@@ -19,7 +19,7 @@ namespace AlbeRo.Viper.WpfPresenter
         /// </summary>
         public const string FileName = "UserSettings.xml";
 
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private static List<bool> enabledDuts = DefaultEnabledDuts();
 

@@ -26,7 +26,7 @@ namespace AlbeRo.Viper.WpfPresenter
         /// <summary>
         ///     The logger for this instance.
         /// </summary>
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 
         private static List<ProgrammerDataCache> _programmerData;

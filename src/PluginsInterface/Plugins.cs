@@ -11,7 +11,7 @@ namespace PluginsInterface
     /// </summary>
     public static class Plugins
     {
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Gets the plugin folder: <c>Environment.CurrentDirectory\Plugins</c>.

@@ -9,7 +9,7 @@ namespace Utils
     /// </summary>
     public static class FileManager
     {
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Deletes the file if it exists; failures are logged, never thrown.

@@ -16,7 +16,7 @@ namespace Utils
         /// </summary>
         public const int PingTimeoutMs = 1000;
 
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Pings a host (ICMP echo).

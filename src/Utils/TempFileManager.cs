@@ -9,7 +9,7 @@ namespace Utils
     /// </summary>
     public static class TempFileManager
     {
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Gets the application's temp folder.

@@ -11,7 +11,7 @@ namespace Utils
     /// </summary>
     public static class Windows
     {
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Writes a debug trace line to the log (a format without arguments is written as it is).

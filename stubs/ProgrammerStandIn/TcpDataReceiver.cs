@@ -16,7 +16,7 @@ namespace ProgrammerStandIn
     /// </summary>
     public class TcpDataReceiver : IDisposable
     {
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private readonly TcpListener listener;
         private readonly Action<string, long, Stream> receiver;

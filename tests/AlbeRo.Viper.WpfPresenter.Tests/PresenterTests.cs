@@ -24,7 +24,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             UiActions.Set(UiAction.ShowOkCancelDialog, o => true);
 
             Assert.Null(UiActions.Execute(UiAction.ShowOkCancelDialog, "Reset?"));
-            var log = FENBENOLogManager.GetCurrentClassLogger().GetLogFiles().First(f => f.Exists);
+            var log = DAIOLogManager.GetCurrentClassLogger().GetLogFiles().First(f => f.Exists);
             using (var reader = new StreamReader(new FileStream(log.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 Assert.Contains("UI dispatcher not set", reader.ReadToEnd());
         }

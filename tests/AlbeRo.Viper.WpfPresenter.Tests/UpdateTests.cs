@@ -409,7 +409,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
 
         private static string ReadLog()
         {
-            var log = FENBENOLogManager.GetCurrentClassLogger().GetLogFiles().First(f => f.Exists);
+            var log = DAIOLogManager.GetCurrentClassLogger().GetLogFiles().First(f => f.Exists);
             using (var reader = new StreamReader(new FileStream(log.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 return reader.ReadToEnd();

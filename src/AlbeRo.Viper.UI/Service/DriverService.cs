@@ -23,7 +23,7 @@ namespace AlbeRo.Viper.UI.Service
         /// </summary>
         public const string AlgoPackageExtension = ".algpkg";
 
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private readonly object sync = new object();
 

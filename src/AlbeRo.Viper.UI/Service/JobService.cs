@@ -22,7 +22,7 @@ namespace AlbeRo.Viper.UI.Service
         /// </summary>
         public const string JobPackageExtension = ".jobpkg";
 
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private readonly object sync = new object();
 

@@ -146,7 +146,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
             }
         }
 
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly AlbeRo.Logger.DAIOLogger Logger = AlbeRo.Logger.DAIOLogManager.GetCurrentClassLogger();
         private static int ProgrammingComplete;
 
         public IProgrammingJob RunningJob { get; private set; }

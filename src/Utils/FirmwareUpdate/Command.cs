@@ -10,7 +10,7 @@ namespace Utils.FirmwareUpdate
 {
     public class SendUpdateFiles
     {
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private enum Command
         {

@@ -62,7 +62,7 @@ namespace AlbeRo.Viper.UI.Service.Provider.SQLite
 
         #region Fields
 
-        private static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        private static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         private readonly Database jobDatabase;
         private readonly Database algoDatabase;

@@ -8,7 +8,7 @@ namespace AlbeRo.Logger
     /// <summary>
     /// A named logger of the application, over NLog.
     /// </summary>
-    public class FENBENOLogger
+    public class DAIOLogger
     {
         private readonly NLog.Logger logger;
 
@@ -16,7 +16,7 @@ namespace AlbeRo.Logger
         /// Wraps an NLog logger.
         /// </summary>
         /// <param name="logger">The NLog logger.</param>
-        internal FENBENOLogger(NLog.Logger logger)
+        internal DAIOLogger(NLog.Logger logger)
         {
             this.logger = logger;
         }
@@ -106,7 +106,7 @@ namespace AlbeRo.Logger
         /// </summary>
         public FileInfo[] GetLogFiles()
         {
-            return FENBENOLogManager.GetLogFiles();
+            return DAIOLogManager.GetLogFiles();
         }
 
         private static string Format(string format, object[] args)
@@ -130,7 +130,7 @@ namespace AlbeRo.Logger
         {
             // the message is a ready text (no parameters), never parsed as a template
             var logEvent = new LogEventInfo(level, this.logger.Name, message ?? string.Empty) { Exception = exception };
-            this.logger.Log(typeof(FENBENOLogger), logEvent);
+            this.logger.Log(typeof(DAIOLogger), logEvent);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace AlbeRo.Logger
     /// Creates the loggers of the application, over NLog. Without an NLog configuration file the
     /// log goes to <c>logs\AlbeRo.log</c> under the working folder.
     /// </summary>
-    public static class FENBENOLogManager
+    public static class DAIOLogManager
     {
         /// <summary>
         /// The log file name used when no NLog configuration exists.
@@ -29,12 +29,12 @@ namespace AlbeRo.Logger
         /// Gets the logger named after the class that calls this method.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static FENBENOLogger GetCurrentClassLogger()
+        public static DAIOLogger GetCurrentClassLogger()
         {
             var method = new StackFrame(1, false).GetMethod();
             var type = method == null ? null : method.DeclaringType;
             EnsureConfigured();
-            return new FENBENOLogger(LogManager.GetLogger(type == null ? "AlbeRo" : type.FullName));
+            return new DAIOLogger(LogManager.GetLogger(type == null ? "AlbeRo" : type.FullName));
         }
 
         /// <summary>
