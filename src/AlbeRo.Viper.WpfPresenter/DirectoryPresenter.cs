@@ -1,4 +1,3 @@
-using StaticallyTypedCodeGeneration.Utility.Expressions;
 using System;
 
 namespace AlbeRo.Viper.WpfPresenter

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Text;
 
-using StaticallyTypedCodeGeneration.Utility.Expressions;
 using AlbeRo.Viper.DriverInterface.Driver;
 using AlbeRo.Viper.Data.Helpers;
 

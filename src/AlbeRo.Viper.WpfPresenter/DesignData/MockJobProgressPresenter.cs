@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using AlbeRo.Viper.DriverInterface.Driver;
 using AlbeRo.Viper.DriverInterface.Programmer;
 using AlbeRo.Viper.WpfPresenter.JobProgress;
-using StaticallyTypedCodeGeneration.Utility.Expressions;
 
 namespace AlbeRo.Viper.WpfPresenter.DesignData
 {
