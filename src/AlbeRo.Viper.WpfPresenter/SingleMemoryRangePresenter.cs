@@ -929,7 +929,7 @@ namespace AlbeRo.Viper.WpfPresenter
                                 out converted))
                             {
                                 fileLengthMinusOffset = this.UserFileLength - this.FileStartOffset;
-                                if (fileLengthMinusOffset % 4096 != 0)
+                                if (fileLengthMinusOffset % LinuxDmaSize != 0)
                                 {
                                     fileLengthMinusOffset = (fileLengthMinusOffset & ~(LinuxDmaSize - 1)) + LinuxDmaSize;
                                 }
