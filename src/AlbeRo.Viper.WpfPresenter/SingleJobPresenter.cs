@@ -468,7 +468,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     return false;
                 }
 
-                return (SelectedJob.ArchiveMode == (int)(AlbeRo.Viper.DriverInterface.Driver.ArchiveMode)ArchiveMode.ArchivedWithDevice);
+                return (SelectedJob.ArchiveMode == (int)ArchiveMode.ArchivedWithDevice);
             }
         }
 
@@ -870,7 +870,7 @@ namespace AlbeRo.Viper.WpfPresenter
             }
             foreach (IMemoryRegion mergedRegion in SelectedJob.Driver.MemoryRegions)
             {
-                tmpRegions.Add(new SingleMemoryRegionPresenter(mergedRegion as IMemoryRegion));
+                tmpRegions.Add(new SingleMemoryRegionPresenter(mergedRegion));
             }
 
             // MAPPING JOB TO OBJECT MODEL
