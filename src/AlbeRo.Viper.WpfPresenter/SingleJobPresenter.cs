@@ -451,8 +451,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 {
                     return ArchiveMode.Active;
                 }
-                ArchiveMode mode = (ArchiveMode)Enum.Parse(typeof(ArchiveMode), SelectedJob.ArchiveMode.ToString());
-                return mode;
+                return (ArchiveMode)Enum.Parse(typeof(ArchiveMode), SelectedJob.ArchiveMode.ToString());
             }
         }
 
