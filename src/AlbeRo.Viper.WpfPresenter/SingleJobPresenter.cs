@@ -843,8 +843,8 @@ namespace AlbeRo.Viper.WpfPresenter
 
             foreach (var id in AdapterIdStrings)
             {
-                uint __id;
-                if(uint.TryParse(id, out __id) && __id == SelectedJob.Driver.AdapterId)
+                uint parsedId;
+                if(uint.TryParse(id, out parsedId) && parsedId == SelectedJob.Driver.AdapterId)
                 {
                     SelectedAdapterId = id;
                     break;
