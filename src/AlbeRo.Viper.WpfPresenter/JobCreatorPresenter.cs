@@ -822,8 +822,8 @@ namespace AlbeRo.Viper.WpfPresenter
 
                 // Don't save the job directly to the user-selected (or original) path.  First move it to
                 // temp.
-                string tempDir = Utils.TempFileManager.GetTempFileName();
-                using (FileStream fs = new FileStream(tempDir, FileMode.OpenOrCreate, FileAccess.Write))
+                string tempFile = Utils.TempFileManager.GetTempFileName();
+                using (FileStream fs = new FileStream(tempFile, FileMode.OpenOrCreate, FileAccess.Write))
                 {
                     using (MemoryStream ms = new MemoryStream())
                     {
@@ -849,7 +849,7 @@ namespace AlbeRo.Viper.WpfPresenter
                             using (var stream = new MemoryStream())
                             {
                                 extractor.ExtractFile(serialNumberEntry.Filename, stream);
-                                archiveFactory.AddFileToExistingArchive(tempDir, serialNumberEntry.Filename, stream);
+                                archiveFactory.AddFileToExistingArchive(tempFile, serialNumberEntry.Filename, stream);
                             }
                         }
                     }
@@ -867,7 +867,7 @@ namespace AlbeRo.Viper.WpfPresenter
                                 using (var stream = new MemoryStream())
                                 {
                                     extractor.ExtractFile(firmwarePackageEntry.Filename, stream);
-                                    archiveFactory.AddFileToExistingArchive(tempDir, firmwarePackageEntry.Filename, stream);
+                                    archiveFactory.AddFileToExistingArchive(tempFile, firmwarePackageEntry.Filename, stream);
                                 }
                             }
                         }
@@ -886,7 +886,7 @@ namespace AlbeRo.Viper.WpfPresenter
                                 using (var stream = new MemoryStream())
                                 {
                                     extractor.ExtractFile(systemPackageEntry.Filename, stream);
-                                    archiveFactory.AddFileToExistingArchive(tempDir, systemPackageEntry.Filename, stream);
+                                    archiveFactory.AddFileToExistingArchive(tempFile, systemPackageEntry.Filename, stream);
                                 }
                             }
                         }
@@ -937,7 +937,7 @@ namespace AlbeRo.Viper.WpfPresenter
 				}
 				else
 				{
-					File.Move(tempDir, path);
+					File.Move(tempFile, path);
 					Utils.TempFileManager.CleanTempDirectory();
 				}
             }
