@@ -644,42 +644,42 @@ namespace AlbeRo.Viper.WpfPresenter
                 string fileNames = string.Join(",", dataFileNames);
                 Utils.Windows.LocalDebug("Done: CSV=  {0}", fileNames);
 
-                DirectoryInfo dirInfo1 = new DirectoryInfo(OutputLocation);
-                FileInfo[] fileinfoarr1 = dirInfo1.GetFiles();
-                foreach (FileInfo fileinfo1 in fileinfoarr1)
+                DirectoryInfo outputDirectory = new DirectoryInfo(OutputLocation);
+                FileInfo[] outputFiles = outputDirectory.GetFiles();
+                foreach (FileInfo outputFile in outputFiles)
                 {
-                    if (fileinfo1.Name.StartsWith("TmpFile"))
+                    if (outputFile.Name.StartsWith("TmpFile"))
                     {
                         try
                         {
-                            File.Delete(fileinfo1.FullName);
+                            File.Delete(outputFile.FullName);
                         }
                         catch (Exception)
                         {
-                            Utils.Windows.LocalDebug("ERROR: Error deleting file: {0}", fileinfo1.FullName);
+                            Utils.Windows.LocalDebug("ERROR: Error deleting file: {0}", outputFile.FullName);
                         }
                     }
                 }
 
                 int splitLength = 1024 * 1024 * 100;
 
-                foreach (string f1 in dataFileNames)
+                foreach (string dataFile in dataFileNames)
                 {
-                    listOfImageFiles.Add(f1);
+                    listOfImageFiles.Add(dataFile);
                     try
                     {
-                        var fileInfo = new FileInfo(f1);
+                        var fileInfo = new FileInfo(dataFile);
 
                         if (fileInfo.Length <= splitLength)
                         {
-                            Utils.Windows.LocalDebug("INFO: Launching SimpleViewer with {0}", f1);
-                            Process.Start(@"SimpleMemoryViewer.exe", "\"" + f1 + "\"");
+                            Utils.Windows.LocalDebug("INFO: Launching SimpleViewer with {0}", dataFile);
+                            Process.Start(@"SimpleMemoryViewer.exe", "\"" + dataFile + "\"");
                         }
                         else
                         {
                             Thread.Sleep(5000);
 
-                            List<string> splitFiles = ReadDevice.SplitFile(f1, splitLength,
+                            List<string> splitFiles = ReadDevice.SplitFile(dataFile, splitLength,
                                                                            OutputLocation, 1);
                             if (splitFiles != null && splitFiles.Count > 0)
                             {
@@ -696,7 +696,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     {
                         Utils.Windows.LocalDebug(
                                 "WARN: SimpleMemoryViewer.exe, HexControlLibrary.dll and Ionic.Zip.dll needs to be in PATH to display {0}",
-                                f1);
+                                dataFile);
                     }
                 }
             }
