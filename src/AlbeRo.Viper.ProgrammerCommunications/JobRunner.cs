@@ -44,7 +44,7 @@ namespace AlbeRo.Viper.ProgrammerCommunications
         /// <param name="sender">The sending end of the in-process data channel.</param>
         /// <param name="receiver">The receiving end of the in-process data channel (the same object as the sender: it hands the data to the simulator).</param>
         /// <param name="cancellationTokenSource">Cancels the run.</param>
-        /// <param name="flag">Option passed by the callers (false in the first commit), handed to the simulator client.</param>
+        /// <param name="flag">Option passed by the callers (they pass false), handed to the simulator client.</param>
         /// <returns>The job runner.</returns>
         public static IJobRunner CreateSimJobRunner(NotificationHelper notificationHelper, IArchiveFactory archiveFactory, ViperLocalData sender, ViperLocalData receiver, CancellationTokenSource cancellationTokenSource, bool flag)
         {
