@@ -726,19 +726,19 @@ namespace AlbeRo.Viper.WpfPresenter
         {
             get
             {
-                if (this.secretDisabledDuts == null)
-                    this.secretDisabledDuts = new ObservableCollection<bool>(UserSettings.EnabledDuts);
-                return secretDisabledDuts;
+                if (this.enabledDuts == null)
+                    this.enabledDuts = new ObservableCollection<bool>(UserSettings.EnabledDuts);
+                return enabledDuts;
             }
             set
             {
-                secretDisabledDuts = value;
+                enabledDuts = value;
             }
         }
         #region Duts Stuff
 
         private int[] disabledDuts;
-        private ObservableCollection<bool> secretDisabledDuts;
+        private ObservableCollection<bool> enabledDuts;
 
         #endregion Duts Stuff
         #endregion
