@@ -389,7 +389,7 @@ namespace AlbeRo.Viper.WpfPresenter
         {
             // Generated every time so the IPs used during run time are current
             string networkFile = Path.Combine(_executableFolder, "LumenXNetwork.ini");
-            int fffPort = 8080;
+            int programmerPort = 8080;
 
             if (File.Exists(networkFile))
             {
@@ -405,7 +405,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 builder.AppendLine(MakeProperty(string.Format(@"Prog{0}", bytes[3]), _programmerIps[i]));
             }
 
-            builder.AppendLine(MakeProperty("PGPort", fffPort.ToString()));
+            builder.AppendLine(MakeProperty("PGPort", programmerPort.ToString()));
 
             File.WriteAllText(networkFile, builder.ToString());
 
