@@ -512,9 +512,9 @@ namespace AlbeRo.Viper.WpfPresenter
                
                     
                 var operations = new List<string>();
-                foreach (var region in m.EnabledOperationIndexes)
+                foreach (var operationIndex in m.EnabledOperationIndexes)
                 {
-                    operations.Add(_job.Driver.MemoryRegions[m.MemoryRegionIndex].Operations[region].Name);
+                    operations.Add(_job.Driver.MemoryRegions[m.MemoryRegionIndex].Operations[operationIndex].Name);
                 }
 
 
