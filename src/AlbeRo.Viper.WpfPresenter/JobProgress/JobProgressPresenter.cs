@@ -1243,16 +1243,16 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                     programmerPresenter.PostRegion = new OperationMetricsPresenter { Name = "PostRegion", TimeSpent = programmerStatus.DutStatus.Max(x => x.DutId > 0 ? x.PostRegion.Duration : TimeSpan.Zero) };
                 }
 
-                var seededData = jobRunner.AggregateByOperation(programmerStatus.DutStatus);
+                var operationAggregates = jobRunner.AggregateByOperation(programmerStatus.DutStatus);
 
-                if (seededData.Count != 0)
+                if (operationAggregates.Count != 0)
                 {
-                    var time = new TimeSpan(seededData.Sum(x => x.Duration.Ticks));
-                    var bytes = seededData.Sum(x => x.BytesExecuted) / (long)(time.TotalSeconds < 1 ? 1 : time.TotalSeconds);
+                    var time = new TimeSpan(operationAggregates.Sum(x => x.Duration.Ticks));
+                    var bytes = operationAggregates.Sum(x => x.BytesExecuted) / (long)(time.TotalSeconds < 1 ? 1 : time.TotalSeconds);
                     programmerPresenter.Speed = NumberExtensions.ToFileSize(bytes) + "/s";
 
                     programmerPresenter.Operations = new ObservableCollection<OperationMetricsPresenter>(
-                        seededData.Select(x => new OperationMetricsPresenter
+                        operationAggregates.Select(x => new OperationMetricsPresenter
                         {
                             Name = programmerPresenter.GetOperationName(x.RegionIndex, x.OperationIndex),
                             Speed = NumberExtensions.ToFileSize(x.BytesPerSecond) + "/s",
