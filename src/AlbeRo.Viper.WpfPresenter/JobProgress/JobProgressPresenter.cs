@@ -1586,7 +1586,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         }
 
                         // Verify we have the correct adapter in the sockets.
-                        var tempProgrammers = new List<int>(32);
+                        var wrongAdapterSockets = new List<int>(32);
                         foreach (var socket in sockets)
                         {
                             if ((PresenterMode != PresenterModes.PsvMode) && _disabledDuts.Contains(socket.DutId))
@@ -1596,10 +1596,10 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                             }
 
                             if (socket.AdapterState != AdapterState.Empty && socket.AdapterId != RunningJob.Driver.AdapterId)
-                                tempProgrammers.Add(socket.DutId);
+                                wrongAdapterSockets.Add(socket.DutId);
                         }
 
-                        if (tempProgrammers.Count <= 0)
+                        if (wrongAdapterSockets.Count <= 0)
                         {
                             ignoredProgrammers.AddOnce(programmer);
                             continue;
@@ -1608,7 +1608,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         message = string.Format("{0}Programmer '{1}' Socket(s) {2}: please install Adapter {3}\r\n",
                                 message,
                                 programmer.DisplayName,
-                                string.Join(",", tempProgrammers),
+                                string.Join(",", wrongAdapterSockets),
                                 RunningJob.Driver.AdapterId);
 
                         programmersWithWrongAdapter.AddOnce(programmer);
@@ -2289,7 +2289,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                     }
 
                     // Verify that programmer has the correct adapter id.
-                    var tempSockets = new List<int>(32);
+                    var wrongAdapterSockets = new List<int>(32);
                     foreach (var socket in sockets)
                     {
                         if ((PresenterMode != PresenterModes.PsvMode) && _disabledDuts.Contains(socket.DutId))
@@ -2299,16 +2299,16 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         }
 
                         if (socket.AdapterState != AdapterState.Empty && socket.AdapterId != RunningJob.Driver.AdapterId)
-                            tempSockets.Add(socket.DutId);
+                            wrongAdapterSockets.Add(socket.DutId);
                     }
 
-                    if (tempSockets.Count <= 0)
+                    if (wrongAdapterSockets.Count <= 0)
                         continue;
 
                     msg = string.Format("{0}Programmer '{1}' Socket(s) {2}: please install Adapter {3}\r\n",
                         msg,
                         programmer.DisplayName,
-                        string.Join(",", tempSockets),
+                        string.Join(",", wrongAdapterSockets),
                         RunningJob.Driver.AdapterId);
                 }
                 catch (Exception)
