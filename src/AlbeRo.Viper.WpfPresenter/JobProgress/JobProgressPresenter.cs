@@ -2358,8 +2358,8 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         continue;
 
                     // Cache metric, providing the cache program speed
-                    var progMetric = jobRunner.GetProgrammerStatus(programmerPresenter.Programmer, true);
-                    if(null == progMetric)
+                    var cacheMetric = jobRunner.GetProgrammerStatus(programmerPresenter.Programmer, true);
+                    if(null == cacheMetric)
                         continue;
 
                     var job = appPresenter.SelectedJobPresenter.GetSelectedJob();
@@ -2447,7 +2447,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                                 new XElement("RegionIndex", operationForCache.RegionIndex),
                                 new XElement("SocketId", dutForCacheMetrics.DutId),
                                 new XElement("Status", dutForCacheMetrics.DutState),
-                                new XElement("TotalBytes", progMetric.TotalBytes));
+                                new XElement("TotalBytes", cacheMetric.TotalBytes));
 
                             sockets.Add(socketMetric);
                         }
