@@ -2370,14 +2370,14 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                     if (null == job.Driver) continue;
 
                     algoId = job.Driver.DriverId;
-                    var x = new DriverIdComponents(algoId);
+                    var driverIdComponents = new DriverIdComponents(algoId);
 
-                    if (null == x) continue;
+                    if (null == driverIdComponents) continue;
 
                     var metric = new XElement(
                         "ProgrammerMetric",
                         new XElement("AlgoDriverId", algoId),
-                        new XElement("AlgoVersion", x.FormattedVersion),                        
+                        new XElement("AlgoVersion", driverIdComponents.FormattedVersion),                        
                         new XElement("DataProcessed", programmerPresenter.DataProcessed),
                         new XElement("DevicePackage", job.Driver.DevicePackage),
                         new XElement("Duration", programmerPresenter.Duration.TotalMilliseconds),
