@@ -384,7 +384,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
                 // Poll more often for jobs under 1 GB
                 if (this.SumRangeTotals(this.RunningJob.Ranges.ToArray()) < 1000000000L)
-                    poller.UpdateInterval(1000);
+                    poller.UpdateInterval(ProgrammerPoller.SmallFilePollingInterval);
 
                 // Make sure selected programmers are set correctly
                 appPresenter.ProgrammerListPresenter.SetSelectedProgrammers(string.Join(";", _activeProgrammers.Select(i => i.IpAddress)), true, false);
