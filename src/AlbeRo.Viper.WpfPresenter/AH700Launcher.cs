@@ -237,7 +237,7 @@ namespace AlbeRo.Viper.WpfPresenter
             reportList.Add(MakeReportItem("Devices Passed", lastDone.ToString()));
             reportList.Add(MakeReportItem("Devices Failed", lastFail.ToString()));
 
-            var deviceYield = (lastDone + lastFail) == 0 ? 0 : (((double)lastDone / (double)(lastDone + lastFail)) * 100);
+            var deviceYield = (lastDone + lastFail) == 0 ? 0 : (((double)lastDone / (lastDone + lastFail)) * 100);
             reportList.Add(MakeReportItem("Overall Device Yield", deviceYield == 0 ? "0%" : string.Format("{0:##0.##}%", deviceYield)));
             reportList.Add(MakeReportItem(string.Empty, string.Empty));
 

@@ -32,7 +32,7 @@ namespace AlbeRo.Viper.WpfPresenter
         
         private static void GetParameters(Expression<Func<object>> expression, out ConstantExpression constantExpression, out string propertyName)
         {
-            LambdaExpression lamdaExpression = expression as LambdaExpression;
+            LambdaExpression lamdaExpression = expression;
             MemberExpression memberExpression;
             if (lamdaExpression.Body is UnaryExpression)
             {

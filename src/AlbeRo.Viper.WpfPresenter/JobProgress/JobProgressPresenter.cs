@@ -1139,7 +1139,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                 programmerStatus.EndTime = programmerStatus.EndTime == DateTime.MinValue ? programmerStatus.CurrentTime : programmerStatus.EndTime;
                 programmerPresenter.CacheDuration = programmerStatus.EndTime - programmerStatus.StartTime;
 
-                programmerPresenter.CachePercentComplete = (double)programmerStatus.TotalBytes / (double)_actualProgrammingSize;
+                programmerPresenter.CachePercentComplete = (double)programmerStatus.TotalBytes / _actualProgrammingSize;
 
                 if (programmerStatus.NetworkSpeed > 0.0)
                 {
@@ -1199,7 +1199,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                     programmerStatus.EndTime = programmerStatus.EndTime == DateTime.MinValue ? programmerStatus.CurrentTime : programmerStatus.EndTime;
 
                 programmerPresenter.Duration = programmerStatus.EndTime - programmerStatus.StartTime;
-                programmerPresenter.PercentComplete = (double)programmerStatus.TotalBytes / (double)_actualProgrammingSize;
+                programmerPresenter.PercentComplete = (double)programmerStatus.TotalBytes / _actualProgrammingSize;
 
                 Logger.Info("Dut metric state ({0}): {1}, bytes: {2}", programmerPresenter.Programmer.DisplayName, programmerStatus.State, programmerStatus.TotalBytes);
                 if ((long)(programmerPresenter.Duration.TotalSeconds) > 0)
