@@ -2141,9 +2141,7 @@ namespace AlbeRo.Viper.WpfPresenter
                     _filesChanged = false;
                 }
 
-                IEnumerable<JobInfo> results = string.IsNullOrEmpty(_filter) ? this.jobSvc.GetAllJobs() : this.jobSvc.SearchJobIndex(_filter);
-
-                LoadedJobs = results;
+                LoadedJobs = string.IsNullOrEmpty(_filter) ? this.jobSvc.GetAllJobs() : this.jobSvc.SearchJobIndex(_filter);
             }
 
             /// <summary>
@@ -2153,8 +2151,7 @@ namespace AlbeRo.Viper.WpfPresenter
             /// <returns>Loaded programming job</returns>
             public IProgrammingJob LoadFullJob(string jobId)
             {
-                var job = this.jobSvc.GetJob(jobId);
-                return job;
+                return this.jobSvc.GetJob(jobId);
             }
 
             /// <summary>

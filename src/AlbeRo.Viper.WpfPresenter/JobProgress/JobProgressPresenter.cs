@@ -1143,8 +1143,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
                 if (programmerStatus.NetworkSpeed > 0.0)
                 {
-                    var NetworkSpeed = string.Format("{0:n1} MB/sec", programmerStatus.NetworkSpeed);
-                    programmerPresenter.NetworkSpeed = NetworkSpeed;
+                    programmerPresenter.NetworkSpeed = string.Format("{0:n1} MB/sec", programmerStatus.NetworkSpeed);
                 }
 
                 if ((long)(programmerPresenter.CacheDuration.TotalSeconds) > 0)
@@ -2407,8 +2406,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
                         operations.Add(operationMetric);
                     }
-                    var operationMetrics = new XElement("OperationMetrics", operations);
-                    metric.Add(operationMetrics);
+                    metric.Add(new XElement("OperationMetrics", operations));
 
                     var sockets = new List<XElement>();
                     if (programmerPresenter.CachePercentComplete != 0.0)
@@ -2559,9 +2557,8 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         }
                     }
 
-                    var ss = new XElement("SocketMetrics", sockets);
                     // Sockets for progress
-                    metric.Add(ss);
+                    metric.Add(new XElement("SocketMetrics", sockets));
                     metrics.Add(metric);
                 }
                 catch (Exception e)
