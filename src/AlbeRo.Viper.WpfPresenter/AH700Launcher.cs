@@ -237,7 +237,7 @@ namespace AlbeRo.Viper.WpfPresenter
             reportList.Add(MakeReportItem("Devices Passed", lastDone.ToString()));
             reportList.Add(MakeReportItem("Devices Failed", lastFail.ToString()));
 
-            var deviceYield = (lastDone + lastFail) == 0 ? 0 : (((double)lastDone / (double)(lastDone + lastFail)) * 100);
+            var deviceYield = (lastDone + lastFail) == 0 ? 0 : (((double)lastDone / (lastDone + lastFail)) * 100);
             reportList.Add(MakeReportItem("Overall Device Yield", deviceYield == 0 ? "0%" : string.Format("{0:##0.##}%", deviceYield)));
             reportList.Add(MakeReportItem(string.Empty, string.Empty));
 
@@ -389,7 +389,7 @@ namespace AlbeRo.Viper.WpfPresenter
         {
             // Generated every time so the IPs used during run time are current
             string networkFile = Path.Combine(_executableFolder, "LumenXNetwork.ini");
-            int fffPort = 8080;
+            int programmerPort = 8080;
 
             if (File.Exists(networkFile))
             {
@@ -405,7 +405,7 @@ namespace AlbeRo.Viper.WpfPresenter
                 builder.AppendLine(MakeProperty(string.Format(@"Prog{0}", bytes[3]), _programmerIps[i]));
             }
 
-            builder.AppendLine(MakeProperty("PGPort", fffPort.ToString()));
+            builder.AppendLine(MakeProperty("PGPort", programmerPort.ToString()));
 
             File.WriteAllText(networkFile, builder.ToString());
 
@@ -512,9 +512,9 @@ namespace AlbeRo.Viper.WpfPresenter
                
                     
                 var operations = new List<string>();
-                foreach (var region in m.EnabledOperationIndexes)
+                foreach (var operationIndex in m.EnabledOperationIndexes)
                 {
-                    operations.Add(_job.Driver.MemoryRegions[m.MemoryRegionIndex].Operations[region].Name);
+                    operations.Add(_job.Driver.MemoryRegions[m.MemoryRegionIndex].Operations[operationIndex].Name);
                 }
 
 

@@ -384,7 +384,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
                 // Poll more often for jobs under 1 GB
                 if (this.SumRangeTotals(this.RunningJob.Ranges.ToArray()) < 1000000000L)
-                    poller.UpdateInterval(1000);
+                    poller.UpdateInterval(ProgrammerPoller.SmallFilePollingInterval);
 
                 // Make sure selected programmers are set correctly
                 appPresenter.ProgrammerListPresenter.SetSelectedProgrammers(string.Join(";", _activeProgrammers.Select(i => i.IpAddress)), true, false);
@@ -1139,12 +1139,11 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                 programmerStatus.EndTime = programmerStatus.EndTime == DateTime.MinValue ? programmerStatus.CurrentTime : programmerStatus.EndTime;
                 programmerPresenter.CacheDuration = programmerStatus.EndTime - programmerStatus.StartTime;
 
-                programmerPresenter.CachePercentComplete = (double)programmerStatus.TotalBytes / (double)_actualProgrammingSize;
+                programmerPresenter.CachePercentComplete = (double)programmerStatus.TotalBytes / _actualProgrammingSize;
 
                 if (programmerStatus.NetworkSpeed > 0.0)
                 {
-                    var NetworkSpeed = string.Format("{0:n1} MB/sec", programmerStatus.NetworkSpeed);
-                    programmerPresenter.NetworkSpeed = NetworkSpeed;
+                    programmerPresenter.NetworkSpeed = string.Format("{0:n1} MB/sec", programmerStatus.NetworkSpeed);
                 }
 
                 if ((long)(programmerPresenter.CacheDuration.TotalSeconds) > 0)
@@ -1199,7 +1198,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                     programmerStatus.EndTime = programmerStatus.EndTime == DateTime.MinValue ? programmerStatus.CurrentTime : programmerStatus.EndTime;
 
                 programmerPresenter.Duration = programmerStatus.EndTime - programmerStatus.StartTime;
-                programmerPresenter.PercentComplete = (double)programmerStatus.TotalBytes / (double)_actualProgrammingSize;
+                programmerPresenter.PercentComplete = (double)programmerStatus.TotalBytes / _actualProgrammingSize;
 
                 Logger.Info("Dut metric state ({0}): {1}, bytes: {2}", programmerPresenter.Programmer.DisplayName, programmerStatus.State, programmerStatus.TotalBytes);
                 if ((long)(programmerPresenter.Duration.TotalSeconds) > 0)
@@ -1243,16 +1242,16 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                     programmerPresenter.PostRegion = new OperationMetricsPresenter { Name = "PostRegion", TimeSpent = programmerStatus.DutStatus.Max(x => x.DutId > 0 ? x.PostRegion.Duration : TimeSpan.Zero) };
                 }
 
-                var seededData = jobRunner.AggregateByOperation(programmerStatus.DutStatus);
+                var operationAggregates = jobRunner.AggregateByOperation(programmerStatus.DutStatus);
 
-                if (seededData.Count != 0)
+                if (operationAggregates.Count != 0)
                 {
-                    var time = new TimeSpan(seededData.Sum(x => x.Duration.Ticks));
-                    var bytes = seededData.Sum(x => x.BytesExecuted) / (long)(time.TotalSeconds < 1 ? 1 : time.TotalSeconds);
+                    var time = new TimeSpan(operationAggregates.Sum(x => x.Duration.Ticks));
+                    var bytes = operationAggregates.Sum(x => x.BytesExecuted) / (long)(time.TotalSeconds < 1 ? 1 : time.TotalSeconds);
                     programmerPresenter.Speed = NumberExtensions.ToFileSize(bytes) + "/s";
 
                     programmerPresenter.Operations = new ObservableCollection<OperationMetricsPresenter>(
-                        seededData.Select(x => new OperationMetricsPresenter
+                        operationAggregates.Select(x => new OperationMetricsPresenter
                         {
                             Name = programmerPresenter.GetOperationName(x.RegionIndex, x.OperationIndex),
                             Speed = NumberExtensions.ToFileSize(x.BytesPerSecond) + "/s",
@@ -1586,7 +1585,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         }
 
                         // Verify we have the correct adapter in the sockets.
-                        var tempProgrammers = new List<int>(32);
+                        var wrongAdapterSockets = new List<int>(32);
                         foreach (var socket in sockets)
                         {
                             if ((PresenterMode != PresenterModes.PsvMode) && _disabledDuts.Contains(socket.DutId))
@@ -1596,10 +1595,10 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                             }
 
                             if (socket.AdapterState != AdapterState.Empty && socket.AdapterId != RunningJob.Driver.AdapterId)
-                                tempProgrammers.Add(socket.DutId);
+                                wrongAdapterSockets.Add(socket.DutId);
                         }
 
-                        if (tempProgrammers.Count <= 0)
+                        if (wrongAdapterSockets.Count <= 0)
                         {
                             ignoredProgrammers.AddOnce(programmer);
                             continue;
@@ -1608,7 +1607,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         message = string.Format("{0}Programmer '{1}' Socket(s) {2}: please install Adapter {3}\r\n",
                                 message,
                                 programmer.DisplayName,
-                                string.Join(",", tempProgrammers),
+                                string.Join(",", wrongAdapterSockets),
                                 RunningJob.Driver.AdapterId);
 
                         programmersWithWrongAdapter.AddOnce(programmer);
@@ -2289,7 +2288,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                     }
 
                     // Verify that programmer has the correct adapter id.
-                    var tempSockets = new List<int>(32);
+                    var wrongAdapterSockets = new List<int>(32);
                     foreach (var socket in sockets)
                     {
                         if ((PresenterMode != PresenterModes.PsvMode) && _disabledDuts.Contains(socket.DutId))
@@ -2299,16 +2298,16 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         }
 
                         if (socket.AdapterState != AdapterState.Empty && socket.AdapterId != RunningJob.Driver.AdapterId)
-                            tempSockets.Add(socket.DutId);
+                            wrongAdapterSockets.Add(socket.DutId);
                     }
 
-                    if (tempSockets.Count <= 0)
+                    if (wrongAdapterSockets.Count <= 0)
                         continue;
 
                     msg = string.Format("{0}Programmer '{1}' Socket(s) {2}: please install Adapter {3}\r\n",
                         msg,
                         programmer.DisplayName,
-                        string.Join(",", tempSockets),
+                        string.Join(",", wrongAdapterSockets),
                         RunningJob.Driver.AdapterId);
                 }
                 catch (Exception)
@@ -2358,8 +2357,8 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         continue;
 
                     // Cache metric, providing the cache program speed
-                    var progMetric = jobRunner.GetProgrammerStatus(programmerPresenter.Programmer, true);
-                    if(null == progMetric)
+                    var cacheMetric = jobRunner.GetProgrammerStatus(programmerPresenter.Programmer, true);
+                    if(null == cacheMetric)
                         continue;
 
                     var job = appPresenter.SelectedJobPresenter.GetSelectedJob();
@@ -2370,14 +2369,14 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                     if (null == job.Driver) continue;
 
                     algoId = job.Driver.DriverId;
-                    var x = new DriverIdComponents(algoId);
+                    var driverIdComponents = new DriverIdComponents(algoId);
 
-                    if (null == x) continue;
+                    if (null == driverIdComponents) continue;
 
                     var metric = new XElement(
                         "ProgrammerMetric",
                         new XElement("AlgoDriverId", algoId),
-                        new XElement("AlgoVersion", x.FormattedVersion),                        
+                        new XElement("AlgoVersion", driverIdComponents.FormattedVersion),                        
                         new XElement("DataProcessed", programmerPresenter.DataProcessed),
                         new XElement("DevicePackage", job.Driver.DevicePackage),
                         new XElement("Duration", programmerPresenter.Duration.TotalMilliseconds),
@@ -2407,8 +2406,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
 
                         operations.Add(operationMetric);
                     }
-                    var operationMetrics = new XElement("OperationMetrics", operations);
-                    metric.Add(operationMetrics);
+                    metric.Add(new XElement("OperationMetrics", operations));
 
                     var sockets = new List<XElement>();
                     if (programmerPresenter.CachePercentComplete != 0.0)
@@ -2447,7 +2445,7 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                                 new XElement("RegionIndex", operationForCache.RegionIndex),
                                 new XElement("SocketId", dutForCacheMetrics.DutId),
                                 new XElement("Status", dutForCacheMetrics.DutState),
-                                new XElement("TotalBytes", progMetric.TotalBytes));
+                                new XElement("TotalBytes", cacheMetric.TotalBytes));
 
                             sockets.Add(socketMetric);
                         }
@@ -2559,9 +2557,8 @@ namespace AlbeRo.Viper.WpfPresenter.JobProgress
                         }
                     }
 
-                    var ss = new XElement("SocketMetrics", sockets);
                     // Sockets for progress
-                    metric.Add(ss);
+                    metric.Add(new XElement("SocketMetrics", sockets));
                     metrics.Add(metric);
                 }
                 catch (Exception e)
