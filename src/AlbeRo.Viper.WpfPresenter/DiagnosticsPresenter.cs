@@ -1,7 +1,7 @@
 namespace AlbeRo.Viper.WpfPresenter
 {
     /// <summary>
-    /// Diagnostics page of the application; the first commit only creates it.
+    /// Diagnostics page of the application; the Job Runner only creates it.
     /// </summary>
     public class DiagnosticsPresenter : PresenterBase
     {

@@ -15,7 +15,7 @@ namespace AlbeRo.Viper.Programmer.Simulator
         /// Initializes a new instance of the <see cref="SimProgrammerClient"/> class.
         /// </summary>
         /// <param name="dataClient">The data channel of the simulated programmer.</param>
-        /// <param name="flag">Option passed by the callers (always false in the first commit).</param>
+        /// <param name="flag">Option passed by the callers (the presenters always pass false).</param>
         public SimProgrammerClient(UdpDataClient dataClient, bool flag)
         {
             this.DataClient = dataClient;
