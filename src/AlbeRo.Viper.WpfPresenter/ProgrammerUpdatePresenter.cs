@@ -1150,12 +1150,12 @@ namespace AlbeRo.Viper.WpfPresenter
 
     private void DoLoggingAndNotification(LogLevel logLevel, string message)
     {
-      DoLoggingAndNotification(logLevel, message, (string)null, null);
+      DoLoggingAndNotification(logLevel, message, null, null);
     }
 
     private void DoLoggingAndNotification(LogLevel logLevel, string message, Exception ex = null)
     {
-      DoLoggingAndNotification(logLevel, message, (string)null, ex);
+      DoLoggingAndNotification(logLevel, message, null, ex);
     }
 
     private void DoLoggingAndNotification(LogLevel logLevel, string message, string from = null, Exception ex = null)
