@@ -819,14 +819,14 @@ namespace AlbeRo.Viper.WpfPresenter
           return true;
         }
 
-        var canUpdatePackage = package.Version.FullVersion();
+        var packageVersion = package.Version.FullVersion();
 
         if( isFirmwarePackage )
         {
             try
             {
                 var f = programmerService.VersionWrapper.FirmwareVersion.FullVersion();
-                if( f >= canUpdatePackage )
+                if( f >= packageVersion )
                 {
                     DoLoggingAndNotification( LogLevel.Warn,
                       string.Format( "Programmer {0} already updated; proceeding with update.", programmerIpAddress ) );
@@ -845,10 +845,10 @@ namespace AlbeRo.Viper.WpfPresenter
             try
             {
                 var fw = programmerService.VersionWrapper.FirmwareSystemConstraint.FullVersion();
-                if( canUpdatePackage < fw )
+                if( packageVersion < fw )
                 {
                     DoLoggingAndNotification( LogLevel.Warn,
-                      $"Current firmware system constraint (V{fw}) will not work with System update package (V{canUpdatePackage}).  " +
+                      $"Current firmware system constraint (V{fw}) will not work with System update package (V{packageVersion}).  " +
                       $"Please update firmware after installing the System update package.", programmerIpAddress );
                     WcfHelper.Close( programmerService );
                     return false;
