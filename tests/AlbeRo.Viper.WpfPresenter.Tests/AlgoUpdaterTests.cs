@@ -17,7 +17,7 @@ using Xunit;
 namespace AlbeRo.Viper.WpfPresenter.Tests
 {
     /// <summary>
-    /// The Algo Updater's remote algorithm sources (issue 11). DriverUpdaterPresenter's constructor does not run
+    /// The Algo Updater's remote algorithm sources. DriverUpdaterPresenter's constructor does not run
     /// under Mono (System.Deployment has no ApplicationDeployment there, and DU:273 needs a WPF dispatcher), so its
     /// server-side tools run on an instance made without the constructor, and the update and download steps are
     /// driven through the sources with the calls the presenter makes.

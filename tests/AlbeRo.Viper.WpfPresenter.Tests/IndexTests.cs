@@ -13,7 +13,7 @@ using Xunit;
 namespace AlbeRo.Viper.WpfPresenter.Tests
 {
     /// <summary>
-    /// The job, algorithm and programmer indexes behind the Job Runner and Job Creator (issue 5).
+    /// The job, algorithm and programmer indexes behind the Job Runner and Job Creator.
     /// </summary>
     public class IndexTests
     {

@@ -14,7 +14,7 @@ using Xunit;
 namespace AlbeRo.Viper.WpfPresenter.Tests
 {
     /// <summary>
-    /// Job and algorithm packages, memory ranges, checksums and plug-ins (issue 4).
+    /// Job and algorithm packages, memory ranges, checksums and plug-ins.
     /// </summary>
     public class PackageTests : IDisposable
     {

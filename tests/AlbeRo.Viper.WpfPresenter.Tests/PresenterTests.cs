@@ -14,7 +14,7 @@ using Xunit;
 namespace AlbeRo.Viper.WpfPresenter.Tests
 {
     /// <summary>
-    /// The presenter base and the small first-commit presenters (issues 2 and 3).
+    /// The presenter base and the small presenters.
     /// </summary>
     public class PresenterTests
     {

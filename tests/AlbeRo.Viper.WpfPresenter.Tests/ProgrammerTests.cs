@@ -19,7 +19,7 @@ using Xunit;
 namespace AlbeRo.Viper.WpfPresenter.Tests
 {
     /// <summary>
-    /// Programmer communication (issue 7): the programmer list, maintenance, logs and device reads against the
+    /// Programmer communication: the programmer list, maintenance, logs and device reads against the
     /// programmer stand-in (stubs/ProgrammerStandIn, started here on 127.0.0.6..127.0.0.8) and simulators.
     /// </summary>
     [Collection("Programmers")]

@@ -14,7 +14,7 @@ using Xunit;
 namespace AlbeRo.Viper.WpfPresenter.Tests
 {
     /// <summary>
-    /// PSV mode: the handler settings and a run of the AH700 handler stand-in (issue 10).
+    /// PSV mode: the handler settings and a run of the AH700 handler stand-in.
     /// </summary>
     [Collection("Programmers")]
     public class PsvTests

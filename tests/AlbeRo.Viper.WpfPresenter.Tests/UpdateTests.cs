@@ -23,10 +23,10 @@ using Xunit;
 namespace AlbeRo.Viper.WpfPresenter.Tests
 {
     /// <summary>
-    /// Versioning and programmer updates (issue 9): ProgrammerUpdatePresenter and VersionControlPresenter
+    /// Versioning and programmer updates: ProgrammerUpdatePresenter and VersionControlPresenter
     /// driven as the Job Runner and Job Creator views drive them, against programmer stand-ins on
-    /// 127.0.0.10 .. 127.0.0.15. ApplyUpdate and UpdateFpga wait 5 s per programmer after the reboot
-    /// (first-commit waits), so each of those tests takes about 15 s.
+    /// 127.0.0.10 .. 127.0.0.15. ApplyUpdate and UpdateFpga wait 5 s per programmer after the reboot,
+    /// so each of those tests takes about 15 s.
     /// </summary>
     [Collection("Programmers")]
     public class UpdateTests : IDisposable
