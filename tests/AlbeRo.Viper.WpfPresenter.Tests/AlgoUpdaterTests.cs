@@ -18,7 +18,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
 {
     /// <summary>
     /// The Algo Updater's remote algorithm sources. DriverUpdaterPresenter's constructor does not run
-    /// under Mono (System.Deployment has no ApplicationDeployment there, and DU:273 needs a WPF dispatcher), so its
+    /// under Mono (System.Deployment has no ApplicationDeployment there, and ShowDownloadedFilter needs a WPF dispatcher), so its
     /// server-side tools run on an instance made without the constructor, and the update and download steps are
     /// driven through the sources with the calls the presenter makes.
     /// </summary>
@@ -57,7 +57,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
             string algoDir = NewFolder("algos");
             var remote = new NetworkAlgos(source);
 
-            // StartUpdateRemoteList, UpdateRemoteAdapterInfoList and FinishUpdateRemoteList (DU:349-391)
+            // StartUpdateRemoteList, UpdateRemoteAdapterInfoList and FinishUpdateRemoteList
             DriverInfo[] list = remote.GetRemoteAlgos();
             remote.DownloadAdapterInfos(remote.GetAdapterInfos(), algoDir);
             Assert.True(File.Exists(Path.Combine(algoDir, "AdapterInfo", "1001_SampleAdapter.xml")));
@@ -69,7 +69,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                     index.IndexDriver(algo);
                 }
 
-                // SearchRemoteAlgorithms (DU:661)
+                // SearchRemoteAlgorithms
                 Assert.Equal(SampleId, index.GetAllDrivers().Single().DriverId);
                 Assert.Equal(SampleId, index.SearchDriverIndex("sf25n08").Single().DriverId);
                 Assert.Empty(index.SearchDriverIndex("no such part"));
@@ -81,17 +81,17 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                 EnsureSimulator(creator);
                 LoadAlgos(creator);
 
-                // IsDownloaded (DU:373), which the downloaded filter hides (DU:717-723)
+                // IsDownloaded, which the downloaded filter hides (ApplyFilters)
                 Assert.DoesNotContain(creator.AlgoList, x => x.DriverId == SampleId);
 
-                // DoDownload (DU:529), then FinishDownload's LoadAlgoList (DU:548)
+                // DoDownload, then FinishDownload's LoadAlgoList
                 remote.DownloadDrivers(new[] { SampleId }, algoDir);
                 Assert.Equal(File.ReadAllBytes(PackageTestData.SamplePackage), File.ReadAllBytes(Path.Combine(algoDir, "SampleFlash.algpkg")));
                 Assert.Equal("SampleFlash.algpkg", remote.CurrentFile);
                 Assert.Equal(100, (int)remote.DownloadProgress);
                 Assert.Equal(100, (int)remote.OverallProgress);
 
-                // The Job Creator's 5 s index poll (JC:201) adds it; the watcher sees no Created for a renamed file.
+                // The Job Creator's 5 s index poll adds it; the watcher sees no Created for a renamed file.
                 LoadAlgos(creator);
                 WaitFor(() => creator.AlgoList.Any(x => x.DriverId == SampleId));
                 Assert.Equal(Path.Combine(algoDir, "SampleFlash.algpkg"), creator.AlgoList.Single(x => x.DriverId == SampleId).DriverLocation);
@@ -124,7 +124,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
                     server.BeginOutputReadLine();
                     WaitForPort(port);
 
-                    // SetupRemoteAlgo (DU:305-313)
+                    // SetupRemoteAlgo
                     string url = string.Format("{0}://{1}:{2}/", scheme, Address, port);
                     IRemoteAlgo remote = scheme == "http" ? (IRemoteAlgo)new HttpAlgos(url, string.Empty, string.Empty) : new FtpAlgos(url, "anonymous", "AlgoUpdater");
 
@@ -148,7 +148,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
         [Fact]
         public void SourceThatIsNotThereThrowsTheErrorThePresenterNotifies()
         {
-            // FinishUpdateRemoteList shows the task's error as "Error in finishing remote list update" (DU:367, 395).
+            // FinishUpdateRemoteList shows the task's error as "Error in finishing remote list update".
             Assert.ThrowsAny<IOException>(() => new NetworkAlgos(Path.Combine(NewFolder("gone"), "share")).GetRemoteAlgos());
             Assert.Throws<WebException>(() => new HttpAlgos(string.Format("http://{0}:{1}/", Address, FreePort()), string.Empty, string.Empty).GetRemoteAlgos());
         }
