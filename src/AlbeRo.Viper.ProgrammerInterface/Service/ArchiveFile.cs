@@ -56,7 +56,7 @@ namespace AlbeRo.Viper.ProgrammerInterface.Service
         /// </summary>
         /// <param name="entryName">The entry's path inside the archive.</param>
         /// <param name="sourceFile">The file whose contents the entry gets.</param>
-        /// <param name="flag">Option passed by the callers (false in the first commit); not used.</param>
+        /// <param name="flag">Option passed by the callers (always false); not used.</param>
         public abstract void AddEntry(string entryName, string sourceFile, bool flag);
 
         /// <summary>
