@@ -16,6 +16,7 @@ namespace AlbeRo.Viper.WpfPresenter.Tests
     /// <summary>
     /// Job and algorithm packages, memory ranges, checksums and plug-ins.
     /// </summary>
+    [Collection("Programmers")]
     public class PackageTests : IDisposable
     {
         private readonly PackageTestData data = new PackageTestData();
